@@ -1,0 +1,7 @@
+using Volo.Abp.Modularity;
+
+namespace Sylavex.WaterSupervision;
+
+public class WaterSupervisionDomainSharedModule : AbpModule
+{
+}
