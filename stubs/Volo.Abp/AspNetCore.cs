@@ -163,10 +163,16 @@ namespace Volo.Abp.AspNetCore
                 if (methodName.Length > 0) template += "/" + methodName.ToKebabCase();
             }
 
+            // One selector, keeping the endpoint metadata ([Authorize], [AllowAnonymous]) that MVC gathered.
+            var selector = action.Selectors.FirstOrDefault() ?? new SelectorModel();
             action.Selectors.Clear();
-            var selector = new SelectorModel { AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template)) };
-            selector.ActionConstraints.Add(new HttpMethodActionConstraint(new[] { verb }));
             action.Selectors.Add(selector);
+            selector.AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template));
+            selector.ActionConstraints.Clear();
+            selector.ActionConstraints.Add(new HttpMethodActionConstraint(new[] { verb }));
+            foreach (var old in selector.EndpointMetadata.OfType<Microsoft.AspNetCore.Routing.HttpMethodMetadata>().ToList())
+                selector.EndpointMetadata.Remove(old);
+            selector.EndpointMetadata.Add(new Microsoft.AspNetCore.Routing.HttpMethodMetadata(new[] { verb }));
 
             var bodyUsed = false;
             foreach (var parameter in action.Parameters)

@@ -47,10 +47,7 @@ namespace Volo.Abp.AutoMapper
         public TDestination Map<TSource, TDestination>(TSource source, TDestination destination) =>
             _mapper.Map(source, destination);
     }
-}
 
-namespace Microsoft.Extensions.DependencyInjection
-{
     public static class AbpAutoMapperServiceCollectionExtensions
     {
         public static IServiceCollection AddAutoMapperObjectMapper<TContext>(this IServiceCollection services)
