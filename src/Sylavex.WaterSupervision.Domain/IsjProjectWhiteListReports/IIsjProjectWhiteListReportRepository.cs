@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.IsjProjectWhiteListReports;
+
+public interface IIsjProjectWhiteListReportRepository : IRepository<IsjProjectWhiteListReport, Guid>
+{
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.SectionNewContacters;
+
+public interface ISectionNewContacterRepository : IRepository<SectionNewContacter, Guid>
+{
+}

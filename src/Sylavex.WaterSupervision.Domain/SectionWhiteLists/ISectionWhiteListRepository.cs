@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.SectionWhiteLists;
+
+public interface ISectionWhiteListRepository : IRepository<SectionWhiteList, Guid>
+{
+}

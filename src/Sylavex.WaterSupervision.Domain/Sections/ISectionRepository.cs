@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.Sections;
+
+public interface ISectionRepository : IRepository<Section, Guid>
+{
+}
