@@ -25,6 +25,8 @@ public class Section : AggregateRoot<Guid>, IHasCreationTime, ICascadedId
 
     /// <summary>"市" or the district ("福田", ...) that manages the section.</summary>
     public string WaterManagementInformationShort { get; set; }
+    /// <summary>The owner's sector (district) that the real-name attendance report rolls up by.</summary>
+    public string OwnerSectorInformation { get; set; }
     /// <summary>在建, 长期停工, 已完工 or 已验收.</summary>
     public string SectionStatus { get; set; }
     public bool FlagPushCommonService { get; set; }

@@ -1,0 +1,22 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.Contacters.Dtos;
+
+/// <summary>A Contacter as the services return it.</summary>
+public class ContacterDto : EntityDto<Guid>
+{
+    public string CascadeId { get; set; }
+    public string ContacterNumber { get; set; }
+    public string ContacterName { get; set; }
+    public string ContacterMob { get; set; }
+    /// <summary>"name/mobile".</summary>
+    public string ContacterInformation { get; set; }
+    public string IdentityNumber { get; set; }
+    public Guid? CompanyID { get; set; }
+    public string CompanyNameShort { get; set; }
+    public string Remarks { get; set; }
+    /// <summary>Whether the contacter is responsible (负责人) in a duty record.</summary>
+    public bool FlagDuty { get; set; }
+    public int DutySum { get; set; }
+    public int DutyMajorSum { get; set; }
+}

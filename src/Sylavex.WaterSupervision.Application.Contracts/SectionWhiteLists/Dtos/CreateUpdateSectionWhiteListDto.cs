@@ -1,0 +1,11 @@
+namespace Sylavex.WaterSupervision.SectionWhiteLists.Dtos;
+
+/// <summary>What creates or updates a SectionWhiteList; also the row type of its text import.</summary>
+public class CreateUpdateSectionWhiteListDto
+{
+    public string Number { get; set; }
+    public Guid? SectionID { get; set; }
+    public string FullSectionNameShort { get; set; }
+    /// <summary>On import: the section number to match.</summary>
+    public string Remarks { get; set; }
+}

@@ -1,0 +1,57 @@
+namespace Sylavex.WaterSupervision.Sections.Dtos;
+
+/// <summary>What creates or updates a Section; also the row type of its text import.</summary>
+public class CreateUpdateSectionDto
+{
+    public string SectionNumber { get; set; }
+    public string BidSectionCode { get; set; }
+    public string SectionName { get; set; }
+    public string SectionNameShort { get; set; }
+    public string FullSectionName { get; set; }
+    public string FullSectionNameShort { get; set; }
+    public bool FlagBidSection { get; set; }
+    public string Remarks { get; set; }
+    public Guid? ProjectID { get; set; }
+    public string ProjectNumber { get; set; }
+    /// <summary>On import: the project's code to match.</summary>
+    public string ProjectCode { get; set; }
+    public string ProjectNameShort { get; set; }
+    /// <summary>"市" or the district ("福田", ...) that manages the section.</summary>
+    public string WaterManagementInformationShort { get; set; }
+    /// <summary>The owner's sector (district) that the real-name attendance report rolls up by.</summary>
+    public string OwnerSectorInformation { get; set; }
+    /// <summary>在建, 长期停工, 已完工 or 已验收.</summary>
+    public string SectionStatus { get; set; }
+    public bool FlagPushCommonService { get; set; }
+    public string OwnerCompanyInformation { get; set; }
+    public Guid? OwnerCompanyID { get; set; }
+    public Guid? OwnerContacterID { get; set; }
+    public string InspectCompanyInformation { get; set; }
+    public Guid? InspectCompanyID { get; set; }
+    public Guid? InspectContacterID { get; set; }
+    public string BuildCompanyInformation { get; set; }
+    public Guid? BuildCompanyID { get; set; }
+    public Guid? BuildContacterID { get; set; }
+    public string AgentCompanyInformation { get; set; }
+    public Guid? AgentCompanyID { get; set; }
+    public Guid? AgentContacterID { get; set; }
+    public int SupervisionSum { get; set; }
+    public int DangerousProjectSum { get; set; }
+    public int DangerousProjectBuildingSum { get; set; }
+    public int RiskSourceSum { get; set; }
+    public int RiskSourceBuildingSum { get; set; }
+    public int HazardSum { get; set; }
+    public int ReplySum { get; set; }
+    public decimal? SectionSumAmountAlreadyCurrent { get; set; }
+    public decimal? SectionSumAmountAlready { get; set; }
+    public decimal? SectionSumAmountMonth { get; set; }
+    /// <summary>形象进度.</summary>
+    public string SectionProgress { get; set; }
+    /// <summary>白名单人数.</summary>
+    public int? WhiteListTotalNumber { get; set; }
+    public DateTime? DateSectionAcceptance { get; set; }
+    public DateTime? DateSectionComplete { get; set; }
+    public Guid? IsjPrjId { get; set; }
+    public string PrjId { get; set; }
+    public string IsjStatus { get; set; }
+}
