@@ -60,6 +60,8 @@ public class Section : AggregateRoot<Guid>, IHasCreationTime, ICascadedId
     public decimal? SectionSumAmountMonth { get; set; }
     /// <summary>形象进度.</summary>
     public string SectionProgress { get; set; }
+    /// <summary>当前完成情况.</summary>
+    public string CurrentCompletionSituation { get; set; }
     /// <summary>白名单人数.</summary>
     public int? WhiteListTotalNumber { get; set; }
     public DateTime? DateSectionAcceptance { get; set; }

@@ -14,6 +14,8 @@ public class SectionTableFycDto : EntityDto<Guid>
     public decimal? SectionSumAmountAlready { get; set; }
     public decimal? SectionSumAmountMonth { get; set; }
     public string SectionProgress { get; set; }
+    /// <summary>当前完成情况.</summary>
+    public string CurrentCompletionSituation { get; set; }
     public int? WhiteListTotalNumber { get; set; }
     public DateTime? DateSectionComplete { get; set; }
     public DateTime? DateSectionAcceptance { get; set; }
