@@ -1,0 +1,12 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.DutyInfoProfessionals.Dtos;
+
+public class DutyInfoProfessionalDto : EntityDto<Guid>
+{
+    public string DutyInfoProfessionalNumber { get; set; }
+    public Guid? ContacterId { get; set; }
+    public string ContacterName { get; set; }
+    public string ProfessionalLevel { get; set; }
+    public string CascadeId { get; set; }
+}

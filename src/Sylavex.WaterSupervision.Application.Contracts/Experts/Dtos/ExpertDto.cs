@@ -1,0 +1,14 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.Experts.Dtos;
+
+public class ExpertDto : EntityDto<Guid>
+{
+    public string ExpertNumber { get; set; }
+    public string ContacterName { get; set; }
+    public string ContacterMob { get; set; }
+    public string ContacterType { get; set; }
+    public string Field { get; set; }
+    public string CompanyNameShort { get; set; }
+    public string CascadeId { get; set; }
+}

@@ -1,0 +1,9 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.FeatureUndergroundExcavations.Dtos;
+
+public class FeatureUndergroundExcavationTableDto : EntityDto<Guid>
+{
+    public string FeatureUndergroundExcavationNumber { get; set; }
+    public Guid? RiskSourceId { get; set; }
+}

@@ -1,0 +1,10 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.RectificationNotices.Dtos;
+
+public class RectificationNoticeDto : EntityDto<Guid>
+{
+    public string RectificationNoticeNumber { get; set; }
+    public string RectificationNoticeName { get; set; }
+    public string CascadeId { get; set; }
+}

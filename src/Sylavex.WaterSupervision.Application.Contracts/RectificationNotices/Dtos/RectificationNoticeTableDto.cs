@@ -1,0 +1,9 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.RectificationNotices.Dtos;
+
+public class RectificationNoticeTableDto : EntityDto<Guid>
+{
+    public string RectificationNoticeNumber { get; set; }
+    public string RectificationNoticeName { get; set; }
+}

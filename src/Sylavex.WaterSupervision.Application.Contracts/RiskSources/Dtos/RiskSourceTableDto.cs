@@ -1,0 +1,16 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.RiskSources.Dtos;
+
+public class RiskSourceTableDto : EntityDto<Guid>
+{
+    public string RiskSourceNumber { get; set; }
+    public string RiskSourceName { get; set; }
+    public Guid SectionID { get; set; }
+    public string FullSectionNameShort { get; set; }
+    public string RiskSourceType { get; set; }
+    public string RiskSourceStatus { get; set; }
+    public bool FlagDangerousProject { get; set; }
+    public bool FlagFinish { get; set; }
+    public string WaterManagementInformationShort { get; set; }
+}

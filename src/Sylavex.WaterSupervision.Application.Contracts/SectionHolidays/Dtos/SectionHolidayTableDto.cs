@@ -1,0 +1,9 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.SectionHolidays.Dtos;
+
+public class SectionHolidayTableDto : EntityDto<Guid>
+{
+    public string SectionHolidayNumber { get; set; }
+    public string SectionNumber { get; set; }
+}

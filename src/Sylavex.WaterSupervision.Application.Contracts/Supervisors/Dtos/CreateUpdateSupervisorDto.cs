@@ -1,0 +1,9 @@
+namespace Sylavex.WaterSupervision.Supervisors.Dtos;
+
+public class CreateUpdateSupervisorDto
+{
+    public string SupervisorNumber { get; set; }
+    public string SupervisorName { get; set; }
+    public string CompanyName { get; set; }
+    public string SupervisorMob { get; set; }
+}

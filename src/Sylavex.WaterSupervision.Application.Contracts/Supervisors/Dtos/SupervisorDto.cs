@@ -1,0 +1,11 @@
+using Volo.Abp.Application.Dtos;
+
+namespace Sylavex.WaterSupervision.Supervisors.Dtos;
+
+public class SupervisorDto : EntityDto<Guid>
+{
+    public string SupervisorNumber { get; set; }
+    public string SupervisorName { get; set; }
+    public string CompanyName { get; set; }
+    public string SupervisorMob { get; set; }
+}

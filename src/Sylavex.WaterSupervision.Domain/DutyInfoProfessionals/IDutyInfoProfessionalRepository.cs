@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.DutyInfoProfessionals;
+
+public interface IDutyInfoProfessionalRepository : IRepository<DutyInfoProfessional, Guid>
+{
+}

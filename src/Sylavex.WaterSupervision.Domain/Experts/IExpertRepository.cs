@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.Experts;
+
+public interface IExpertRepository : IRepository<Expert, Guid>
+{
+}

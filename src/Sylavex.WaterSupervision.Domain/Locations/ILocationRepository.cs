@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.Locations;
+
+public interface ILocationRepository : IRepository<Location, Guid>
+{
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.RectificationReplys;
+
+public interface IRectificationReplyRepository : IRepository<RectificationReply, Guid>
+{
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.RiskSources;
+
+public interface IRiskSourceRepository : IRepository<RiskSource, Guid>
+{
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.SectionEmergencys;
+
+public interface ISectionEmergencyRepository : IRepository<SectionEmergency, Guid>
+{
+}

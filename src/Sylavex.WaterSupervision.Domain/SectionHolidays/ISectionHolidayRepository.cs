@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.SectionHolidays;
+
+public interface ISectionHolidayRepository : IRepository<SectionHoliday, Guid>
+{
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.SectionMonthlys;
+
+public interface ISectionMonthlyRepository : IRepository<SectionMonthly, Guid>
+{
+}

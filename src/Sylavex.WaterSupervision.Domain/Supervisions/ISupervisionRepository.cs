@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.Supervisions;
+
+public interface ISupervisionRepository : IRepository<Supervision, Guid>
+{
+}

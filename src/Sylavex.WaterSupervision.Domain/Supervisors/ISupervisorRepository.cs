@@ -1,0 +1,7 @@
+using Volo.Abp.Domain.Repositories;
+
+namespace Sylavex.WaterSupervision.Supervisors;
+
+public interface ISupervisorRepository : IRepository<Supervisor, Guid>
+{
+}
