@@ -1,5 +1,5 @@
-using Sylavex.ClassLibrary;
 using AutoMapper;
+using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.Companys;
 using Sylavex.WaterSupervision.Companys.Dtos;
 using Sylavex.WaterSupervision.Contacters;
@@ -28,8 +28,6 @@ using Sylavex.WaterSupervision.SectionWhiteLists;
 using Sylavex.WaterSupervision.SectionWhiteLists.Dtos;
 using Sylavex.WaterSupervision.SectionNewContacters;
 using Sylavex.WaterSupervision.SectionNewContacters.Dtos;
-using Sylavex.WaterSupervision.SectionOutContacters;
-using Sylavex.WaterSupervision.SectionOutContacters.Dtos;
 using Sylavex.WaterSupervision.RectificationNotices;
 using Sylavex.WaterSupervision.RectificationNotices.Dtos;
 using Sylavex.WaterSupervision.RectificationReplys;
@@ -51,8 +49,6 @@ using Sylavex.WaterSupervision.DutyInfoOccupationals;
 using Sylavex.WaterSupervision.DutyInfoOccupationals.Dtos;
 using Sylavex.WaterSupervision.DutyInfoProfessionals.Dtos;
 using Sylavex.WaterSupervision.DutyInfoProfessionals;
-using Sylavex.WaterSupervision.DutyInfoProjects;
-using Sylavex.WaterSupervision.DutyInfoProjects.Dtos;
 using Sylavex.WaterSupervision.DutyInfoRecords.Dtos;
 using Sylavex.WaterSupervision.DutyInfoRecords;
 using Sylavex.WaterSupervision.DutyInfoWorks;
@@ -188,11 +184,6 @@ public class WaterSupervisionApplicationAutoMapperProfile : Profile
 
 
         //实体映射Dto
-        CreateMap<SectionOutContacter, SectionOutContacterDto>();
-        CreateMap<CreateUpdateSectionOutContacterDto, SectionOutContacter>();//用于Insert/InsertBatch时的实体映射
-        CreateMap<SectionOutContacterDto, SectionOutContacterSelectDto>();
-        CreateMap<SectionOutContacterDto, SectionOutContacterTableDto>();
-        CreateMap<SectionOutContacterDto, CreateUpdateSectionOutContacterDto>().ReverseMap();//用于UpdateAsync/UpdateBatch时的Dto映射
 
 
         //实体映射Dto
@@ -228,7 +219,6 @@ public class WaterSupervisionApplicationAutoMapperProfile : Profile
             .ForMember(dest => dest.UserId, opt => opt.MapFrom(src => src.userId))
             .ForMember(dest => dest.Result, opt => opt.MapFrom(src => src.result));//用于Insert/InsertBatch时的实体映射
 
-        CreateMap<SectionTableDto, RealNameAttendanceReportDto>();
         CreateMap<SectionTableDto, RealNameAttendanceTableDto>();
 
         CreateMap<RealNameAttendanceTableDto, RealNameAttendanceTableAgentDto>();
@@ -282,10 +272,6 @@ public class WaterSupervisionApplicationAutoMapperProfile : Profile
 
 
         //实体映射Dto
-        CreateMap<DutyInfoProject, DutyInfoProjectDto>();
-        CreateMap<DutyInfoProjectDto, DutyInfoProjectTableDto>();
-        CreateMap<DutyInfoProjectDto, DutyInfoProjectSelectDto>();
-        CreateMap<CreateUpdateDutyInfoProjectDto, DutyInfoProject>().ReverseMap();//用于Insert/InsertBatch、UpdateAsync、UpdateBatch时的实体映射和Dto映射
 
 
         //实体映射Dto
@@ -302,7 +288,30 @@ public class WaterSupervisionApplicationAutoMapperProfile : Profile
         CreateMap<DutyInfoWorkDto, DutyInfoWorkSelectDto>();
         CreateMap<CreateUpdateDutyInfoWorkDto, DutyInfoWork>().ReverseMap();//用于Insert/InsertBatch、UpdateAsync、UpdateBatch时的实体映射和Dto映射
 
-
-
+        //PutList、DeleteList 时由 Dto 映射回实体
+        CreateMap<CompanyDto, Company>();
+        CreateMap<ContacterDto, Contacter>();
+        CreateMap<ProjectDto, Project>();
+        CreateMap<SectionDto, Section>();
+        CreateMap<SupervisionDto, Supervision>();
+        CreateMap<SupervisorDto, Supervisor>();
+        CreateMap<HazardDto, Hazard>();
+        CreateMap<RiskSourceDto, RiskSource>();
+        CreateMap<LocationDto, Location>();
+        CreateMap<ExpertDto, Expert>();
+        CreateMap<RectificationNoticeDto, RectificationNotice>();
+        CreateMap<RectificationReplyDto, RectificationReply>();
+        CreateMap<SectionEmergencyDto, SectionEmergency>();
+        CreateMap<SectionHolidayDto, SectionHoliday>();
+        CreateMap<DutyInfoOccupationalDto, DutyInfoOccupational>();
+        CreateMap<DutyInfoProfessionalDto, DutyInfoProfessional>();
+        CreateMap<DutyInfoRecordDto, DutyInfoRecord>();
+        CreateMap<DutyInfoWorkDto, DutyInfoWork>();
+        CreateMap<FeatureUndergroundExcavationDto, FeatureUndergroundExcavation>();
+        CreateMap<RealNameAttendanceDto, RealNameAttendance>();
+        CreateMap<FeatureUndergroundExcavationDto, FeatureUndergroundExcavationSelectDto>();
+        CreateMap<FeatureUndergroundExcavationDto, FeatureUndergroundExcavationTableDto>();
+        CreateMap<CreateUpdateFeatureUndergroundExcavationDto, FeatureUndergroundExcavationDto>();
+        CreateMap<Project, CreateUpdateProjectDto>();
     }
 }

@@ -8,6 +8,8 @@ namespace Sylavex.CommonService.Organizations
     {
         public string CascadeId { get; set; }
         public string Name { get; set; }
+        /// <summary>The number of the project or section the organisation stands for.</summary>
+        public string Code { get; set; }
         public Guid? ParentId { get; set; }
     }
 }
