@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.CommonService.ProjectPouringWaterReports;
 using Sylavex.WaterSupervision.Companys;
 using Sylavex.WaterSupervision.Contacters;
 using Sylavex.WaterSupervision.IsjProjectWhiteListReports;
@@ -18,7 +17,7 @@ using Microsoft.AspNetCore.Http;
 using Sylavex.ClassLibrary;
 using System.Collections.Generic;
 using Sylavex.WaterSupervision.Commons;
-using Sylavex.CommonService.PouringWaterFixedPointReminders;
+using Sylavex.WaterSupervision.Permissions;
 
 namespace Sylavex.WaterSupervision.SectionWhiteLists;
 

@@ -1,11 +1,8 @@
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 
-using Sylavex.CommonService.ConfigTable;
 using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision.IsjWhiteLists.Dtos;
-using Sylavex.WaterSupervision.Commons.Dtos;
-using Sylavex.WaterSupervision.WaterConstructs.Dtos;
 
 using AutoMapper;
 using System;
@@ -15,6 +12,7 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using Volo.Abp.Domain.Repositories;
 using Sylavex.WaterSupervision.Commons;
+using Sylavex.WaterSupervision.Permissions;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.WhiteLists;
 using Sylavex.WaterSupervision.Companys;

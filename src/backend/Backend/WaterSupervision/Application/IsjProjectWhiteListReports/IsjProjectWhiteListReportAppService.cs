@@ -8,7 +8,6 @@ using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Identity;
 using Volo.Abp.Uow;
-using Sylavex.CommonService.Domain.Shared;
 using Microsoft.AspNetCore.Authorization;
 using Sylavex.WaterSupervision.IsjProjectWhiteListReports.Dtos;
 using Sylavex.WaterSupervision.Projects;
