@@ -119,6 +119,8 @@ namespace Volo.Abp.AspNetCore
                 foreach (var suffix in new[] { "AppService", "ApplicationService", "Service" })
                     if (name.EndsWith(suffix)) { name = name[..^suffix.Length]; break; }
                 controller.ControllerName = name;
+                // The class's attributes ([Authorize] ...) go on each action, since the class's selectors are dropped.
+                var classMetadata = controller.Selectors.SelectMany(s => s.EndpointMetadata).Distinct().ToList();
                 controller.Selectors.Clear();
 
                 foreach (var action in controller.Actions.ToList())
@@ -130,6 +132,7 @@ namespace Volo.Abp.AspNetCore
                         continue;
                     }
                     ConfigureAction(name, action);
+                    for (var i = 0; i < classMetadata.Count; i++) action.Selectors[0].EndpointMetadata.Insert(i, classMetadata[i]);
                 }
             }
         }
