@@ -11,7 +11,6 @@ using Sylavex.WaterSupervision.Supervisions;
 using System.Linq.Dynamic.Core;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Content;
 using Volo.Abp.Domain.Repositories;
 using Microsoft.AspNetCore.Http;
 using System;

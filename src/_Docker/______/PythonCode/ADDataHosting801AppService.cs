@@ -11,7 +11,6 @@ using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision.SectionEmergencys.Dtos;
 using AutoMapper.Internal.Mappers;
 using Microsoft.EntityFrameworkCore;
-using Sylavex.CommonService.Authority;
 using System.Linq.Dynamic.Core;
 
 namespace Sylavex.WaterSupervision.SectionEmergencys

@@ -9,14 +9,11 @@ using Volo.Abp.Domain.Repositories;
 using Sylavex.WaterSupervision.FeatureUndergroundExcavations.Dtos;
 using Dtos = Sylavex.WaterSupervision.FeatureUndergroundExcavations.Dtos;
 using Sylavex.WaterSupervision;
-using Sylavex.WaterSupervision.SystemLogs.Dtos;
 using Sylavex.WaterSupervision.Commons;
 using Sylavex.ClassLibrary;
-using Sylavex.CommonService.Domain.Shared;
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
 using System.Linq.Dynamic.Core;
-using Sylavex.CommonService.Dtos;
 
 namespace Sylavex.WaterSupervision.FeatureUndergroundExcavations
 {

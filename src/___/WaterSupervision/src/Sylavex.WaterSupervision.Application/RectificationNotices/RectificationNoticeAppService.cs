@@ -5,7 +5,7 @@ using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.Companys;
 using Sylavex.WaterSupervision.Contacters;
-using Sylavex.WaterSupervision.Enums;
+using Sylavex.WaterSupervision.Permissions;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.RectificationNotices.Dtos;
 using Sylavex.WaterSupervision.Sections;
@@ -21,7 +21,6 @@ using Volo.Abp.Application.Services;
 using Volo.Abp.Caching;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.ObjectMapping;
-using Volo.Abp.Security.Claims;
 
 namespace Sylavex.WaterSupervision.RectificationNotices
 {
