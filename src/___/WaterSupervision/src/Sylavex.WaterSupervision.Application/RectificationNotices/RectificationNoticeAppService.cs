@@ -124,21 +124,79 @@ namespace Sylavex.WaterSupervision.RectificationNotices
         /// 使用后台调用接口批量刷新
         /// </summary>
         /// <returns></returns>
-        public Task<bool> RefreshAllAsync()
+        public async Task<bool> RefreshAllAsync()
         {
-            throw new NotImplementedException();
+            var items = (await _repository.GetQueryableAsync().ConfigureAwait(false)).ToList();
+            var sections = await _sectionRepository.GetQueryableAsync().ConfigureAwait(false);
+            items.ForEach(item => RefreshFromSection(item, sections));
+            await _repository.UpdateManyAsync(items).ConfigureAwait(false);
+            return true;
         }
-        public Task<FileResult> GetExportFile(GetInputDto input, DateTime? startDate = null, DateTime? endDate = null)
+        /// <summary>
+        /// 导出整改通知单：GetListAsync按输入给出的、下发日期在起止日期内的通知单
+        /// </summary>
+        public async Task<FileResult> GetExportFile(GetInputDto input, DateTime? startDate = null, DateTime? endDate = null)
         {
-            throw new NotImplementedException();
+            startDate ??= new DateTime(2022, 6, 1);
+            endDate ??= DateTime.Now;
+            var items = (await GetListAsync(input).ConfigureAwait(false)).Items.Where(x => x.RectificationNoticeDate >= startDate && x.RectificationNoticeDate <= endDate);
+            var props = typeof(RectificationNoticeDto).GetProperties();
+            return ExportTxt("整改通知单", props.Select(p => p.Name), items.Select(x => props.Select(p => p.GetValue(x))));
         }
-        public Task<FileResult> GetExportClassification(DateTime? startDate = null, DateTime? endDate = null)
+        /// <summary>
+        /// 导出分类统计：起止日期内的整改通知单按单位（WaterSupervisionConsts.DictSubordinate）计数
+        /// </summary>
+        public async Task<FileResult> GetExportClassification(DateTime? startDate = null, DateTime? endDate = null)
         {
-            throw new NotImplementedException();
+            startDate ??= new DateTime(2022, 6, 1);
+            endDate ??= DateTime.Now;
+            var items = await _repository.GetListAsync(x => x.RectificationNoticeDate >= startDate && x.RectificationNoticeDate <= endDate).ConfigureAwait(false);
+            var sections = await _sectionRepository.GetListAsync().ConfigureAwait(false);
+            var counts = items.GroupBy(x => SubordinateOf(sections.FirstOrDefault(s => s.Id == x.SectionID)) ?? "").ToDictionary(g => g.Key, g => g.Count());
+            int Sum(int from, int to) => WaterSupervisionConsts.DictSubordinate.Where(d => d.Value > from && d.Value < to).Sum(d => counts.GetValueOrDefault(d.Key));
+            var rows = WaterSupervisionConsts.DictSubordinate.Select(d => new object[] { d.Key,
+                d.Value == 100 ? Sum(100, 200) : d.Value == 200 ? Sum(200, 300) : d.Value == 300 ? Sum(100, 300) : counts.GetValueOrDefault(d.Key) });
+            return ExportTxt("整改通知单分类统计", new[] { "单位", "整改通知单数" }, rows);
         }
-        public Task<bool> Refresh(Guid id)
+        public async Task<bool> Refresh(Guid id)
         {
-            throw new NotImplementedException();
+            var item = await _repository.GetAsync(id).ConfigureAwait(false);
+            RefreshFromSection(item, await _sectionRepository.GetQueryableAsync().ConfigureAwait(false));
+            await _repository.UpdateAsync(item).ConfigureAwait(false);
+            return true;
+        }
+        /// <summary>
+        /// 按标段（SectionID，否则标段编号）刷新标段主键、编号、简称与级联编号
+        /// </summary>
+        private static void RefreshFromSection(RectificationNotice item, IQueryable<Section> sections)
+        {
+            var section = sections.FirstOrDefault(x => x.Id == item.SectionID) ?? sections.FirstOrDefault(x => x.SectionNumber == item.SectionNumber);
+            if (section == null) return;
+            item.SectionID = section.Id;
+            item.SectionNumber = section.SectionNumber;
+            item.FullSectionNameShort = section.FullSectionNameShort;
+            item.CascadeId = section.CascadeId;
+        }
+        /// <summary>
+        /// 标段所属单位：市管标段按业主单位，区管标段按所在区
+        /// </summary>
+        private static string? SubordinateOf(Section? section)
+        {
+            if (section == null) return null;
+            if (section.WaterManagementInformationShort != "市")
+                return WaterSupervisionConsts.DictSubordinate.TryGetValue(section.WaterManagementInformationShort ?? "", out var district) && district > 200 && district < 300 ? section.WaterManagementInformationShort : "区其它";
+            var owner = section.OwnerCompanyInformation?.Split("/")[0] ?? "";
+            if (WaterSupervisionConsts.DictSubordinate.TryGetValue(owner, out var number) && number > 100 && number < 200) return owner;
+            return WaterSupervisionConsts.DictCompany.TryGetValue(owner, out var unit) ? unit : "市其它";
+        }
+        /// <summary>
+        /// 导出文件：制表符分隔的文本，首行为列名
+        /// </summary>
+        private static FileResult ExportTxt(string name, IEnumerable<string> header, IEnumerable<IEnumerable<object?>> rows)
+        {
+            var lines = rows.Select(r => string.Join("\t", r.Select(v => v is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : v?.ToString())));
+            var text = string.Join("\r\n", lines.Prepend(string.Join("\t", header)));
+            return new FileContentResult(System.Text.Encoding.UTF8.GetPreamble().Concat(System.Text.Encoding.UTF8.GetBytes(text)).ToArray(), "text/plain; charset=utf-8") { FileDownloadName = name + ".txt" };
         }
         public async Task<PagedResultDto<RectificationNoticeDto>> PostList(List<CreateUpdateRectificationNoticeDto> input)
         {
