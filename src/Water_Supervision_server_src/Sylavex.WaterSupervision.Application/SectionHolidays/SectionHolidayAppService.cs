@@ -75,14 +75,14 @@ namespace Sylavex.WaterSupervision.SectionHolidays
 
         public async Task<PagedResultDto<SectionHolidaySelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<SectionHolidayDto>, List<SectionHolidaySelectDto>>(result.Items.ToList());
             return new PagedResultDto<SectionHolidaySelectDto>(result.TotalCount, itemDtos);
         }
 
         public async Task<PagedResultDto<SectionHolidayTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<SectionHolidayDto>, List<SectionHolidayTableDto>>(result.Items.ToList());
             return new PagedResultDto<SectionHolidayTableDto>(result.TotalCount, itemDtos);
         }

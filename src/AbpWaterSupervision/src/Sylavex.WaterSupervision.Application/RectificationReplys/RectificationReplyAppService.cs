@@ -64,13 +64,13 @@ namespace Sylavex.WaterSupervision.RectificationReplys
 		}
 		public async Task<PagedResultDto<RectificationReplySelectDto>> GetListSelectAsync(GetInputDto input)
 		{
-			var result = await base.GetListAsync(input);
+			var result = await GetListAsync(input);
 			var itemDtos = ObjectMapper.Map<List<RectificationReplyDto>, List<RectificationReplySelectDto>>(result.Items.ToList());
 			return new PagedResultDto<RectificationReplySelectDto>(result.TotalCount, itemDtos);
 		}
 		public async Task<PagedResultDto<RectificationReplyTableDto>> GetListTableAsync(GetInputDto input)
 		{
-			var result = await base.GetListAsync(input);
+			var result = await GetListAsync(input);
 			var itemDtos = ObjectMapper.Map<List<RectificationReplyDto>, List<RectificationReplyTableDto>>(result.Items.ToList());
 			return new PagedResultDto<RectificationReplyTableDto>(result.TotalCount, itemDtos);
 		}
