@@ -119,6 +119,7 @@ namespace Volo.Abp.AspNetCore
                 foreach (var suffix in new[] { "AppService", "ApplicationService", "Service" })
                     if (name.EndsWith(suffix)) { name = name[..^suffix.Length]; break; }
                 controller.ControllerName = name;
+                var controllerMetadata = controller.Selectors.SelectMany(s => s.EndpointMetadata).ToList(); // the class's [Authorize]
                 controller.Selectors.Clear();
 
                 foreach (var action in controller.Actions.ToList())
@@ -130,6 +131,7 @@ namespace Volo.Abp.AspNetCore
                         continue;
                     }
                     ConfigureAction(name, action);
+                    foreach (var metadata in controllerMetadata) action.Selectors[0].EndpointMetadata.Insert(0, metadata);
                 }
             }
         }
