@@ -1,10 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.WaterSupervision.LeaderWorkRequirements;
 using Sylavex.WaterSupervision.Projects.Dtos;
-using Sylavex.WaterSupervision.ProjectStatements;
 using Sylavex.WaterSupervision.Sections;
-using Sylavex.WaterSupervision.SectionStatements;
-using Sylavex.WaterSupervision.Units;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -18,12 +14,9 @@ using Volo.Abp.Domain.Entities;
 using System.Text.Json;
 using Volo.Abp.ObjectMapping;
 using System.Web;
-using Sylavex.WaterSupervision.SensorItems;
-using Sylavex.WaterSupervision.DictionaryDetails;
 using Microsoft.AspNetCore.Http;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using Sylavex.WaterSupervision.Reports;
 
 
 namespace Sylavex.WaterSupervision.Projects;

@@ -47,6 +47,9 @@ public class WaterSupervisionDbContext : IdentityDbContext<IdentityUser, Identit
     public DbSet<IsjWhiteList> IsjWhiteLists { get; set; }
     public DbSet<Location> Locations { get; set; }
     public DbSet<Project> Projects { get; set; }
+    public DbSet<EquipmentType> EquipmentTypes { get; set; }
+    public DbSet<BuildUnit> BuildUnits { get; set; }
+    public DbSet<Country> Countries { get; set; }
     public DbSet<RealNameAttendance> RealNameAttendances { get; set; }
     public DbSet<RectificationNotice> RectificationNotices { get; set; }
     public DbSet<RectificationReply> RectificationReplies { get; set; }

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.CommonService.Domain.Shared;
 using Sylavex.WaterSupervision.Permissions;
 using Sylavex.WaterSupervision.Projects.Dtos;
 using System.Linq.Dynamic.Core;

@@ -38,6 +38,10 @@ public partial class ProjectAppService
     CommonAppService _commonAppService;
 
     private readonly IDistributedEventBus _distributedEventBus;
+    private IProjectRepository _projectRepository => _repository;
+    private readonly IRepository<EquipmentType, Guid> _typeRepository;
+    private readonly IRepository<BuildUnit, Guid> _buildUnitRepository;
+    private readonly IRepository<Country, Guid> _countryRepository;
 
     private bool flagCascadeId = true;
 
@@ -48,8 +52,14 @@ public partial class ProjectAppService
         CommonAppService commonAppService,
         IRepository<Project, Guid> projectRepository,
         IRepository<Section, Guid> sectionRepository,
-        IProjectRepository repository) : base(repository)
+        IProjectRepository repository,
+        IRepository<EquipmentType, Guid> typeRepository,
+        IRepository<BuildUnit, Guid> buildUnitRepository,
+        IRepository<Country, Guid> countryRepository) : base(repository)
     {
+        _typeRepository = typeRepository;
+        _buildUnitRepository = buildUnitRepository;
+        _countryRepository = countryRepository;
         _distributedEventBus = distributedEventBus;
         _repository = repository;
         _sectionRepository = sectionRepository;
@@ -176,6 +186,7 @@ public partial class ProjectAppService
         await _repository.UpdateManyAsync(items).ConfigureAwait(false);
     }
 
+    [RemoteService(false)]
     public override async Task<PagedResultDto<ProjectDto>> GetListAsync(GetInputDto input)
     {
         var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
@@ -360,5 +371,71 @@ public partial class ProjectAppService
         var itemDtos = ObjectMapper.Map<List<Project>, List<ProjectDto>>(projectList);
         var dtos = ObjectMapper.Map<List<ProjectDto>, List<ProjectTableDto>>(itemDtos);
         return new PagedResultDto<ProjectTableDto>(dtos.Count, dtos);
+    }
+
+    /// <summary>
+    /// 单字段修改项
+    /// </summary>
+    public class PutDataDto
+    {
+        public Guid Guid { get; set; }
+        public string TypeString { get; set; }
+        public string ObjStr { get; set; }
+    }
+
+    /// <summary>
+    /// 报表行：每个项目一行
+    /// </summary>
+    private class ReportAllDto
+    {
+        public string WaterManagementInformationShort { get; set; }
+        public string OwnerCompanyInformation { get; set; }
+        public string SectionStatus { get; set; }
+        public string SupervisingAuthorityInformation { get; set; }
+        public int ProjectSumWater { get; set; }
+        public int ProjectSumBuildingWater { get; set; }
+        public int ProjectSumStopWater { get; set; }
+        public int ProjectSumCompleteWater { get; set; }
+    }
+
+    /// <summary>
+    /// 时间段内创建的全部项目（水务工程），每个项目计 1
+    /// </summary>
+    private async Task<List<ReportAllDto>> GetAllReportAsync(string nature, DateTime? startDate, DateTime? endDate)
+    {
+        var items = await _repository.GetListAsync(x => (startDate == null || x.CreationTime >= startDate) && (endDate == null || x.CreationTime <= endDate));
+        return items.Select(x => new ReportAllDto
+        {
+            WaterManagementInformationShort = x.WaterManagementInformationShort,
+            OwnerCompanyInformation = x.OwnerCompanyInformation,
+            SectionStatus = x.SectionStatus,
+            SupervisingAuthorityInformation = x.SupervisingAuthorityInformation,
+            ProjectSumWater = 1,
+            ProjectSumBuildingWater = x.SectionStatus == "在建" ? 1 : 0,
+            ProjectSumStopWater = x.SectionStatus == "长期停工" ? 1 : 0,
+            ProjectSumCompleteWater = x.SectionStatus == "已完工" ? 1 : 0,
+        }).ToList();
+    }
+
+    /// <summary>
+    /// 标段汇总到表格行
+    /// </summary>
+    private ProjectTableDto CalculateSectionSumTable(ProjectTableDto item, List<Section> sectionList)
+    {
+        var project = CalculateSectionSum(new Project { Id = item.Id, SectionStatus = item.SectionStatus }, sectionList);
+        item.SectionStatus = project.SectionStatus;
+        item.SectionSum = project.SectionSum;
+        item.SectionSumBuilding = project.SectionSumBuilding;
+        item.SectionSumStop = project.SectionSumStop;
+        item.SectionSumComplete = project.SectionSumComplete;
+        item.SectionSumAcceptance = project.SectionSumAcceptance;
+        item.SupervisionSum = project.SupervisionSum;
+        item.DangerousProjectSum = project.DangerousProjectSum;
+        item.DangerousProjectBuildingSum = project.DangerousProjectBuildingSum;
+        item.RiskSourceSum = project.RiskSourceSum;
+        item.RiskSourceBuildingSum = project.RiskSourceBuildingSum;
+        item.HazardSum = project.HazardSum;
+        item.ReplySum = project.ReplySum;
+        return item;
     }
 }

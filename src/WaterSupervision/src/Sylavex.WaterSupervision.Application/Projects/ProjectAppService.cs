@@ -66,6 +66,7 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
 
 
     }
+    [Volo.Abp.RemoteService(false)]
     public async Task<PagedResultDto<ProjectDto>> ImportData(List<CreateUpdateProjectDto> input)
     {
         var trueDict = ObjectMapper.Map<List<CreateUpdateProjectDto>, List<Project>>(input);

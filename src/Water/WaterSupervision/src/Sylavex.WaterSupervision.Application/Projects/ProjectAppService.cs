@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Sylavex.CommonService.Identities;
-using Sylavex.CommonService.PublicCollection;
 using Sylavex.WaterSupervision.Permissions;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
@@ -17,16 +16,10 @@ using Volo.Abp.Domain.Entities;
 using Volo.Abp.ObjectMapping;
 using Volo.Abp.Users;
 using Volo.Abp.Uow;
-using Sylavex.WaterSupervision.PublicCollection;
-using Sylavex.WaterSupervision.SectionSynchronization;
-using Sylavex.WaterSupervision.Unit;
 using Volo.Abp.Auditing;
-using Sylavex.WaterSupervision.Enums;
 
 namespace Sylavex.WaterSupervision.Projects;
 using Sylavex.CommonService.Identities;
-using Sylavex.CommonService.Logs;
-using Sylavex.CommonService.PublicCollection;
 [Authorize("WaterSupervision.Project")]
 public partial class ProjectAppService : CrudAppService<Project,
     ProjectDto, Guid,
@@ -350,7 +343,7 @@ public partial class ProjectAppService : CrudAppService<Project,
     }
 
 
-    public async Task<ProjectDto> CreateAsync(CreateUpdateProjectDto input)
+    public override async Task<ProjectDto> CreateAsync(CreateUpdateProjectDto input)
     {
         if (await Repository.AnyAsync(x => x.ProjectName == input.ProjectName))
         {
@@ -362,12 +355,6 @@ public partial class ProjectAppService : CrudAppService<Project,
     }
 
     #region 根据用户进行数据隔离
-    [RemoteService(false)]
-    public override Task<PagedResultDto<ProjectDto>> GetListAsync(GetInputDto input)
-    {
-        return base.GetListAsync(input);
-    }
-
     [RemoteService(false)]
     public override async Task<ProjectDto> GetAsync(Guid id)
     {
@@ -395,7 +382,7 @@ public partial class ProjectAppService : CrudAppService<Project,
         }
         if (string.IsNullOrEmpty(item.OwnerCompanyInformation) == false)
         {
-            ids.Add(item.OwnerCompanyId);
+            ids.Add(item.OwnerCompanyID);
         }
         if (string.IsNullOrEmpty(item.SuperviseCompanyInformation) == false)
         {

@@ -25,7 +25,7 @@ namespace Sylavex.WaterSupervision.Projects
             ProjectDto, //Used to show Projects
             Guid, //Primary key of the Project entity
             GetInputDto, 
-            CreateUpdateProjectDto>, //Used to create/update a Project
+            CreateUpdateProjectDto, CreateUpdateProjectDto>, //Used to create/update a Project
         IProjectAppService
     {
         public async Task<PagedResultDto<ProjectDto>> ImportDataFromUploadTxt(IFormFile input)
@@ -216,6 +216,7 @@ namespace Sylavex.WaterSupervision.Projects
             var itemDtos = ObjectMapper.Map<List<Project>, List<ProjectDto>>(items);
             return new PagedResultDto<ProjectDto>(itemDtos.Count(), itemDtos);
         }
+        [Volo.Abp.RemoteService(false)]
         public async Task<PagedResultDto<ProjectDto>> PutList(PutListDto input)
         {
             var changeProps = input.Props;
@@ -275,6 +276,7 @@ namespace Sylavex.WaterSupervision.Projects
             public List<ProjectDto> Dtos { get; set; }
             public string[] Props { get; set; }
             public bool FlagGuid { get; set; }
+            public List<PutDataDto> PutData { get; set; }
         }
         public async Task<bool> DeleteList(List<ProjectDto> input)
         {
