@@ -39,6 +39,12 @@ namespace Volo.Abp.Authorization
 namespace Volo.Abp.Localization
 {
     /// <summary>Reads the texts of a resource type from the JSON file embedded beside it ("{Type}.json").</summary>
+    /// <summary>The resource that services without their own LocalizationResource read their texts from.</summary>
+    public class AbpLocalizationOptions
+    {
+        public Type DefaultResourceType { get; set; }
+    }
+
     public class ResourceStringLocalizer : IStringLocalizer
     {
         private readonly Dictionary<string, string> _texts;

@@ -45,7 +45,8 @@ namespace Volo.Abp.Application.Services
         protected ICurrentUser CurrentUser => ServiceProvider.GetRequiredService<ICurrentUser>();
         protected IAsyncQueryableExecuter AsyncExecuter => ServiceProvider.GetRequiredService<IAsyncQueryableExecuter>();
         protected IUnitOfWork CurrentUnitOfWork => ServiceProvider.GetService<IUnitOfWork>();
-        protected IStringLocalizer L => new ResourceStringLocalizer(LocalizationResource);
+        protected IStringLocalizer L => new ResourceStringLocalizer(LocalizationResource
+            ?? ServiceProvider.GetService<Microsoft.Extensions.Options.IOptions<AbpLocalizationOptions>>()?.Value.DefaultResourceType);
 
         protected virtual async Task CheckPolicyAsync(string policyName)
         {

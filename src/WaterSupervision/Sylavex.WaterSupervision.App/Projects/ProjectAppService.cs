@@ -390,6 +390,7 @@ public partial class ProjectAppService
     {
         public string WaterManagementInformationShort { get; set; }
         public string OwnerCompanyInformation { get; set; }
+        public string WinBidCompanyInformation { get; set; }
         public string SectionStatus { get; set; }
         public string SupervisingAuthorityInformation { get; set; }
         public int ProjectSumWater { get; set; }
@@ -408,6 +409,7 @@ public partial class ProjectAppService
         {
             WaterManagementInformationShort = x.WaterManagementInformationShort,
             OwnerCompanyInformation = x.OwnerCompanyInformation,
+            WinBidCompanyInformation = x.WinBidCompanyInformation,
             SectionStatus = x.SectionStatus,
             SupervisingAuthorityInformation = x.SupervisingAuthorityInformation,
             ProjectSumWater = 1,

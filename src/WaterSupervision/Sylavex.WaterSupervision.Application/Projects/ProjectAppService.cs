@@ -99,6 +99,7 @@ namespace Sylavex.WaterSupervision.Projects
         public async override Task<ProjectDto> UpdateAsync(Guid id, CreateUpdateProjectDto input)
         {
             var model = await _repository.GetAsync(id);
+            ObjectMapper.Map(input, model);
 
             var sectionList = await _sectionRepository.GetListAsync(x => x.ProjectID == id);
 

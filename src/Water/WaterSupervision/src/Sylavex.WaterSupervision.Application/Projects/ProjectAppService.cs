@@ -81,7 +81,7 @@ public partial class ProjectAppService : CrudAppService<Project,
 
         //循环清单
         var headers = new List<Header>();
-        var obj = await _projectRepository.GetPagedListAsync(null, 0, 1, "sortnumber asc");
+        var obj = await _projectRepository.GetPagedListAsync(null, 0, int.MaxValue, "sortnumber asc");
         
         var units1 = obj.ToList();
         foreach (var input in units1)
@@ -109,19 +109,19 @@ public partial class ProjectAppService : CrudAppService<Project,
             report.CompanyName = input.WinBidCompanyInformation;
             report.ProjectInformationNotGivenText = input.OwnerCompanyInformation;
             //全部
-            report.ProjectSumBuilding = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建").Count();
-            report.ProjectSumStop = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Count();
-            report.ProjectSumComplete = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Count();
-            report.ProjectSumAcceptance = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已验收").Count();
+            report.ProjectSumBuilding = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建").Count();
+            report.ProjectSumStop = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Count();
+            report.ProjectSumComplete = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Count();
+            report.ProjectSumAcceptance = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已验收").Count();
             //市质监
-            report.ProjectSumBuildingCity = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Count();
-            report.ProjectSumStopCity = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Count();
-            report.ProjectSumCompleteCity = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Count();
+            report.ProjectSumBuildingCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Count();
+            report.ProjectSumStopCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Count();
+            report.ProjectSumCompleteCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Count();
 
             //住建部门
-            report.ProjectSumBuildingDistrict = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Count();
-            report.ProjectSumStopDistrict = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
-            report.ProjectSumCompleteDistrict = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
+            report.ProjectSumBuildingDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Count();
+            report.ProjectSumStopDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
+            report.ProjectSumCompleteDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
             report.ProjectSum=report.ProjectSumBuilding+ report.ProjectSumStop+ report.ProjectSumComplete+ report.ProjectSumAcceptance ;
 
             //如果已经重复
@@ -143,7 +143,7 @@ public partial class ProjectAppService : CrudAppService<Project,
             {
                 continue;
             }
-            list.RemoveAll(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市");
+            list.RemoveAll(x => x.CompanyName == dict.Key && (x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市"));
             var sumReport = new ReportProjectDto();
             //全部
             sumReport.ProjectSumBuilding = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumBuilding);
@@ -211,7 +211,7 @@ public partial class ProjectAppService : CrudAppService<Project,
 
         //循环清单
         var headers = new List<Header>();
-        var obj = await _projectRepository.GetPagedListAsync(null, 0, 1, "sortnumber asc");
+        var obj = await _projectRepository.GetPagedListAsync(null, 0, int.MaxValue, "sortnumber asc");
 
         var units1 = obj.ToList();
         foreach (var input in units1)
@@ -239,24 +239,24 @@ public partial class ProjectAppService : CrudAppService<Project,
             report.CompanyName = input.WinBidCompanyInformation;
             report.ProjectInformationNotGivenText = input.OwnerCompanyInformation;
             //全部
-            report.ProjectSumBuilding = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumWater);
-            report.ProjectSumStop = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumWater);
-            report.ProjectSumComplete = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumWater);
-            report.ProjectSumAcceptance = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已验收").Sum(x => x.ProjectSumWater);
+            report.ProjectSumBuilding = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumWater);
+            report.ProjectSumStop = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumWater);
+            report.ProjectSumComplete = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumWater);
+            report.ProjectSumAcceptance = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已验收").Sum(x => x.ProjectSumWater);
             //市质监
-            report.ProjectSumBuildingCity = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
-            report.ProjectSumStopCity = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
-            report.ProjectSumCompleteCity = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
+            report.ProjectSumBuildingCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
+            report.ProjectSumStopCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
+            report.ProjectSumCompleteCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
 
             //住建部门
-            report.ProjectSumBuildingDistrict = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
-            report.ProjectSumStopDistrict = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
-            report.ProjectSumCompleteDistrict = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
+            report.ProjectSumBuildingDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
+            report.ProjectSumStopDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
+            report.ProjectSumCompleteDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
             report.ProjectSum = report.ProjectSumBuilding + report.ProjectSumStop + report.ProjectSumComplete + report.ProjectSumAcceptance;
             //上半年
-            report.ProjectSumBuildingWater = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumBuildingWater);
-            report.ProjectSumStopWater = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumStopWater);
-            report.ProjectSumCompleteWater = all.Where(x => x.WaterManagementInformationShort == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumCompleteWater);
+            report.ProjectSumBuildingWater = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumBuildingWater);
+            report.ProjectSumStopWater = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumStopWater);
+            report.ProjectSumCompleteWater = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumCompleteWater);
             //如果已经重复
             if (list.Any(x => x.CompanyName == report.CompanyName))
             {
@@ -275,7 +275,7 @@ public partial class ProjectAppService : CrudAppService<Project,
             {
                 continue;
             }
-            list.RemoveAll(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市");
+            list.RemoveAll(x => x.CompanyName == dict.Key && (x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市"));
             var sumReport = new ReportProjectDto();
             //全部
             sumReport.ProjectSumBuilding = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumBuilding);
@@ -339,7 +339,7 @@ public partial class ProjectAppService : CrudAppService<Project,
         list.Add(nine);
 
         var headers = new List<Header>();
-        return new { dateReport = new List<ReportProjectDto>(), headers = headers };
+        return new { dateReport = list, headers = headers };
     }
 
 

@@ -190,8 +190,8 @@ namespace Sylavex.WaterSupervision.Projects
                 }
             }
 
-            query = query.Where("it.SectionStatus in @0 ", selectTypesDto.SectionStatus);
-            query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypesDto.WaterManagementInformationShort);
+            if (selectTypesDto.SectionStatus?.Count > 0) query = query.Where("it.SectionStatus in @0 ", selectTypesDto.SectionStatus);
+            if (selectTypesDto.WaterManagementInformationShort?.Count > 0) query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypesDto.WaterManagementInformationShort);
             query = query.OrderBy("WaterManagementInformationShort").ThenBy("OwnerCompanyInformation");
             var totalCount = query.Count();
             var items = query                     
