@@ -135,7 +135,7 @@ public partial class ProjectAppService : CrudAppService<Project,
 
             
         }
-        var gotList = list.GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
+        var gotList = list.Where(x => x.CompanyName != null).GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
         //查询第2项的公司
         foreach (var dict in gotList)
         {
@@ -267,7 +267,7 @@ public partial class ProjectAppService : CrudAppService<Project,
             list.Add(report);
 
         }
-        var gotList = list.GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
+        var gotList = list.Where(x => x.CompanyName != null).GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
         //查询第2项的公司
         foreach (var dict in gotList)
         {
