@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using Sylavex.CommonService.Organizations;
+using Sylavex.CommonService.Users;
 using Sylavex.WaterSupervision.EntityFrameworkCore;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.Sections;
@@ -159,9 +160,12 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(Int(Row(after, "市管"), "projectSum") + Int(Row(after, "区管"), "projectSum"), Int(Row(after, "全市"), "projectSum"));
         Assert.Equal("projectSumWater", report.GetProperty("headers").EnumerateArray().Single(x => x.GetProperty("title").GetString() == "水务监督项目数").GetProperty("value").GetString());
 
+        // the older model: status codes, and 002002 for water works
+        Db(db => { var p = db.Projects.Single(x => x.ProjectNumber == "CL001"); p.ProjectStatusCode = "0004001"; p.ProjectClassificationStandardCode = "002002"; });
         var consult = await (await _client.PostAsync($"{Api}/consult-statistics", null)).ReadJson();
         Assert.True(consult.GetProperty("header").GetArrayLength() > 0);
-        Assert.Contains(consult.GetProperty("content").EnumerateArray(), x => x.GetProperty("companyName").GetString() == "全市");
+        Assert.Equal(1, Int(Row(consult.GetProperty("content"), "市工务署"), "projectSumWater"));
+        Assert.Equal(1, Int(Row(consult.GetProperty("content"), "全市"), "projectSumBuilding"));
     }
 
     [Fact]
@@ -227,7 +231,7 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Input_deletes_only_projects_of_the_users_unit()
     {
-        var id = await Create("IN001", "单位工程", owner: "本单位");
+        var id = await Create("IN001", "单位工程");
         var refused = await _client.PostAsJsonAsync($"{Api}/input", new[] { new { id } });
         Assert.Equal(HttpStatusCode.BadRequest, refused.StatusCode);
         Assert.Contains("非本单位项目", await refused.Content.ReadAsStringAsync());
@@ -236,7 +240,8 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         Db(db =>
         {
             db.UserOrganizations.Add(new UserOrganization { UserId = db.Users.Single(u => u.UserName == "admin").Id, OrganizationId = unit });
-            db.Projects.Single(x => x.Id == id).OwnerCompanyID = unit;
+            var p = db.Projects.Single(x => x.Id == id);
+            p.OwnerCompanyInformation = "本单位"; p.OwnerCompanyID = unit;
         });
         Assert.True((await _client.PostJson($"{Api}/input", new[] { new { id } })).GetBoolean());
         Assert.Equal(0, (await _client.GetJson($"{Api}/async2?Filter=IN001")).GetProperty("totalCount").GetInt32());
