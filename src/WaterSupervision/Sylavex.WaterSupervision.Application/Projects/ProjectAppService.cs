@@ -6,12 +6,10 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using AutoMapper;
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.CommonService.Application.Contracts;
 using Sylavex.WaterSupervision.Companys;
 using Sylavex.WaterSupervision.Contacters;
 using Sylavex.WaterSupervision.Projects.Dtos;
 using Sylavex.WaterSupervision.Sections;
-using Sylavex.WaterSupervision.Shared;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
@@ -101,6 +99,7 @@ namespace Sylavex.WaterSupervision.Projects
         public async override Task<ProjectDto> UpdateAsync(Guid id, CreateUpdateProjectDto input)
         {
             var model = await _repository.GetAsync(id);
+            ObjectMapper.Map(input, model);
 
             var sectionList = await _sectionRepository.GetListAsync(x => x.ProjectID == id);
 
