@@ -10,25 +10,15 @@ using Sylavex.WaterSupervision.Permissions;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Volo.Abp.Application.Services;
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.CommonService.Commons.Dtos;
 using Sylavex.ClassLibrary;
 using Volo.Abp.Caching;
-using Sylavex.WaterSupervision.Departments;
-using Sylavex.WaterSupervision.Information;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.Companys;
-using Sylavex.WaterSupervision.SectionMembers;
 using System.Text.Json;
-using Sylavex.WaterSupervision.SectionMembers.Dtos;
 using Microsoft.Extensions.Caching.Distributed;
 using Volo.Abp.Identity;
-using Sylavex.WaterSupervision.IrrigationServicePlan;
-using Sylavex.WaterSupervision.IrrigationServicePlanHistory;
-using Sylavex.CommonService.Domain;
 using Microsoft.AspNetCore.Mvc;
-using Sylavex.WaterSupervision.AcceptanceInfo;
 using Sylavex.WaterSupervision.Contacters;
-using Sylavex.WaterSupervision.SectionDrawing;
 
 namespace Sylavex.WaterSupervision.Sections
 {

@@ -24,7 +24,7 @@ namespace Sylavex.WaterSupervision.Sections
         CreateUpdateSectionDto
         >, ISectionAppService
     {
-        public async Task<SectionDto> UpdateAsync(Guid id, CreateUpdateSectionDto input)
+        public override async Task<SectionDto> UpdateAsync(Guid id, CreateUpdateSectionDto input)
         {
             bool bProject = true, bContacter = true;
             var item = await _repository.GetAsync(id);

@@ -10,29 +10,20 @@ using Sylavex.WaterSupervision.Permissions;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.WaterSupervision.Enums;
 using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision.Commons;
-using Sylavex.WaterSupervision.Units;
 using Sylavex.CommonService;
 using Microsoft.AspNetCore.Mvc;
-using Sylavex.WaterSupervision.OtherDepartments;
-using Sylavex.WaterSupervision.Personnels;
 using Volo.Abp.Users;
 using Volo.Abp.Identity;
 using Microsoft.Extensions.Logging;
 using System.Linq.Dynamic.Core;
-using static Sylavex.ClassLibrary.ExportHtmlTable;
 
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Caching;
 using Microsoft.Extensions.Caching.Distributed;
-using Sylavex.WaterSupervision.DangerousProjectBuildings;
-using Sylavex.WaterSupervision.RiskSourceBuildings;
 using Sylavex.WaterSupervision.Supervisions;
 using Sylavex.WaterSupervision.Hazards;
-using Sylavex.WaterSupervision.Files;
-using Sylavex.WaterSupervision.Sections.SupervisorySituations;
 using Microsoft.AspNetCore.Http;
 
 namespace Sylavex.WaterSupervision.Sections
@@ -85,54 +76,6 @@ namespace Sylavex.WaterSupervision.Sections
             var items = ObjectMapper.Map<List<CreateUpdateSectionDto>, List<Section>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<Section>, List<SectionDto>>(items);
-            return new PagedResultDto<SectionDto>(itemDtos.Count(), itemDtos);
-        }
-        public async Task<PagedResultDto<SectionDto>> PutList(PutListDto input)
-        {
-            var changeProps = input.Props;
-            var dtos = input.Dtos;
-            var query = await _repository.GetQueryableAsync();
-            List<Section> changeList = new List<Section>();
-            if (changeProps != null)
-            {
-                Type type = typeof(Section);
-                Type dtotype = typeof(SectionDto);                
-                foreach (var item in dtos)
-                {
-                    Section select;
-                    if(input.FlagGuid)
-                      select = query.FirstOrDefault(x => x.Id == item.Id);
-                    else select = query.FirstOrDefault(x => x.SectionNumber == item.SectionNumber);
-                    if (select != null)
-                    {
-                        changeList.Add(select);
-                        foreach (string prop in changeProps)
-                        {
-                            var propinfo = type.GetProperty(prop);
-                            var dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null&&dtopropinfo!=null)
-                            {
-                                var value=dtopropinfo.GetValue(item);
-                                propinfo.SetValue(select, value);
-                            }
-                        }
-                    }
-                }
-            }
-            else
-            {
-                foreach (var dto in dtos)
-                {
-                    Section change = query.FirstOrDefault(x => x.Id == dto.Id);
-                    if (change != null)
-                    {
-                        ObjectMapper.Map<SectionDto, Section>(dto, change);
-                        changeList.Add(change);
-                    }
-                }
-            }
-            await _repository.UpdateManyAsync(changeList).ConfigureAwait(false);
-            var itemDtos = ObjectMapper.Map<List<Section>, List<SectionDto>>(changeList);
             return new PagedResultDto<SectionDto>(itemDtos.Count(), itemDtos);
         }
 

@@ -9,7 +9,6 @@ using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
 using System.Linq;
 using Microsoft.AspNetCore.Mvc;
-using Sylavex.WaterSupervision.Buildings;
 
 namespace Sylavex.WaterSupervision.Sections;
 /// <summary>
@@ -71,49 +70,6 @@ public partial class SectionAppService : CrudAppService<Section,
         );
 
         return dto; //返回list数据
-    }
-
-    public override async Task<PagedResultDto<SectionDto>> GetListAsync(GetInputDto input)
-    {
-        var query = await _repository.GetQueryableAsync();//查询所有数据
-        query = await _commonAppService.FilterByCascadeIds(query, flagCascadeId);
-        query = FilterByInputFilter(query, input.Filter);
-
-        SelectTypesDto selectTypes = new SelectTypesDto();
-
-        if (!string.IsNullOrWhiteSpace(input.SelectTypes))
-            selectTypes = JsonSerializer.Deserialize<SectionAppService.SelectTypesDto>(input.SelectTypes);
-
-        if (selectTypes.RiskSourceBuilding != null)
-        {
-            if (selectTypes.RiskSourceBuilding.Count() < 2)
-            {
-                if (selectTypes.RiskSourceBuilding.FirstOrDefault() == "危大")  //有危大
-                    query = query.Where(x => x.DangerousProjectBuildingSum > 0);
-                else if (selectTypes.RiskSourceBuilding.FirstOrDefault() == "风险源") //有风险源
-                    query = query.Where(x => x.RiskSourceBuildingSum > 0);
-            }
-            else if (selectTypes.RiskSourceBuilding.Count() == 2)
-            {
-                query = query.Where(x => x.DangerousProjectBuildingSum > 0 || x.RiskSourceBuildingSum > 0);
-            }
-        }
-        //根据标段状态查询
-        if (selectTypes.SectionStatus != null && selectTypes.SectionStatus.Count() > 0)
-            query = query.Where("it.SectionStatus in @0 ", selectTypes.SectionStatus);
-
-        if (selectTypes.WaterManagementInformationShort != null && selectTypes.WaterManagementInformationShort.Count() > 0)
-            query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypes.WaterManagementInformationShort);
-        query = query.OrderBy(x => x.WaterManagementInformationShort).ThenBy(x => x.OwnerCompanyInformation);
-
-        var count = query.Count(); //根据条件统计总数量
-        var list = query.Skip(input.SkipCount)
-            .Take(input.MaxResultCount)
-            .ToList();
-
-        var sectionDto = ObjectMapper.Map<List<Section>, List<SectionDto>>(list);
-
-        return new PagedResultDto<SectionDto>(count, sectionDto);
     }
 
     public async Task<PagedResultDto<SectionSelectDto>> GetSelectListAsync(GetInputDto input)

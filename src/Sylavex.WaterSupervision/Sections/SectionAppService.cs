@@ -5,7 +5,6 @@ using System.Linq.Dynamic.Core;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Sylavex.WaterSupervision.Commons;
-using Sylavex.WaterSupervision.Commons.Dtos;
 using Sylavex.WaterSupervision.Permissions;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Microsoft.AspNetCore.Authorization;
@@ -22,7 +21,6 @@ using Sylavex.WaterSupervision.RiskSources;
 using Sylavex.WaterSupervision.Supervisions;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.IsjProjectWhiteListReports;
-using Sylavex.WaterSupervision.CommianSection;
 using Volo.Abp.EventBus;
 
 namespace Sylavex.WaterSupervision.Sections

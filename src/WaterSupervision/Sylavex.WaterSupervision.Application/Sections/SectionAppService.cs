@@ -7,7 +7,6 @@ using Volo.Abp.Domain.Repositories;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Volo.Abp.Application.Services;
 using System.Linq.Dynamic.Core;
-using Sylavex.WaterSupervision.Sites.Dtos;
 using Volo.Abp.Application.Dtos;
 using Sylavex.WaterSupervision;
 using System.Linq.Expressions;

@@ -1,8 +1,5 @@
-using Sylavex.WaterSupervision.Dicts;
-using Sylavex.WaterSupervision.Dicts.Dtos;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.WaterSupervision.Billets;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,7 +9,6 @@ using Volo.Abp.Application.Services;
 using Volo.Abp.Caching;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.Linq;
-using Volo.Abp.Security.Claims;
 using Microsoft.EntityFrameworkCore;
 using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision.Sections;
@@ -22,9 +18,7 @@ using System.Security.Cryptography;
 using System.Runtime.InteropServices;
 using System.Text.Json.Serialization;
 using System.Web;
-using static Sylavex.WaterSupervision.SignalRCheck.SignalRCheck;
 using System.Collections.Concurrent;
-using Sylavex.WaterSupervision.SignalRCheck;
 
 namespace Sylavex.WaterSupervision.Sections;
 

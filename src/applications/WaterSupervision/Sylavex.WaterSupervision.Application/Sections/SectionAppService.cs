@@ -4,8 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Sylavex.ClassLibrary;
-using Sylavex.WaterSupervision.BasicData.Dtos;
-using Sylavex.WaterSupervision.Entities;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using System;
 using System.Collections.Generic;

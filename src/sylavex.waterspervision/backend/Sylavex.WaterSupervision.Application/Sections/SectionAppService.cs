@@ -11,7 +11,6 @@ using Volo.Abp.Application.Dtos;
 using Volo.Abp.Caching;
 using System.Net.Http;
 using System.Text.Json;
-using static Volo.Abp.Identity.IdentityPermissions;
 using Sylavex.CommonService.EntityFrameworkCore;
 using Sylavex.WaterSupervision.Supervisions;
 using Sylavex.WaterSupervision.RiskSources;
