@@ -27,6 +27,7 @@ namespace Sylavex.WaterSupervision.Sections
     [Authorize("WaterSupervision.Section")]
     public partial class SectionAppService : CrudAppService<Section, SectionDto, Guid, GetInputDto, CreateUpdateSectionDto, CreateUpdateSectionDto>, ISectionAppService
     {
+        [Volo.Abp.RemoteService(false)]
         public async Task<PagedResultDto<SectionDto>> ImportDataFromUploadTxtAsync(Microsoft.AspNetCore.Http.IFormFile input)
         {
             string moduleName = "WaterSupervision";

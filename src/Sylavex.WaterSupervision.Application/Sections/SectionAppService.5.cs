@@ -54,7 +54,7 @@ namespace Sylavex.WaterSupervision.Sections
             if (bContacter)
             {
                 item = UpdateInformations(item, pProject, pContacter, pCompany);
-                item = UpdateSectionName(item, pProject);
+                item = UpdateSectionName(item, pProject) ?? item;
             }
 
             await _repository.UpdateAsync(item, true);

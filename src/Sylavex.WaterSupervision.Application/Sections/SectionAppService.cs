@@ -53,8 +53,8 @@ namespace Sylavex.WaterSupervision.Sections
                     query = query.Where(x => x.DangerousProjectBuildingSum > 0 || x.RiskSourceBuildingSum > 0);
                 }
             }
-            query = query.Where("it.SectionStatus in @0 ", selectTypesDto.SectionStatus);
-            query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypesDto.WaterManagementInformationShort);
+            if (selectTypesDto.SectionStatus != null) query = query.Where("it.SectionStatus in @0 ", selectTypesDto.SectionStatus);
+            if (selectTypesDto.WaterManagementInformationShort != null) query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypesDto.WaterManagementInformationShort);
             query = query.OrderBy("WaterManagementInformationShort").ThenBy("OwnerCompanyInformation");
             var totalCount = query.Count();
             var items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
@@ -143,6 +143,7 @@ namespace Sylavex.WaterSupervision.Sections
             var input = new GetInputDto();
             input.MaxResultCount = 500;
             input.SelectTypes = JsonSerializer.Serialize(selectTypesDto);
+            GetListPolicyName = null; //匿名访问
             var data = await GetListSelectAsync(input).ConfigureAwait(false);
             return data;
         }
