@@ -75,6 +75,7 @@ namespace Volo.Abp.AspNetCore
                 options.Filters.Add<AbpUnitOfWorkFilter>();
                 options.Filters.Add<AbpExceptionFilter>();
             });
+            mvc.AddJsonOptions(o => o.JsonSerializerOptions.IncludeFields = true); // value tuples that services return
             foreach (var assembly in assemblies)
                 mvc.AddApplicationPart(assembly);
             mvc.ConfigureApplicationPartManager(m => m.FeatureProviders.Add(new AppServiceControllerFeatureProvider()));

@@ -107,8 +107,8 @@ namespace Sylavex.WaterSupervision.Sections
                         .Distinct()
                         .Count();
                     #region 第1阶段 计算各阶段的标段数量
-                    report.SectionSumBuilding = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中").Count();
-                    report.SectionSumStop = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "停/缓建").Count();
+                    report.SectionSumBuilding = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建").Count();
+                    report.SectionSumStop = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "长期停工").Count();
                     report.SectionSumComplete = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "已完工").Count();
                     report.SectionSumAcceptance = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "已验收").Count();
 
@@ -119,19 +119,19 @@ namespace Sylavex.WaterSupervision.Sections
                     #endregion
                     # region 
                     report.DangerousProjectBuildingSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.DangerousProjectBuildingSum);
                     report.RiskSourceBuildingSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.RiskSourceBuildingSum);
                     report.SupervisionSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.SupervisionSum);
                     report.HazardSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.HazardSum);
                     report.ReplySum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.ReplySum);
                     #endregion
                 }
@@ -139,15 +139,15 @@ namespace Sylavex.WaterSupervision.Sections
                 {
                     // 区管公司下的单位 (内存操作)
                     report.ProjectSum = modelSec
-                        .Where(x => x.OwnerCompanyInformation == dict.Key)
+                        .Where(x => x.WaterManagementInformationShort == dict.Key)
                         .Select(x => x.ProjectNumber)
                         .Distinct()
                         .Count();
                     #region 第1阶段  计算各阶段的标段数量
-                    report.SectionSumBuilding = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中").Count();
-                    report.SectionSumStop = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "停/缓建").Count();
-                    report.SectionSumComplete = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "已完工").Count();
-                    report.SectionSumAcceptance = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "已验收").Count();
+                    report.SectionSumBuilding = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建").Count();
+                    report.SectionSumStop = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "长期停工").Count();
+                    report.SectionSumComplete = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "已完工").Count();
+                    report.SectionSumAcceptance = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "已验收").Count();
                     // 汇总标段数量
                     report.SectionSum = report.SectionSumBuilding
                         + report.SectionSumStop
@@ -155,19 +155,19 @@ namespace Sylavex.WaterSupervision.Sections
                     #endregion
                     #region 
                     report.DangerousProjectBuildingSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.DangerousProjectBuildingSum);
                     report.RiskSourceBuildingSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.RiskSourceBuildingSum);
                     report.SupervisionSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.SupervisionSum);
                     report.HazardSum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.HazardSum);
                     report.ReplySum = sectionsDto
-                        .Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "建设中")
+                        .Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建")
                         .Sum(x => x.ReplySum);
                     #endregion
                 }
