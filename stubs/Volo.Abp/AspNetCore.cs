@@ -120,6 +120,8 @@ namespace Volo.Abp.AspNetCore
                 foreach (var suffix in new[] { "AppService", "ApplicationService", "Service" })
                     if (name.EndsWith(suffix)) { name = name[..^suffix.Length]; break; }
                 controller.ControllerName = name;
+                // the class's [Authorize] stays on each action once the controller's selectors go
+                var classMetadata = controller.Selectors.SelectMany(s => s.EndpointMetadata).ToList();
                 controller.Selectors.Clear();
 
                 foreach (var action in controller.Actions.ToList())
@@ -131,6 +133,7 @@ namespace Volo.Abp.AspNetCore
                         continue;
                     }
                     ConfigureAction(name, action);
+                    foreach (var metadata in classMetadata) action.Selectors[0].EndpointMetadata.Insert(0, metadata);
                 }
             }
         }
