@@ -24,7 +24,7 @@ namespace Sylavex.WaterSupervision.Sections
         CreateUpdateSectionDto
         >, ISectionAppService
     {
-        public async Task<SectionDto> UpdateAsync(Guid id, CreateUpdateSectionDto input)
+        public override async Task<SectionDto> UpdateAsync(Guid id, CreateUpdateSectionDto input)
         {
             bool bProject = true, bContacter = true;
             var item = await _repository.GetAsync(id);
@@ -54,7 +54,7 @@ namespace Sylavex.WaterSupervision.Sections
             if (bContacter)
             {
                 item = UpdateInformations(item, pProject, pContacter, pCompany);
-                item = UpdateSectionName(item, pProject);
+                item = UpdateSectionName(item, pProject) ?? item;
             }
 
             await _repository.UpdateAsync(item, true);
