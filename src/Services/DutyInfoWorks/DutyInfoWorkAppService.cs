@@ -13,7 +13,6 @@ using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Caching;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.Security;
 
 namespace Sylavex.WaterSupervision.DutyInfoWorks
 {

@@ -4,7 +4,6 @@ using Microsoft.Extensions.Caching.Distributed;
 using Sylavex.WaterSupervision;
 using Sylavex.WaterSupervision.Contacters;
 using Sylavex.WaterSupervision.DutyInfoOccupationals.Dtos;
-using Sylavex.WaterSupervision.Legals;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
 using Sylavex.ClassLibrary;
-using Sylavex.CommonService.Domain.Shared;
 using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.DutyInfoProfessionals;
 using Sylavex.WaterSupervision.DutyInfoProfessionals.Dtos;

@@ -1,14 +1,10 @@
 using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision.Companys;
-using Sylavex.WaterSupervision.ComprehensiveLibrarys.WarningNotices;
 using Sylavex.WaterSupervision.Contacters;
 using Sylavex.WaterSupervision.IsjProjectWhiteListReports;
 using Sylavex.WaterSupervision.Projects;
 using Sylavex.WaterSupervision.SectionNewContacters.Dtos;
 using Sylavex.WaterSupervision.Sections;
-using Sylavex.WaterSupervision.SectionPersonnels;
-using Sylavex.WaterSupervision.WarningNoticeAttachments.Dtos;
-using Sylavex.WaterSupervision.WarningNotices;
 using System;
 using System.Collections.Generic;
 using System.Linq.Dynamic.Core;
