@@ -226,12 +226,18 @@ public class CompanyAppService : CrudAppService<
 
     public async Task<Boolean> RefreshAllAsync()
     {
-
+        var list = (await _repository.GetQueryableAsync().ConfigureAwait(false)).Where(x => x.CompanyNameShort == null).ToList();
+        foreach (var item in list)
+            item.CompanyNameShort = item.CompanyName;
+        await _repository.UpdateManyAsync(list, true).ConfigureAwait(false);
         return true;
     }
-    public Task<Boolean> Refresh(Guid id)
+    public async Task<Boolean> Refresh(Guid id)
     {
-        throw new NotImplementedException();
+        var item = await _repository.GetAsync(id).ConfigureAwait(false);
+        item.CompanyNameShort ??= item.CompanyName;
+        await _repository.UpdateAsync(item, true).ConfigureAwait(false);
+        return true;
     }
 
     #region Batch operations
