@@ -67,13 +67,13 @@ namespace Sylavex.WaterSupervision.DutyInfoWorks
         /// <returns></returns>
         public async Task<PagedResultDto<DutyInfoWorkSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input);
+            var result = await GetListAsync(input);
             var itemDtos = ObjectMapper.Map<List<DutyInfoWorkDto>, List<DutyInfoWorkSelectDto>>((List<DutyInfoWorkDto>)result.Items);
             return new PagedResultDto<DutyInfoWorkSelectDto>(result.TotalCount, itemDtos);
         }
         public async Task<PagedResultDto<DutyInfoWorkTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input);
+            var result = await GetListAsync(input);
             var itemDtos = ObjectMapper.Map<List<DutyInfoWorkDto>, List<DutyInfoWorkTableDto>>((List<DutyInfoWorkDto>)result.Items);
             return new PagedResultDto<DutyInfoWorkTableDto>(result.TotalCount, itemDtos);
         }

@@ -83,7 +83,7 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<PagedResultDto<DutyInfoProfessionalSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
 
             var itemDtos = ObjectMapper.Map<List<DutyInfoProfessionalDto>,List<DutyInfoProfessionalSelectDto>>((List<DutyInfoProfessionalDto>)result.Items);
 
@@ -94,7 +94,7 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<PagedResultDto<DutyInfoProfessionalTableDto>> GetListTableAsync(GetInputDto input)
         {
-                var result = await base.GetListAsync(input).ConfigureAwait(false);
+                var result = await GetListAsync(input).ConfigureAwait(false);
 
                 var itemDtos = ObjectMapper.Map<List<DutyInfoProfessionalDto>, List<DutyInfoProfessionalTableDto>>((List<DutyInfoProfessionalDto>)result.Items);
 

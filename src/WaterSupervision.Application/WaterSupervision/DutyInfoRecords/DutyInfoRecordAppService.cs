@@ -92,14 +92,14 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
 
         public async Task<PagedResultDto<DutyInfoRecordSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<DutyInfoRecordDto>, List<DutyInfoRecordSelectDto>>((List<DutyInfoRecordDto>)result.Items);
             return new PagedResultDto<DutyInfoRecordSelectDto>(result.TotalCount, itemDtos);
         }
 
         public async Task<PagedResultDto<DutyInfoRecordTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<DutyInfoRecordDto>, List<DutyInfoRecordTableDto>>((List<DutyInfoRecordDto>)result.Items);
             return new PagedResultDto<DutyInfoRecordTableDto>(result.TotalCount, itemDtos);
         }
