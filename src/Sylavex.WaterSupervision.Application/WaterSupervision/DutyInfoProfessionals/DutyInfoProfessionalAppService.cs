@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Primitives;
 using Sylavex.ClassLibrary;
-using Sylavex.CommonService.Domain.Shared;
 using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.DutyInfoProfessionals;
 using Sylavex.WaterSupervision.DutyInfoProfessionals.Dtos;
@@ -84,7 +83,7 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<PagedResultDto<DutyInfoProfessionalSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
 
             var itemDtos = ObjectMapper.Map<List<DutyInfoProfessionalDto>,List<DutyInfoProfessionalSelectDto>>((List<DutyInfoProfessionalDto>)result.Items);
 
@@ -95,7 +94,7 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<PagedResultDto<DutyInfoProfessionalTableDto>> GetListTableAsync(GetInputDto input)
         {
-                var result = await base.GetListAsync(input).ConfigureAwait(false);
+                var result = await GetListAsync(input).ConfigureAwait(false);
 
                 var itemDtos = ObjectMapper.Map<List<DutyInfoProfessionalDto>, List<DutyInfoProfessionalTableDto>>((List<DutyInfoProfessionalDto>)result.Items);
 
