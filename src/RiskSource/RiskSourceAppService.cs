@@ -3,17 +3,12 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Sylavex.ClassLibrary;
-using Sylavex.WaterSupervision.Civil;
 using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.Companys;
 using Sylavex.WaterSupervision.Contacters;
-using Sylavex.WaterSupervision.Dtos;
-using Sylavex.WaterSupervision.IsjAttachmentFiles;
 using Sylavex.WaterSupervision.IsjProjectWhiteListReports;
 
-using Sylavex.WaterSupervision.Options;
 using Sylavex.WaterSupervision.Projects;
-using Sylavex.WaterSupervision.Reports;
 using Sylavex.WaterSupervision.RiskSources.Dtos;
 using Sylavex.WaterSupervision.Sections;
 using System;

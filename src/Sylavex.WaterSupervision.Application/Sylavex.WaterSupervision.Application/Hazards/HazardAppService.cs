@@ -17,7 +17,6 @@ using Sylavex.WaterSupervision.Supervisions;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Data;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.ObjectMapping;
 using System.Reflection;
