@@ -96,14 +96,14 @@ public class LocationAppService : CrudAppService<
 
     public async Task<PagedResultDto<LocationSelectDto>> GetListSelectAsync(GetInputDto input)
     {
-        var result =await base.GetListAsync(input).ConfigureAwait(false);
+        var result =await GetListAsync(input).ConfigureAwait(false);
         var itemDtos = ObjectMapper.Map<List<Sylavex.WaterSupervision.Locations.Dtos.LocationDto>,List< Sylavex.WaterSupervision.Locations.Dtos.LocationSelectDto>>(result.Items.ToList());
         return new PagedResultDto<LocationSelectDto>(result.TotalCount,itemDtos);
     }
 
     public async Task<PagedResultDto<LocationTableDto>> GetListTableAsync(GetInputDto input)
     {
-        var result = await base.GetListAsync(input).ConfigureAwait(false);
+        var result = await GetListAsync(input).ConfigureAwait(false);
         var itemDtos = ObjectMapper.Map<List<Sylavex.WaterSupervision.Locations.Dtos.LocationDto>, List<Sylavex.WaterSupervision.Locations.Dtos.LocationTableDto>>(result.Items.ToList());
         return new PagedResultDto<LocationTableDto>(result.TotalCount, itemDtos);
     }

@@ -128,7 +128,7 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<HazardDto>, List<HazardSelectDto>>(result.Items.ToList());
 
             return new PagedResultDto<HazardSelectDto>(
@@ -138,7 +138,7 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<HazardDto>, List<HazardTableDto>>(result.Items.ToList());
 
             return new PagedResultDto<HazardTableDto>(

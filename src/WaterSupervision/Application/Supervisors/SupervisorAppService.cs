@@ -127,7 +127,7 @@ namespace Sylavex.WaterSupervision.Supervisors
         public async Task<PagedResultDto<SupervisorSelectDto>> GetListSelectAsync(GetInputDto input)
         {
 
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
 
             var itemDtos = ObjectMapper.Map<List<SupervisorDto>, List<SupervisorSelectDto>>((List<SupervisorDto>)result.Items);
 
@@ -143,7 +143,7 @@ namespace Sylavex.WaterSupervision.Supervisors
         public async Task<PagedResultDto<SupervisorTableDto>> GetListTableAsync(GetInputDto input)
         {
 
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
 
             var itemDtos = ObjectMapper.Map<List<SupervisorDto>, List<SupervisorTableDto>>((List<SupervisorDto>)result.Items);
 

@@ -91,14 +91,14 @@ namespace Sylavex.WaterSupervision.Supervisions
         }
         public async Task<PagedResultDto<SupervisionSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input);
+            var result = await GetListAsync(input);
             var itemDtos = ObjectMapper.Map<List<SupervisionDto>, List<SupervisionSelectDto>>((List<SupervisionDto>)result.Items);
             return new PagedResultDto<SupervisionSelectDto>(result.TotalCount, itemDtos);
         }
 
         public async Task<PagedResultDto<SupervisionTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input);
+            var result = await GetListAsync(input);
             var itemDtos = ObjectMapper.Map<List<SupervisionDto>, List<SupervisionTableDto>>((List<SupervisionDto>)result.Items);
             return new PagedResultDto<SupervisionTableDto>(result.TotalCount, itemDtos);
         }
