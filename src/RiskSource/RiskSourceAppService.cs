@@ -180,7 +180,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 				{
 					select = reportDtos.Where(x => x.CompanyName == "市其它").FirstOrDefault();
 				}
-				WaterSupervisionConsts.DictDangerousProjectType.TryGetValue(item.RiskSourceType, out string inform1);
+				WaterSupervisionConsts.DictDangerousProjectType.TryGetValue(item.RiskSourceType ?? "", out string inform1);
 				if (inform1 == null)
 				{
 					inform1 = "OtherRisk";
