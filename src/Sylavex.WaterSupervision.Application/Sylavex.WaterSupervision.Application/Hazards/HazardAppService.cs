@@ -459,7 +459,7 @@ namespace Sylavex.WaterSupervision.Hazards
                     .FirstOrDefault();
                 if (select != null)
                 {
-                    WaterSupervisionConsts.DictHazardType.TryGetValue(item.HazardType, out var hazardType);
+                    WaterSupervisionConsts.DictHazardType.TryGetValue(item.HazardType ?? "", out var hazardType);
                     if (hazardType == null)
                         hazardType = "Other";
                     var count = Convert.ToInt32(select.GetType().GetProperty(hazardType).GetValue(select)) + item.Count;
