@@ -3,17 +3,12 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Sylavex.ClassLibrary;
-using Sylavex.WaterSupervision.Civil;
 using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.Companys;
 using Sylavex.WaterSupervision.Contacters;
-using Sylavex.WaterSupervision.Dtos;
-using Sylavex.WaterSupervision.IsjAttachmentFiles;
 using Sylavex.WaterSupervision.IsjProjectWhiteListReports;
 
-using Sylavex.WaterSupervision.Options;
 using Sylavex.WaterSupervision.Projects;
-using Sylavex.WaterSupervision.Reports;
 using Sylavex.WaterSupervision.RiskSources.Dtos;
 using Sylavex.WaterSupervision.Sections;
 using System;
@@ -185,7 +180,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 				{
 					select = reportDtos.Where(x => x.CompanyName == "市其它").FirstOrDefault();
 				}
-				WaterSupervisionConsts.DictDangerousProjectType.TryGetValue(item.RiskSourceType, out string inform1);
+				WaterSupervisionConsts.DictDangerousProjectType.TryGetValue(item.RiskSourceType ?? "", out string inform1);
 				if (inform1 == null)
 				{
 					inform1 = "OtherRisk";

@@ -17,7 +17,6 @@ using Sylavex.WaterSupervision.Supervisions;
 using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Volo.Abp.Data;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.ObjectMapping;
 using System.Reflection;
@@ -129,7 +128,7 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardSelectDto>> GetListSelectAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<HazardDto>, List<HazardSelectDto>>(result.Items.ToList());
 
             return new PagedResultDto<HazardSelectDto>(
@@ -139,7 +138,7 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardTableDto>> GetListTableAsync(GetInputDto input)
         {
-            var result = await base.GetListAsync(input).ConfigureAwait(false);
+            var result = await GetListAsync(input).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<HazardDto>, List<HazardTableDto>>(result.Items.ToList());
 
             return new PagedResultDto<HazardTableDto>(
@@ -460,7 +459,7 @@ namespace Sylavex.WaterSupervision.Hazards
                     .FirstOrDefault();
                 if (select != null)
                 {
-                    WaterSupervisionConsts.DictHazardType.TryGetValue(item.HazardType, out var hazardType);
+                    WaterSupervisionConsts.DictHazardType.TryGetValue(item.HazardType ?? "", out var hazardType);
                     if (hazardType == null)
                         hazardType = "Other";
                     var count = Convert.ToInt32(select.GetType().GetProperty(hazardType).GetValue(select)) + item.Count;
