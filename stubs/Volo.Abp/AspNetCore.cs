@@ -177,8 +177,6 @@ namespace Volo.Abp.AspNetCore
             foreach (var old in selector.EndpointMetadata.OfType<Microsoft.AspNetCore.Routing.HttpMethodMetadata>().ToList())
                 selector.EndpointMetadata.Remove(old);
             selector.EndpointMetadata.Add(new Microsoft.AspNetCore.Routing.HttpMethodMetadata(new[] { verb }));
-            foreach (var data in action.Controller.Attributes.Where(a => a is IAuthorizeData or IAllowAnonymous).Reverse())
-                selector.EndpointMetadata.Insert(0, data);
 
             var bodyUsed = false;
             foreach (var parameter in action.Parameters)
