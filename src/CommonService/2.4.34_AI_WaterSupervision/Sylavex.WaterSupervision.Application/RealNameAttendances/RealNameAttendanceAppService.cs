@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.CommonService.Domain.Shared;
 using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
 using Sylavex.WaterSupervision.Sections;
 using Sylavex.WaterSupervision.Sections.Dtos;

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.WaterSupervision.Applications.Dtos;
-using Sylavex.WaterSupervision.Interfaces;
 using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Sylavex.WaterSupervision.Conditions;
 using Volo.Abp.Caching;
 
 namespace Sylavex.WaterSupervision.RealNameAttendances
@@ -19,7 +16,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
     public partial class RealNameAttendanceAppService : CrudAppService<RealNameAttendance, RealNameAttendanceDto, Guid, GetInputDto,
         CreateUpdateRealNameAttendanceDto, CreateUpdateRealNameAttendanceDto>, IRealNameAttendanceAppService
     {
-        public async Task<PagedResultDto<RealNameAttendanceDto>> GetListAsync(GetInputDto input)
+        public override async Task<PagedResultDto<RealNameAttendanceDto>> GetListAsync(GetInputDto input)
         {
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             query = await _commonAppService.FilterByCascadeIds(query,flagCascadeId).ConfigureAwait(false);

@@ -9,8 +9,6 @@ using Volo.Abp.Domain.Repositories;
 using Sylavex.WaterSupervision.RealNameAttendances;
 using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
 using System.Text.Json;
-using Sylavex.WaterSupervision.Project;
-using Sylavex.WaterSupervision.Project.Dtos;
 using System.Collections.Generic;
 using Sylavex.WaterSupervision.Sections;
 using System.Net.Http;

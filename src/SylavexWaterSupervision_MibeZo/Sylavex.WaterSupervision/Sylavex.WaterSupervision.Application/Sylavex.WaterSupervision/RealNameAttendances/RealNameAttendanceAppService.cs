@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
+using Sylavex.WaterSupervision.Commons;
 using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
