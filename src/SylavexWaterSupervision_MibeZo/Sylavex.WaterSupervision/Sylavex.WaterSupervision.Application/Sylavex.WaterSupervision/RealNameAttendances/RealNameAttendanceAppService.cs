@@ -47,7 +47,7 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
 
 
 
-            if (!list.Any() || list.Where(x => x.WorkClassId == "4BCE1F084E5E2413384C149B42B0D072").Any())
+            if (!list.Any(x => x.WorkClassId == "4BCE1F084E5E2413384C149B42B0D072"))
             {
                 var projectmanagerList = await GetProjectManagerInform(item.PrjId);
 
@@ -84,7 +84,7 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
 
             }
 
-            if (!list.Any() || list.Where(x => x.WorkClassId == "BE86667205808221FAD7ED510E2A8004").Any())
+            if (!list.Any(x => x.WorkClassId == "BE86667205808221FAD7ED510E2A8004"))
             {
                 var projectsupervisorList = await GetProjectSupervisorInform(item.PrjId);
 
