@@ -23,7 +23,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 MaxResultCount = 1000,
                 SkipCount = 0,
             };
-            var selectTypes = new SelectTypesDto { Month = month, Year = year, Day = day, SectionStatus = new List<string> { "在建" } };
+            var selectTypes = new SelectTypesDto { Month = month, Year = year, Day = day, FlagAttendance = true, SectionStatus = new List<string> { "在建" } };
             if (WaterManagementInformationShort == "全市") selectTypes.WaterManagementInformationShort = new List<string> { "市", "福田", "罗湖", "南山", "盐田", "宝安", "龙岗", "龙华", "坪山", "光明", "大鹏", "深汕" };
             else if (WaterManagementInformationShort == "市管") selectTypes.WaterManagementInformationShort = new List<string> { "市" };
             else selectTypes.WaterManagementInformationShort = new List<string> { WaterManagementInformationShort };
