@@ -64,12 +64,12 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                     AllCount = moduleResult.AllCount,
                     RealNameFlagCount = moduleResult.RealNameFlagCount,
                     RiverType = selectList.RiverType[p1.RiverType],
-                    UnComCount = moduleResult.AllCount - moduleResult.UnComCount,
-                    ComCount = moduleResult.AllCount - moduleResult.ComCount,
+                    UnComCount = moduleResult.AllCount - moduleResult.ComCount,
+                    ComCount = moduleResult.AllCount - moduleResult.UnComCount,
                     Title = ""
                 };
                 // 将字符串日期转换为 DateTime（已知格式 yyyy-MM-dd）。
-                if (DateTime.TryParseExact(dto.Date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
+                if (DateTime.TryParseExact(p1.Date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
                 {
                     var startDate = parsedDate.AddDays(-(int)parsedDate.DayOfWeek).Date;
                     var endDate = startDate.AddDays(6);
