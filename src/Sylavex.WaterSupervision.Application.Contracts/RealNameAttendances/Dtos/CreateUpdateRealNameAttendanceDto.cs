@@ -17,4 +17,13 @@ public class CreateUpdateRealNameAttendanceDto
     /// <summary>On AddByDtos: the month's day bitmap ("0110…", '1' = present on that day).</summary>
     public string Remarks { get; set; }
     public string CascadeId { get; set; }
+
+    // The personnel-register fields that GetPaginatedListAsync filters on.
+    public Guid? ManagementPlatformId { get; set; }
+    public string PersonnelType { get; set; }
+    public string StaffNumber { get; set; }
+    public string Name { get; set; }
+    public string Gender { get; set; }
+    public string IdentityCardNumber { get; set; }
+    public bool MasterSlaveIndicator { get; set; }
 }
