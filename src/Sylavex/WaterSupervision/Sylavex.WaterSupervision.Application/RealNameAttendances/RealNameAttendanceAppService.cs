@@ -4,13 +4,10 @@ using System.Linq;
 using System.Linq.Dynamic.Core;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
-using Sylavex.WaterSupervision.Applications.Dtos;
-using Sylavex.WaterSupervision.Interfaces;
 using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
 using Sylavex.WaterSupervision.Sections.Dtos;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
-using Sylavex.WaterSupervision.Conditions;
 using Volo.Abp.Caching;
 
 namespace Sylavex.WaterSupervision.RealNameAttendances
@@ -19,7 +16,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
     public partial class RealNameAttendanceAppService : CrudAppService<RealNameAttendance, RealNameAttendanceDto, Guid, GetInputDto,
         CreateUpdateRealNameAttendanceDto, CreateUpdateRealNameAttendanceDto>, IRealNameAttendanceAppService
     {
-        public async Task<PagedResultDto<RealNameAttendanceDto>> GetListAsync(GetInputDto input)
+        public override async Task<PagedResultDto<RealNameAttendanceDto>> GetListAsync(GetInputDto input)
         {
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             query = await _commonAppService.FilterByCascadeIds(query,flagCascadeId).ConfigureAwait(false);
@@ -67,12 +64,12 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                     AllCount = moduleResult.AllCount,
                     RealNameFlagCount = moduleResult.RealNameFlagCount,
                     RiverType = selectList.RiverType[p1.RiverType],
-                    UnComCount = moduleResult.AllCount - moduleResult.UnComCount,
-                    ComCount = moduleResult.AllCount - moduleResult.ComCount,
+                    UnComCount = moduleResult.AllCount - moduleResult.ComCount,
+                    ComCount = moduleResult.AllCount - moduleResult.UnComCount,
                     Title = ""
                 };
                 // 将字符串日期转换为 DateTime（已知格式 yyyy-MM-dd）。
-                if (DateTime.TryParseExact(dto.Date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
+                if (DateTime.TryParseExact(p1.Date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
                 {
                     var startDate = parsedDate.AddDays(-(int)parsedDate.DayOfWeek).Date;
                     var endDate = startDate.AddDays(6);
