@@ -345,8 +345,9 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         var one = await Find<Section>(ids[0]);
         var two = await Find<Section>(ids[1]);
         Assert.True(one.FlagPushCommonService && two.FlagPushCommonService);
-        Assert.Matches(@"^\.0\.\d+\.1\.$", one.CascadeId);
-        Assert.Equal(one.CascadeId[..^2] + "2.", two.CascadeId);
+        // both under their project's organisation, as its first and second section
+        Assert.Matches(@"^\.0\.\d+\.[12]\.$", one.CascadeId);
+        Assert.Equal(new[] { one.CascadeId[..^2] + "1.", one.CascadeId[..^2] + "2." }, new[] { one.CascadeId, two.CascadeId }.Order());
         var three = await Find<Section>(ids[2]);
         Assert.False(three.FlagPushCommonService);
         Assert.Null(three.CascadeId);

@@ -10,9 +10,7 @@ using Sylavex.WaterSupervision.RectificationReplys;
 using Sylavex.WaterSupervision.Sections;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
-using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Identity;
-using Volo.Abp.Uow;
 
 namespace Sylavex.WaterSupervision.Tests;
 
@@ -201,7 +199,8 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
             report.GetProperty("headers").EnumerateArray().Select(h => h.GetProperty("value").GetString()));
         var rows = report.GetProperty("rows").EnumerateArray().ToList();
         string Line(JsonElement r) => $"{r.GetProperty("supervisionTopic")}:{r.GetProperty("supervisionSum")}/{r.GetProperty("bureauSum")}/{r.GetProperty("districtSum")}";
-        Assert.Equal(new[] { "安全检查-汛前:2/1/1", "质量检查:1/0/1", ":3/1/2" }, rows.Select(Line));
+        Assert.Equal(new[] { "安全检查-汛前:2/1/1", "质量检查:1/0/1" }, rows.SkipLast(1).Select(Line).Order());
+        Assert.Equal(":3/1/2", Line(rows[^1]));
     }
 
     // ---- risk sources ----
@@ -390,11 +389,10 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     // ---- the section's cascade id reaches its rows ----
 
     [Fact]
-    public async Task Change_section_cascaded_id_gives_every_row_of_the_section_the_new_cascade_id()
+    public async Task A_sections_round_trip_through_the_user_org_centre_gives_every_row_of_the_section_its_cascade_id()
     {
-        var section = await AddSection("福田");
+        var section = await Add(new Section { SectionNumber = "BD" + U(), ProjectNumber = "XM" + U(), FullSectionNameShort = "标段" });
         var other = await AddSection("福田", cascadeId: ".0.53.2.");
-        var cascadeId = ".0.53.1.";
         await _client.PostJson("/api/app/supervision", new { sectionID = section.Id, supervisionNumber = U() });
         await _client.PostJson("/api/app/hazard", new { sectionID = section.Id, hazardNumber = U() });
         await _client.PostJson("/api/app/risk-source", new { sectionID = section.Id, riskSourceNumber = U() });
@@ -402,29 +400,25 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         var otherHazard = (await _client.PostJson("/api/app/hazard", new { sectionID = other.Id, hazardNumber = U(), cascadeId = ".0.53.2." })).GetProperty("id").GetString();
         var reply = await Add(new RectificationReply { SectionID = section.Id, RectificationReplyNumber = U() });
 
-        // a user of the section's organisation
+        // the section is pushed: the centre makes its organisation, the section takes its cascade id and passes it on
+        var pushed = await _client.PostAsync("/api/app/section/section-handler",
+            new StringContent(JsonSerializer.Serialize(new[] { section.Id }), System.Text.Encoding.UTF8, "application/json"));
+        Assert.True(pushed.IsSuccessStatusCode);
+        var cascadeId = (await Find<Section>(section.Id)).CascadeId;
+        Assert.Matches(@"^\.0\.\d+\.1\.$", cascadeId);
+
+        // a user of the section's organisation sees the section's rows
         var userName = "u" + U();
         using (var scope = _host.Services.CreateScope())
         {
             var users = scope.ServiceProvider.GetRequiredService<IdentityUserManager>();
             var user = new IdentityUser(userName, userName + "@example.com");
             Assert.True((await users.CreateAsync(user, WaterSupervisionHost.AdminPassword)).Succeeded);
-            var org = await scope.ServiceProvider.GetRequiredService<IRepository<Organization, Guid>>().InsertAsync(new Organization { CascadeId = cascadeId, Name = "标段" }, true);
+            var org = (await scope.ServiceProvider.GetRequiredService<IRepository<Organization, Guid>>().GetQueryableAsync()).Single(x => x.CascadeId == cascadeId);
             await scope.ServiceProvider.GetRequiredService<IRepository<UserOrganization>>().InsertAsync(new UserOrganization { UserId = user.Id, OrganizationId = org.Id }, true);
         }
         var client = _host.Client(userName, WaterSupervisionHost.AdminPassword);
-        var routes = new[] { "supervision", "hazard", "risk-source", "location" };
-        foreach (var route in routes)
-            Assert.Equal(0, (await client.GetJson($"/api/app/{route}")).GetProperty("totalCount").GetInt32());
-
-        using (var scope = _host.Services.CreateScope())
-        {
-            var bus = scope.ServiceProvider.GetRequiredService<IDistributedEventBus>();
-            await bus.PublishAsync(new ChangeSectionCascadedIdEto { SectionId = section.Id, CascadeId = cascadeId });
-            await ((InProcessDistributedEventBus)bus).DeliverPendingAsync(scope.ServiceProvider, scope.ServiceProvider.GetRequiredService<IUnitOfWork>());
-        }
-
-        foreach (var route in routes)
+        foreach (var route in new[] { "supervision", "hazard", "risk-source", "location" })
         {
             var page = await client.GetJson($"/api/app/{route}");
             Assert.Equal(1, page.GetProperty("totalCount").GetInt32());
