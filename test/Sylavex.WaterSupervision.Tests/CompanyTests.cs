@@ -1,3 +1,4 @@
+using static Sylavex.WaterSupervision.Tests.WaterSupervisionHost;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -22,8 +23,6 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
     {
         _host = host;
     }
-
-    private static string Tag() => Guid.NewGuid().ToString("N")[..8];
 
     private static string Select(object types) => "SelectTypes=" + Uri.EscapeDataString(JsonSerializer.Serialize(types));
 

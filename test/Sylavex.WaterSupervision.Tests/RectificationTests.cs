@@ -111,14 +111,11 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(".9.", Text(await _client.GetJson($"{Api}{service}/{ids[1]}"), "cascadeId"));
         Assert.Equal(c + "y", Text(await _client.GetJson($"{Api}{service}/{ids[2]}"), number));
 
-        var delete = new HttpRequestMessage(HttpMethod.Delete, Api + service + "/list") { Content = JsonContent(ids.Select(id => new { id })) };
+        var delete = new HttpRequestMessage(HttpMethod.Delete, Api + service + "/list") { Content = HttpExtensions.JsonContent(ids.Select(id => new { id })) };
         Assert.Equal("true", await (await _client.SendAsync(delete)).Content.ReadAsStringAsync());
         foreach (var id in ids)
             Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}{service}/{id}")).StatusCode);
     }
-
-    private static StringContent JsonContent(object body) =>
-        new(JsonSerializer.Serialize(body, HttpExtensions.Json), Encoding.UTF8, "application/json");
 
     [Theory]
     [InlineData("rectification-notice", "RectificationNoticeNumber", true)]

@@ -1,3 +1,4 @@
+using static Sylavex.WaterSupervision.Tests.WaterSupervisionHost;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -28,23 +29,9 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         _client = host.Client();
     }
 
-    private static string U() => Guid.NewGuid().ToString("N")[..8];
-
     private static string Q(string filter, object selectTypes = null) =>
         "?Filter=" + Uri.EscapeDataString(filter) +
         (selectTypes == null ? "" : "&SelectTypes=" + Uri.EscapeDataString(JsonSerializer.Serialize(selectTypes)));
-
-    private async Task<T> Add<T>(T entity) where T : class, IEntity<Guid>
-    {
-        using var scope = _host.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<IRepository<T, Guid>>().InsertAsync(entity, true);
-    }
-
-    private async Task<T> Find<T>(Guid id) where T : class, IEntity<Guid>
-    {
-        using var scope = _host.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<IRepository<T, Guid>>().FindAsync(id);
-    }
 
     private async Task<Section> Number(string number)
     {
@@ -60,25 +47,25 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     /// <summary>A project owned by a company with a contacter, a section of it with a builder, two inspections and three risk sources.</summary>
     private async Task<(Project Project, Section Section)> Site(string prefix)
     {
-        var owner = await Add(new Company { CompanyName = "深圳市水务工程建设管理中心", CompanyNameShort = "建管中心" });
-        var builder = await Add(new Company { CompanyName = "中铁一局集团有限公司", CompanyNameShort = "中铁一局" });
-        var contacter = await Add(new Contacter { ContacterName = "张三", ContacterMob = "13800000001" });
-        var project = await Add(new Project
+        var owner = await _host.Insert(new Company { CompanyName = "深圳市水务工程建设管理中心", CompanyNameShort = "建管中心" });
+        var builder = await _host.Insert(new Company { CompanyName = "中铁一局集团有限公司", CompanyNameShort = "中铁一局" });
+        var contacter = await _host.Insert(new Contacter { ContacterName = "张三", ContacterMob = "13800000001" });
+        var project = await _host.Insert(new Project
         {
             ProjectNumber = prefix + "P", ProjectCode = prefix + "PC", ProjectName = "茅洲河整治工程", ProjectNameShort = "茅洲河",
             OwnerCompanyID = owner.Id, OwnerContacterID = contacter.Id, OwnerCompanyInformation = "建管中心/张三/13800000001"
         });
-        var section = await Add(new Section
+        var section = await _host.Insert(new Section
         {
             SectionNumber = prefix + "S1", ProjectNumber = project.ProjectNumber, ProjectID = project.Id, FlagBidSection = true,
             SectionName = "一标", SectionNameShort = "1标", SectionStatus = "在建", WaterManagementInformationShort = "市",
             OwnerCompanyID = owner.Id, OwnerContacterID = contacter.Id, BuildCompanyID = builder.Id
         });
-        await Add(new Supervision { SectionID = section.Id });
-        await Add(new Supervision { SectionID = section.Id });
-        await Add(new RiskSource { SectionID = section.Id, FlagDangerousProject = true });
-        await Add(new RiskSource { SectionID = section.Id, FlagDangerousProject = true, FlagFinish = true });
-        await Add(new RiskSource { SectionID = section.Id });
+        await _host.Insert(new Supervision { SectionID = section.Id });
+        await _host.Insert(new Supervision { SectionID = section.Id });
+        await _host.Insert(new RiskSource { SectionID = section.Id, FlagDangerousProject = true });
+        await _host.Insert(new RiskSource { SectionID = section.Id, FlagDangerousProject = true, FlagFinish = true });
+        await _host.Insert(new RiskSource { SectionID = section.Id });
         return (project, section);
     }
 
@@ -99,7 +86,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Create_get_update_and_delete()
     {
-        var p = U();
+        var p = Tag();
         var created = await Create(new { sectionNumber = p, sectionStatus = "在建", projectNumber = "none" });
         var id = created.GetProperty("id").GetString();
         Assert.Equal(p, (await _client.GetJson($"{Api}/{id}")).GetProperty("sectionNumber").GetString());
@@ -117,28 +104,28 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Update_refreshes_names_and_counts_from_the_database()
     {
-        var (_, section) = await Site(U());
+        var (_, section) = await Site(Tag());
         AssertRefreshed(await _client.PutJson($"{Api}/{section.Id}", new { sectionNumber = section.SectionNumber }));
     }
 
     [Fact]
     public async Task Refresh_one_all_and_by_ids()
     {
-        var (_, one) = await Site(U());
+        var (_, one) = await Site(Tag());
         AssertRefreshed(await (await _client.PostAsync($"{Api}/{one.Id}/refresh", null)).ReadJson());
 
-        var (_, two) = await Site(U());
+        var (_, two) = await Site(Tag());
         var list = await _client.PostJson($"{Api}/refresh-list", new[] { two.Id });
         AssertRefreshed(list.GetProperty("items")[0]);
 
-        var (_, three) = await Site(U());
+        var (_, three) = await Site(Tag());
         var table = await _client.GetJson($"{Api}/as-table?ids={three.Id}");
         Assert.Equal(1, table.GetProperty("totalCount").GetInt32());
         AssertRefreshed(table.GetProperty("items")[0]);
 
-        var (_, four) = await Site(U());
+        var (_, four) = await Site(Tag());
         Assert.True((await (await _client.PostAsync($"{Api}/refresh-all?flagBuild=true", null)).ReadJson()).GetBoolean());
-        var stored = await Find<Section>(four.Id);
+        var stored = await _host.Find<Section>(four.Id);
         Assert.Equal("茅洲河1标", stored.FullSectionNameShort);
         Assert.Equal("中铁一局", stored.BuildCompanyInformation);
         Assert.Equal(2, stored.SupervisionSum);
@@ -148,7 +135,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Lists_with_filter_and_select_types()
     {
-        var p = U();
+        var p = Tag();
         await Create(new { sectionNumber = p + "A", sectionStatus = "在建", waterManagementInformationShort = "市", dangerousProjectBuildingSum = 1 });
         await Create(new { sectionNumber = p + "B", sectionStatus = "在建", waterManagementInformationShort = "福田", riskSourceBuildingSum = 2 });
         await Create(new { sectionNumber = p + "C", sectionStatus = "长期停工", waterManagementInformationShort = "市" });
@@ -175,7 +162,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Plain_lists_and_the_anonymous_agent_select()
     {
-        var p = U();
+        var p = Tag();
         var made = await Create(new { sectionNumber = p, sectionStatus = "在建", waterManagementInformationShort = "市" });
         var total = (await _client.GetJson($"{Api}/select?MaxResultCount=1000")).GetProperty("totalCount").GetInt32();
         Assert.Contains(p, Numbers(await _client.GetJson($"{Api}/select?MaxResultCount=1000")));
@@ -195,7 +182,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     public async Task Isj_list_matches_sections_by_isj_project_id()
     {
         var isj = Guid.NewGuid();
-        var made = await Create(new { sectionNumber = U(), isjPrjId = isj });
+        var made = await Create(new { sectionNumber = Tag(), isjPrjId = isj });
         var matched = await _client.PostJson($"{Api}/isj-list-match-status", new object[] { new { isjPrjId = isj }, new { isjPrjId = Guid.NewGuid() } });
         var row = Assert.Single(matched.GetProperty("items").EnumerateArray());
         Assert.Equal(made.GetProperty("id").GetString(), row.GetProperty("id").GetString());
@@ -205,7 +192,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Batch_post_put_and_delete()
     {
-        var p = U();
+        var p = Tag();
         var posted = await _client.PostJson($"{Api}/list", new[] { new { sectionNumber = p + "A", sectionStatus = "在建" } });
         Assert.Equal(1, posted.GetProperty("totalCount").GetInt32());
         var postedGuid = await _client.PostJson($"{Api}/list-guid", new[] { new { sectionNumber = p + "B", sectionStatus = "在建" } });
@@ -219,21 +206,18 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         // whole dto, matched by id
         var put = await _client.PutJson($"{Api}/list", new { dtos = new[] { new { id = idB, sectionNumber = p + "B", sectionStatus = "长期停工", remarks = "r" } } });
         Assert.Equal(1, put.GetProperty("totalCount").GetInt32());
-        Assert.Equal("r", (await Find<Section>(idB)).Remarks);
+        Assert.Equal("r", (await _host.Find<Section>(idB)).Remarks);
 
         Assert.True((await (await _client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"{Api}/list")
-            { Content = JsonContent(new[] { new { id = a.Id } }) })).ReadJson()).GetBoolean());
-        Assert.Null(await Find<Section>(a.Id));
+            { Content = HttpExtensions.JsonContent(new[] { new { id = a.Id } }) })).ReadJson()).GetBoolean());
+        Assert.Null(await _host.Find<Section>(a.Id));
         Assert.True((await _client.PostJson($"{Api}/upsert-list", new[] { new { id = idB, sectionNumber = p + "B" } })).GetBoolean());
     }
-
-    private static StringContent JsonContent(object body) =>
-        new(JsonSerializer.Serialize(body, HttpExtensions.Json), Encoding.UTF8, "application/json");
 
     [Fact]
     public async Task Upload_import_adds_only_new_sections_with_their_project()
     {
-        var p = U();
+        var p = Tag();
         var (project, _) = await Site(p);
         var text = "SectionNumber\tProjectNumber\tFlagBidSection\tSectionName\tSectionNameShort\tSectionStatus\n" +
                    $"{p}N\t{project.ProjectNumber}\ttrue\t二标\t2标\t在建\n{p}N\t{project.ProjectNumber}\ttrue\t二标\t2标\t在建\n" +
@@ -251,7 +235,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Older_import_matches_by_bid_section_and_project_code_and_is_not_a_route()
     {
-        var p = U();
+        var p = Tag();
         var (project, _) = await Site(p);
         var text = $"BidSectionCode\tProjectCode\tSectionNumber\n{p}B\t{project.ProjectCode}\t{p}B\n";
         using (var scope = _host.Services.CreateScope())
@@ -269,7 +253,7 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Property_imports_update_existing_sections()
     {
-        var p = U();
+        var p = Tag();
         await Create(new { sectionNumber = p + "A", sectionStatus = "在建" });
         await Create(new { sectionNumber = p + "B", sectionStatus = "在建" });
         var text = "SectionNumber\tSectionStatus\tSectionSumAmountAlready\tSectionProgress\tWhiteListTotalNumber\n" +
@@ -314,11 +298,11 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
             return (Rows(classifications.GetProperty("child")), Rows(list.GetProperty("item2")));
         }
         var (before, beforeList) = await Read();
-        string p = U(), q = U();
-        await Create(new { sectionNumber = U(), projectNumber = p, sectionStatus = "在建", waterManagementInformationShort = "市", ownerCompanyInformation = "建管中心/张三/138", dangerousProjectBuildingSum = 2 });
-        await Create(new { sectionNumber = U(), projectNumber = p, sectionStatus = "长期停工", waterManagementInformationShort = "市", ownerCompanyInformation = "深圳市水务工程建设管理中心" });
-        await Create(new { sectionNumber = U(), projectNumber = q, sectionStatus = "已完工", waterManagementInformationShort = "宝安", ownerCompanyInformation = "宝安区水务局" });
-        await Create(new { sectionNumber = U(), projectNumber = q, sectionStatus = "已验收", waterManagementInformationShort = "宝安" });
+        string p = Tag(), q = Tag();
+        await Create(new { sectionNumber = Tag(), projectNumber = p, sectionStatus = "在建", waterManagementInformationShort = "市", ownerCompanyInformation = "建管中心/张三/138", dangerousProjectBuildingSum = 2 });
+        await Create(new { sectionNumber = Tag(), projectNumber = p, sectionStatus = "长期停工", waterManagementInformationShort = "市", ownerCompanyInformation = "深圳市水务工程建设管理中心" });
+        await Create(new { sectionNumber = Tag(), projectNumber = q, sectionStatus = "已完工", waterManagementInformationShort = "宝安", ownerCompanyInformation = "宝安区水务局" });
+        await Create(new { sectionNumber = Tag(), projectNumber = q, sectionStatus = "已验收", waterManagementInformationShort = "宝安" });
         var (after, afterList) = await Read();
 
         foreach (var (b, a) in new[] { (before, after), (beforeList, afterList) })
@@ -335,20 +319,20 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Push_to_the_user_org_centre_sets_the_cascade_id_and_flag()
     {
-        var p = U();
+        var p = Tag();
         var first = await Create(new { sectionNumber = p + "1", projectNumber = p, fullSectionNameShort = "一标" });
         var second = await Create(new { sectionNumber = p + "2", projectNumber = p, fullSectionNameShort = "二标" });
         var noProject = await Create(new { sectionNumber = p + "3" });
         var ids = new[] { first, second, noProject }.Select(x => x.GetProperty("id").GetGuid()).ToArray();
-        Assert.True((await _client.PostAsync($"{Api}/section-handler", JsonContent(ids))).IsSuccessStatusCode);
+        Assert.True((await _client.PostAsync($"{Api}/section-handler", HttpExtensions.JsonContent(ids))).IsSuccessStatusCode);
 
-        var one = await Find<Section>(ids[0]);
-        var two = await Find<Section>(ids[1]);
+        var one = await _host.Find<Section>(ids[0]);
+        var two = await _host.Find<Section>(ids[1]);
         Assert.True(one.FlagPushCommonService && two.FlagPushCommonService);
         // both under their project's organisation, as its first and second section
         Assert.Matches(@"^\.0\.\d+\.[12]\.$", one.CascadeId);
         Assert.Equal(new[] { one.CascadeId[..^2] + "1.", one.CascadeId[..^2] + "2." }, new[] { one.CascadeId, two.CascadeId }.Order());
-        var three = await Find<Section>(ids[2]);
+        var three = await _host.Find<Section>(ids[2]);
         Assert.False(three.FlagPushCommonService);
         Assert.Null(three.CascadeId);
 
@@ -356,19 +340,19 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         one.CascadeId = null;
         using (var scope = _host.Services.CreateScope())
             await scope.ServiceProvider.GetRequiredService<IRepository<Section, Guid>>().UpdateAsync(one, true);
-        await _client.PostAsync($"{Api}/section-handler", JsonContent(new[] { ids[0] }));
-        Assert.Null((await Find<Section>(ids[0])).CascadeId);
+        await _client.PostAsync($"{Api}/section-handler", HttpExtensions.JsonContent(new[] { ids[0] }));
+        Assert.Null((await _host.Find<Section>(ids[0])).CascadeId);
     }
 
     [Fact]
     public async Task Flag_push_common_service_sets_and_clears()
     {
-        var p = U();
+        var p = Tag();
         await Create(new { sectionNumber = p });
-        await _client.PutAsync($"{Api}/flag-push-common-service", JsonContent(new[] { p }));
+        await _client.PutAsync($"{Api}/flag-push-common-service", HttpExtensions.JsonContent(new[] { p }));
         Assert.True((await Number(p)).FlagPushCommonService);
         Assert.DoesNotContain(p, Numbers(await _client.GetJson($"{Api}/by-no-user")));
-        await _client.PutAsync($"{Api}/flag-push-common-service?flagType=false", JsonContent(new[] { p }));
+        await _client.PutAsync($"{Api}/flag-push-common-service?flagType=false", HttpExtensions.JsonContent(new[] { p }));
         Assert.False((await Number(p)).FlagPushCommonService);
     }
 }

@@ -1,3 +1,4 @@
+using static Sylavex.WaterSupervision.Tests.WaterSupervisionHost;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
@@ -26,28 +27,14 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         _client = host.Client();
     }
 
-    private static string U() => Guid.NewGuid().ToString("N")[..8];
-
     private static string Q(object selectTypes) => "SelectTypes=" + Uri.EscapeDataString(JsonSerializer.Serialize(selectTypes));
 
     private static string Q(string filter) => "Filter=" + Uri.EscapeDataString(filter);
 
-    private async Task<T> Add<T>(T entity) where T : class, IEntity<Guid>
-    {
-        using var scope = _host.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<IRepository<T, Guid>>().InsertAsync(entity, true);
-    }
-
-    private async Task<T> Find<T>(Guid id) where T : class, IEntity<Guid>
-    {
-        using var scope = _host.Services.CreateScope();
-        return await scope.ServiceProvider.GetRequiredService<IRepository<T, Guid>>().GetAsync(id);
-    }
-
     private Task<Section> AddSection(string district, string owner = "福田区水务局/李四/139", Guid? ownerCompany = null, string cascadeId = null) =>
-        Add(new Section
+        _host.Insert(new Section
         {
-            SectionNumber = "BD" + U(), FullSectionNameShort = "标段" + U(), WaterManagementInformationShort = district,
+            SectionNumber = "BD" + Tag(), FullSectionNameShort = "标段" + Tag(), WaterManagementInformationShort = district,
             OwnerCompanyInformation = owner, OwnerCompanyID = ownerCompany, CascadeId = cascadeId
         });
 
@@ -77,7 +64,7 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Theory, MemberData(nameof(Services))]
     public async Task Get_create_update_delete(string route, string numberKey, string nameKey)
     {
-        var number = U();
+        var number = Tag();
         var id = (await _client.PostJson($"/api/app/{route}", Dto(number, numberKey, "甲", nameKey))).GetProperty("id").GetString();
         await _client.PutJson($"/api/app/{route}/{id}", Dto(number, numberKey, "乙", nameKey));
         Assert.Equal("乙", (await _client.GetJson($"/api/app/{route}/{id}")).GetProperty(nameKey).GetString());
@@ -88,8 +75,8 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Theory, MemberData(nameof(Services))]
     public async Task Get_list_with_filter_and_its_select_and_table_forms(string route, string numberKey, string nameKey)
     {
-        var name = "名" + U();
-        await _client.PostJson($"/api/app/{route}/list", new[] { Dto(U(), numberKey, name, nameKey), Dto(U(), numberKey, "其它" + U(), nameKey) });
+        var name = "名" + Tag();
+        await _client.PostJson($"/api/app/{route}/list", new[] { Dto(Tag(), numberKey, name, nameKey), Dto(Tag(), numberKey, "其它" + Tag(), nameKey) });
         foreach (var form in new[] { "", "/select", "/table" })
         {
             var page = await _client.GetJson($"/api/app/{route}{form}?{Q(name)}");
@@ -101,7 +88,7 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Theory, MemberData(nameof(Services))]
     public async Task Post_list_answers_the_new_ids(string route, string numberKey, string nameKey)
     {
-        var page = await _client.PostJson($"/api/app/{route}/list", new[] { Dto(U(), numberKey, "甲", nameKey), Dto(U(), numberKey, "乙", nameKey) });
+        var page = await _client.PostJson($"/api/app/{route}/list", new[] { Dto(Tag(), numberKey, "甲", nameKey), Dto(Tag(), numberKey, "乙", nameKey) });
         Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
         var ids = page.GetProperty("items").EnumerateArray().Select(x => x.GetProperty("id").GetString()).ToList();
         Assert.DoesNotContain(Guid.Empty.ToString(), ids);
@@ -112,7 +99,7 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Theory, MemberData(nameof(Services))]
     public async Task Put_list_copies_the_named_props_by_number_or_maps_the_whole_dto_by_id(string route, string numberKey, string nameKey)
     {
-        var number = U();
+        var number = Tag();
         var id = (await _client.PostJson($"/api/app/{route}", Dto(number, numberKey, "甲", nameKey))).GetProperty("id").GetString();
         var propName = char.ToUpper(nameKey[0]) + nameKey[1..];
         await _client.PutJson($"/api/app/{route}/list", new { dtos = new[] { Dto(number, numberKey, "乙", nameKey) }, props = new[] { propName } });
@@ -126,7 +113,7 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Theory, MemberData(nameof(Services))]
     public async Task Delete_list_removes_by_id(string route, string numberKey, string nameKey)
     {
-        var id = (await _client.PostJson($"/api/app/{route}", Dto(U(), numberKey, "甲", nameKey))).GetProperty("id").GetString();
+        var id = (await _client.PostJson($"/api/app/{route}", Dto(Tag(), numberKey, "甲", nameKey))).GetProperty("id").GetString();
         var request = new HttpRequestMessage(HttpMethod.Delete, $"/api/app/{route}/list") { Content = JsonContent.Create(new[] { new { id } }) };
         Assert.True((await (await _client.SendAsync(request)).ReadJson()).GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/app/{route}/{id}")).StatusCode);
@@ -136,8 +123,8 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     public async Task Import_data_from_upload_txt_inserts_each_line(string route, string numberKey, string nameKey)
     {
         string Pascal(string key) => char.ToUpper(key[0]) + key[1..];
-        var name = "导" + U();
-        var page = await _client.Upload($"/api/app/{route}/import-data-from-upload-txt", $"{Pascal(numberKey)}\t{Pascal(nameKey)}\n{U()}\t{name}\n");
+        var name = "导" + Tag();
+        var page = await _client.Upload($"/api/app/{route}/import-data-from-upload-txt", $"{Pascal(numberKey)}\t{Pascal(nameKey)}\n{Tag()}\t{name}\n");
         Assert.Equal(name, page.GetProperty("items")[0].GetProperty(nameKey).GetString());
         Assert.Equal(1, (await _client.GetJson($"/api/app/{route}?{Q(name)}")).GetProperty("totalCount").GetInt32());
     }
@@ -151,16 +138,16 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         var other = await AddSection("福田");
         await _client.PostJson("/api/app/supervision/list", new object[]
         {
-            new { sectionID = section.Id, supervisionNumber = U(), supervisionTopic = "安全检查", flagDuty = true },
-            new { sectionID = section.Id, supervisionNumber = U(), supervisionTopic = "质量检查" },
-            new { sectionID = other.Id, supervisionNumber = U(), supervisionTopic = "安全检查", flagDuty = true },
+            new { sectionID = section.Id, supervisionNumber = Tag(), supervisionTopic = "安全检查", flagDuty = true },
+            new { sectionID = section.Id, supervisionNumber = Tag(), supervisionTopic = "质量检查" },
+            new { sectionID = other.Id, supervisionNumber = Tag(), supervisionTopic = "安全检查", flagDuty = true },
         });
         var bySection = await _client.GetJson($"/api/app/supervision?{Q(new { SectionID = section.Id })}");
         Assert.Equal(2, bySection.GetProperty("totalCount").GetInt32());
         Assert.Equal(1, (await _client.GetJson($"/api/app/supervision/table?{Q(new { SectionID = section.Id, DutyStatus = "已记录" })}")).GetProperty("totalCount").GetInt32());
         Assert.Equal(1, (await _client.GetJson($"/api/app/supervision/select?{Q(new { SectionID = section.Id, DutyStatus = "未记录" })}")).GetProperty("totalCount").GetInt32());
 
-        var number = U();
+        var number = Tag();
         var imported = await _client.Upload("/api/app/supervision/import-data-from-upload-txt",
             $"SupervisionNumber\tSupervisionTopic\tRemarks\n{number}\t巡查\t{section.SectionNumber}\n");
         var item = imported.GetProperty("items")[0];
@@ -174,7 +161,7 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Supervision_refresh_all_moves_the_superior_topic_into_the_type()
     {
-        var number = U();
+        var number = Tag();
         var id = (await _client.PostJson("/api/app/supervision", new { supervisionNumber = number, supervisionTopic = "上级检查" })).GetProperty("id").GetString();
         Assert.True((await _client.PostJson("/api/app/supervision/refresh-all", new { })).GetBoolean());
         var item = await _client.GetJson($"/api/app/supervision/{id}");
@@ -189,10 +176,10 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         var district = await AddSection("福田");
         await _client.PostJson("/api/app/supervision/list", new object[]
         {
-            new { sectionID = city.Id, supervisionNumber = U(), supervisionDate = "2031-03-01", supervisionTopic = "安全检查", supervisionSubTopic = "汛前" },
-            new { sectionID = district.Id, supervisionNumber = U(), supervisionDate = "2031-03-02", supervisionTopic = "安全检查", supervisionSubTopic = "汛前" },
-            new { sectionID = district.Id, supervisionNumber = U(), supervisionDate = "2031-03-03", supervisionTopic = "质量检查" },
-            new { sectionID = district.Id, supervisionNumber = U(), supervisionDate = "2031-07-01", supervisionTopic = "质量检查" },
+            new { sectionID = city.Id, supervisionNumber = Tag(), supervisionDate = "2031-03-01", supervisionTopic = "安全检查", supervisionSubTopic = "汛前" },
+            new { sectionID = district.Id, supervisionNumber = Tag(), supervisionDate = "2031-03-02", supervisionTopic = "安全检查", supervisionSubTopic = "汛前" },
+            new { sectionID = district.Id, supervisionNumber = Tag(), supervisionDate = "2031-03-03", supervisionTopic = "质量检查" },
+            new { sectionID = district.Id, supervisionNumber = Tag(), supervisionDate = "2031-07-01", supervisionTopic = "质量检查" },
         });
         var report = await _client.GetJson("/api/app/supervision/classifications?startDate=2031-01-01&endDate=2031-06-30");
         Assert.Equal(new[] { "reportNumber", "supervisionTopic", "supervisionSum", "bureauSum", "districtSum" },
@@ -209,12 +196,12 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     public async Task Risk_source_list_select_types_and_its_aliases()
     {
         var section = await AddSection("福田");
-        var district = "区" + U();
+        var district = "区" + Tag();
         await _client.PostJson("/api/app/risk-source/list", new object[]
         {
-            new { sectionID = section.Id, riskSourceNumber = U(), riskSourceType = "基坑工程", flagDangerousProject = true, waterManagementInformationShort = district },
-            new { sectionID = section.Id, riskSourceNumber = U(), riskSourceType = "脚手架工程", flagDangerousProject = true, flagExtraDangerous = true, waterManagementInformationShort = district },
-            new { sectionID = section.Id, riskSourceNumber = U(), riskSourceType = "基坑工程", flagFinish = true, waterManagementInformationShort = district },
+            new { sectionID = section.Id, riskSourceNumber = Tag(), riskSourceType = "基坑工程", flagDangerousProject = true, waterManagementInformationShort = district },
+            new { sectionID = section.Id, riskSourceNumber = Tag(), riskSourceType = "脚手架工程", flagDangerousProject = true, flagExtraDangerous = true, waterManagementInformationShort = district },
+            new { sectionID = section.Id, riskSourceNumber = Tag(), riskSourceType = "基坑工程", flagFinish = true, waterManagementInformationShort = district },
         });
         async Task<int> Count(string path, object types) => (await _client.GetJson($"/api/app/risk-source{path}?{Q(types)}")).GetProperty("totalCount").GetInt32();
         Assert.Equal(3, await Count("", new { Sectionid = section.Id }));
@@ -232,11 +219,11 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         var before = await _client.GetJson("/api/app/risk-source/classifications");
         await _client.PostJson("/api/app/risk-source/list", new object[]
         {
-            new { riskSourceNumber = U(), riskSourceType = "基坑工程", managementCompany = "深圳市水务工程建设管理中心" },
-            new { riskSourceNumber = U(), riskSourceType = "脚手架工程", managementCompany = "福田" },
-            new { riskSourceNumber = U(), riskSourceType = "特种设备", managementCompany = "某公司" },
-            new { riskSourceNumber = U(), riskSourceType = "未知类型" },
-            new { riskSourceNumber = U(), riskSourceType = "基坑工程", managementCompany = "福田", flagFinish = true },
+            new { riskSourceNumber = Tag(), riskSourceType = "基坑工程", managementCompany = "深圳市水务工程建设管理中心" },
+            new { riskSourceNumber = Tag(), riskSourceType = "脚手架工程", managementCompany = "福田" },
+            new { riskSourceNumber = Tag(), riskSourceType = "特种设备", managementCompany = "某公司" },
+            new { riskSourceNumber = Tag(), riskSourceType = "未知类型" },
+            new { riskSourceNumber = Tag(), riskSourceType = "基坑工程", managementCompany = "福田", flagFinish = true },
         });
         var after = await _client.GetJson("/api/app/risk-source/classifications");
         int Delta(string company, string column) => Cell(Row(after, "reportDtos", company), column) - Cell(Row(before, "reportDtos", company), column);
@@ -256,13 +243,13 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     public async Task Risk_source_refreshes_and_import_take_the_section()
     {
         var section = await AddSection("龙岗");
-        var id = (await _client.PostJson("/api/app/risk-source", new { sectionID = section.Id, riskSourceNumber = U() })).GetProperty("id").GetString();
+        var id = (await _client.PostJson("/api/app/risk-source", new { sectionID = section.Id, riskSourceNumber = Tag() })).GetProperty("id").GetString();
         Assert.True((await _client.PostJson("/api/app/risk-source/refresh-all", new { })).GetBoolean());
         Assert.True((await _client.PostJson("/api/app/risk-source/refresh-water-manage-all", new { })).GetBoolean());
         Assert.Equal("龙岗", (await _client.GetJson($"/api/app/risk-source/{id}")).GetProperty("waterManagementInformationShort").GetString());
 
         var imported = await _client.Upload("/api/app/risk-source/import-data-from-upload-txt",
-            $"RiskSourceNumber\tRiskSourceType\tRemarks\n{U()}\t围堰工程\t{section.SectionNumber}\n");
+            $"RiskSourceNumber\tRiskSourceType\tRemarks\n{Tag()}\t围堰工程\t{section.SectionNumber}\n");
         Assert.Equal(section.Id.ToString(), imported.GetProperty("items")[0].GetProperty("sectionID").GetString());
         Assert.Equal(section.FullSectionNameShort, imported.GetProperty("items")[0].GetProperty("fullSectionNameShort").GetString());
         Assert.Equal(2, (await _client.GetJson($"/api/app/risk-source?{Q(new { Sectionid = section.Id })}")).GetProperty("totalCount").GetInt32());
@@ -275,12 +262,12 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     {
         var section = await AddSection("福田");
         var other = await AddSection("福田");
-        var supervision = (await _client.PostJson("/api/app/supervision", new { sectionID = section.Id, supervisionNumber = U() })).GetProperty("id").GetString();
+        var supervision = (await _client.PostJson("/api/app/supervision", new { sectionID = section.Id, supervisionNumber = Tag() })).GetProperty("id").GetString();
         await _client.PostJson("/api/app/hazard/list", new object[]
         {
-            new { sectionID = section.Id, supervisionID = supervision, hazardNumber = U(), hazardType = "文明施工", dutySum = 1, flagPenalty = true },
-            new { sectionID = section.Id, hazardNumber = U(), hazardType = "安全隐患" },
-            new { sectionID = other.Id, hazardNumber = U(), hazardType = "文明施工" },
+            new { sectionID = section.Id, supervisionID = supervision, hazardNumber = Tag(), hazardType = "文明施工", dutySum = 1, flagPenalty = true },
+            new { sectionID = section.Id, hazardNumber = Tag(), hazardType = "安全隐患" },
+            new { sectionID = other.Id, hazardNumber = Tag(), hazardType = "文明施工" },
         });
         Assert.Equal(2, (await _client.GetJson($"/api/app/hazard/{section.Id}/table-by-section")).GetProperty("totalCount").GetInt32());
         var byInspection = await _client.GetJson($"/api/app/hazard/{supervision}/table-by-supervision");
@@ -295,9 +282,9 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Hazard_import_and_refresh_all_take_the_inspection_and_the_unit()
     {
-        var company = await Add(new Company { CompanyName = "深圳市水务工程建设管理中心", CompanyNameShort = "建管中心" });
+        var company = await _host.Insert(new Company { CompanyName = "深圳市水务工程建设管理中心", CompanyNameShort = "建管中心" });
         var section = await AddSection("市", "深圳市水务工程建设管理中心/张三/138", company.Id, ".0.52.1.");
-        var supervisionNumber = U();
+        var supervisionNumber = Tag();
         var supervisionId = (await _client.PostJson("/api/app/supervision", new
         {
             sectionID = section.Id, fullSectionNameShort = section.FullSectionNameShort, cascadeId = section.CascadeId,
@@ -305,13 +292,13 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         })).GetProperty("id").GetString();
 
         var imported = (await _client.Upload("/api/app/hazard/import-data-from-upload-txt",
-            $"SupervisionNumber\tHazardNumber\tHazardType\n{supervisionNumber}\t{U()}\t安全隐患\n")).GetProperty("items")[0];
+            $"SupervisionNumber\tHazardNumber\tHazardType\n{supervisionNumber}\t{Tag()}\t安全隐患\n")).GetProperty("items")[0];
         Assert.Equal(supervisionId, imported.GetProperty("supervisionID").GetString());
         Assert.Equal(section.Id.ToString(), imported.GetProperty("sectionID").GetString());
         Assert.Equal(".0.52.1.", imported.GetProperty("cascadeId").GetString());
         Assert.Equal("深圳市水务工程建设管理中心", imported.GetProperty("managementCompany").GetString());
 
-        var id = (await _client.PostJson("/api/app/hazard", new { supervisionNumber, hazardNumber = U() })).GetProperty("id").GetString();
+        var id = (await _client.PostJson("/api/app/hazard", new { supervisionNumber, hazardNumber = Tag() })).GetProperty("id").GetString();
         Assert.True((await _client.PostJson("/api/app/hazard/refresh-all", new { })).GetBoolean());
         var refreshed = await _client.GetJson($"/api/app/hazard/{id}");
         Assert.Equal(supervisionId, refreshed.GetProperty("supervisionID").GetString());
@@ -323,11 +310,11 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Hazard_refresh_duty_all_takes_the_inspection_date_and_the_penalty()
     {
-        var supervision = (await _client.PostJson("/api/app/supervision", new { supervisionNumber = U(), supervisionLevel = "一级", supervisionDate = "2030-06-01" })).GetProperty("id").GetString();
-        var hazard = (await _client.PostJson("/api/app/hazard", new { supervisionID = supervision, hazardNumber = U() })).GetProperty("id").GetString();
-        var untouched = (await _client.PostJson("/api/app/hazard", new { hazardNumber = U() })).GetProperty("id").GetString();
-        await Add(new DutyInfoRecord { HazardId = Guid.Parse(hazard), FlagPenalty = true });
-        await Add(new DutyInfoRecord { HazardId = Guid.Parse(untouched), FlagPenalty = false });
+        var supervision = (await _client.PostJson("/api/app/supervision", new { supervisionNumber = Tag(), supervisionLevel = "一级", supervisionDate = "2030-06-01" })).GetProperty("id").GetString();
+        var hazard = (await _client.PostJson("/api/app/hazard", new { supervisionID = supervision, hazardNumber = Tag() })).GetProperty("id").GetString();
+        var untouched = (await _client.PostJson("/api/app/hazard", new { hazardNumber = Tag() })).GetProperty("id").GetString();
+        await _host.Insert(new DutyInfoRecord { HazardId = Guid.Parse(hazard), FlagPenalty = true });
+        await _host.Insert(new DutyInfoRecord { HazardId = Guid.Parse(untouched), FlagPenalty = false });
         Assert.True((await _client.PostJson("/api/app/hazard/refresh-duty-all", new { })).GetBoolean());
         var item = await _client.GetJson($"/api/app/hazard/{hazard}");
         Assert.Equal("2030-06-01T00:00:00", item.GetProperty("supervisionDate").GetString());
@@ -338,21 +325,21 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task Hazard_classifications_count_inspections_and_hazards_per_unit()
     {
-        var company = await Add(new Company { CompanyName = "深圳市东江水源工程管理处", CompanyNameShort = "东江管理处" });
+        var company = await _host.Insert(new Company { CompanyName = "深圳市东江水源工程管理处", CompanyNameShort = "东江管理处" });
         var city = await AddSection("市", "深圳市东江水源工程管理处/张三/138", company.Id);
         var district = await AddSection("南山");
         await _client.PostJson("/api/app/supervision/list", new object[]
         {
-            new { sectionID = city.Id, supervisionNumber = U(), supervisionDate = "2032-03-01" },
-            new { sectionID = district.Id, supervisionNumber = U(), supervisionDate = "2032-03-02" },
-            new { sectionID = district.Id, supervisionNumber = U(), supervisionDate = "2032-03-03" },
+            new { sectionID = city.Id, supervisionNumber = Tag(), supervisionDate = "2032-03-01" },
+            new { sectionID = district.Id, supervisionNumber = Tag(), supervisionDate = "2032-03-02" },
+            new { sectionID = district.Id, supervisionNumber = Tag(), supervisionDate = "2032-03-03" },
         });
         await _client.PostJson("/api/app/hazard/list", new object[]
         {
-            new { hazardNumber = U(), supervisionDate = "2032-03-01", managementCompany = "东江管理处", hazardType = "安全隐患" },
-            new { hazardNumber = U(), supervisionDate = "2032-03-02", managementCompany = "南山", hazardType = "文明施工" },
-            new { hazardNumber = U(), supervisionDate = "2032-03-02", managementCompany = "南山", hazardType = "新类型" },
-            new { hazardNumber = U(), supervisionDate = "2032-03-03", managementCompany = "南山", hazardType = (string)null },
+            new { hazardNumber = Tag(), supervisionDate = "2032-03-01", managementCompany = "东江管理处", hazardType = "安全隐患" },
+            new { hazardNumber = Tag(), supervisionDate = "2032-03-02", managementCompany = "南山", hazardType = "文明施工" },
+            new { hazardNumber = Tag(), supervisionDate = "2032-03-02", managementCompany = "南山", hazardType = "新类型" },
+            new { hazardNumber = Tag(), supervisionDate = "2032-03-03", managementCompany = "南山", hazardType = (string)null },
         });
         var report = await _client.GetJson("/api/app/hazard/classifications?startDate=2032-01-01&endDate=2032-12-31");
         var dj = Row(report, "reportDtos", "东江管理处");
@@ -372,16 +359,16 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     public async Task Location_select_types_import_and_refresh_all()
     {
         var section = await AddSection("宝安");
-        var district = "区" + U();
-        var id = (await _client.PostJson("/api/app/location", new { sectionID = section.Id, locationNumber = U(), locationType = "泵站", waterManagementInformationShort = district })).GetProperty("id").GetString();
-        await _client.PostJson("/api/app/location", new { sectionID = section.Id, locationNumber = U(), locationType = "管线", waterManagementInformationShort = district });
+        var district = "区" + Tag();
+        var id = (await _client.PostJson("/api/app/location", new { sectionID = section.Id, locationNumber = Tag(), locationType = "泵站", waterManagementInformationShort = district })).GetProperty("id").GetString();
+        await _client.PostJson("/api/app/location", new { sectionID = section.Id, locationNumber = Tag(), locationType = "管线", waterManagementInformationShort = district });
         Assert.Equal(2, (await _client.GetJson($"/api/app/location?{Q(new { SectionId = section.Id })}")).GetProperty("totalCount").GetInt32());
         Assert.Equal(1, (await _client.GetJson($"/api/app/location/table?{Q(new { WaterManagementInformationShort = new[] { district }, LocationType = "泵站" })}")).GetProperty("totalCount").GetInt32());
 
         Assert.True((await _client.PostJson("/api/app/location/refresh-all", new { })).GetBoolean());
         Assert.Equal(section.FullSectionNameShort, (await _client.GetJson($"/api/app/location/{id}")).GetProperty("fullSectionNameShort").GetString());
 
-        var imported = await _client.Upload("/api/app/location/import-data-from-upload-txt", $"LocationNumber\tLocationName\tRemarks\n{U()}\t闸门\t{section.SectionNumber}\n");
+        var imported = await _client.Upload("/api/app/location/import-data-from-upload-txt", $"LocationNumber\tLocationName\tRemarks\n{Tag()}\t闸门\t{section.SectionNumber}\n");
         Assert.Equal(section.Id.ToString(), imported.GetProperty("items")[0].GetProperty("sectionID").GetString());
         Assert.Equal(3, (await _client.GetJson($"/api/app/location/select?{Q(new { SectionId = section.Id })}")).GetProperty("totalCount").GetInt32());
     }
@@ -391,24 +378,24 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     [Fact]
     public async Task A_sections_round_trip_through_the_user_org_centre_gives_every_row_of_the_section_its_cascade_id()
     {
-        var section = await Add(new Section { SectionNumber = "BD" + U(), ProjectNumber = "XM" + U(), FullSectionNameShort = "标段" });
+        var section = await _host.Insert(new Section { SectionNumber = "BD" + Tag(), ProjectNumber = "XM" + Tag(), FullSectionNameShort = "标段" });
         var other = await AddSection("福田", cascadeId: ".0.53.2.");
-        await _client.PostJson("/api/app/supervision", new { sectionID = section.Id, supervisionNumber = U() });
-        await _client.PostJson("/api/app/hazard", new { sectionID = section.Id, hazardNumber = U() });
-        await _client.PostJson("/api/app/risk-source", new { sectionID = section.Id, riskSourceNumber = U() });
-        await _client.PostJson("/api/app/location", new { sectionID = section.Id, locationNumber = U() });
-        var otherHazard = (await _client.PostJson("/api/app/hazard", new { sectionID = other.Id, hazardNumber = U(), cascadeId = ".0.53.2." })).GetProperty("id").GetString();
-        var reply = await Add(new RectificationReply { SectionID = section.Id, RectificationReplyNumber = U() });
+        await _client.PostJson("/api/app/supervision", new { sectionID = section.Id, supervisionNumber = Tag() });
+        await _client.PostJson("/api/app/hazard", new { sectionID = section.Id, hazardNumber = Tag() });
+        await _client.PostJson("/api/app/risk-source", new { sectionID = section.Id, riskSourceNumber = Tag() });
+        await _client.PostJson("/api/app/location", new { sectionID = section.Id, locationNumber = Tag() });
+        var otherHazard = (await _client.PostJson("/api/app/hazard", new { sectionID = other.Id, hazardNumber = Tag(), cascadeId = ".0.53.2." })).GetProperty("id").GetString();
+        var reply = await _host.Insert(new RectificationReply { SectionID = section.Id, RectificationReplyNumber = Tag() });
 
         // the section is pushed: the centre makes its organisation, the section takes its cascade id and passes it on
         var pushed = await _client.PostAsync("/api/app/section/section-handler",
             new StringContent(JsonSerializer.Serialize(new[] { section.Id }), System.Text.Encoding.UTF8, "application/json"));
         Assert.True(pushed.IsSuccessStatusCode);
-        var cascadeId = (await Find<Section>(section.Id)).CascadeId;
+        var cascadeId = (await _host.Find<Section>(section.Id)).CascadeId;
         Assert.Matches(@"^\.0\.\d+\.1\.$", cascadeId);
 
         // a user of the section's organisation sees the section's rows
-        var userName = "u" + U();
+        var userName = "u" + Tag();
         using (var scope = _host.Services.CreateScope())
         {
             var users = scope.ServiceProvider.GetRequiredService<IdentityUserManager>();
@@ -424,7 +411,7 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
             Assert.Equal(1, page.GetProperty("totalCount").GetInt32());
             Assert.Equal(cascadeId, page.GetProperty("items")[0].GetProperty("cascadeId").GetString());
         }
-        Assert.Equal(cascadeId, (await Find<RectificationReply>(reply.Id)).CascadeId);
+        Assert.Equal(cascadeId, (await _host.Find<RectificationReply>(reply.Id)).CascadeId);
         Assert.Equal(".0.53.2.", (await _client.GetJson($"/api/app/hazard/{otherHazard}")).GetProperty("cascadeId").GetString());
     }
 }

@@ -5,6 +5,8 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.Domain.Entities;
+using Volo.Abp.Domain.Repositories;
 
 namespace Sylavex.WaterSupervision.Tests;
 
@@ -31,6 +33,21 @@ public class WaterSupervisionHost : WebApplicationFactory<Program>
         return client;
     }
 
+    /// <summary>A short unique text for numbers and names.</summary>
+    public static string Tag() => Guid.NewGuid().ToString("N")[..8];
+
+    public async Task<T> Insert<T>(T entity) where T : class, IEntity<Guid>
+    {
+        using var scope = Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<IRepository<T, Guid>>().InsertAsync(entity, true);
+    }
+
+    public async Task<T> Find<T>(Guid id) where T : class, IEntity<Guid>
+    {
+        using var scope = Services.CreateScope();
+        return await scope.ServiceProvider.GetRequiredService<IRepository<T, Guid>>().FindAsync(id);
+    }
+
     public T Service<T>(Func<IServiceProvider, T> use)
     {
         using var scope = Services.CreateScope();
@@ -47,6 +64,9 @@ public class WaterSupervisionHost : WebApplicationFactory<Program>
 public static class HttpExtensions
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    public static StringContent JsonContent(object body) =>
+        new(JsonSerializer.Serialize(body, Json), Encoding.UTF8, "application/json");
 
     public static async Task<JsonElement> ReadJson(this HttpResponseMessage response)
     {

@@ -1,3 +1,4 @@
+using static Sylavex.WaterSupervision.Tests.WaterSupervisionHost;
 using System.Net;
 using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
@@ -24,8 +25,6 @@ public class WhiteListTests : IClassFixture<WaterSupervisionHost>
         using var scope = _host.Services.CreateScope();
         await use(scope.ServiceProvider);
     }
-
-    private static string Tag() => Guid.NewGuid().ToString("N")[..8];
 
     /// <summary>A section with its number, platform project id and short name, saved at once.</summary>
     private async Task<Section> AddSection(string number, string prjId)
