@@ -38,13 +38,13 @@ namespace Volo.Abp.Authorization
 
 namespace Volo.Abp.Localization
 {
-    /// <summary>Reads the texts of a resource type from the JSON file embedded beside it ("{Type}.json").</summary>
     /// <summary>The resource that services without their own LocalizationResource read their texts from.</summary>
     public class AbpLocalizationOptions
     {
         public Type DefaultResourceType { get; set; }
     }
 
+    /// <summary>Reads the texts of a resource type from the JSON file embedded beside it ("{Type}.json").</summary>
     public class ResourceStringLocalizer : IStringLocalizer
     {
         private readonly Dictionary<string, string> _texts;
