@@ -37,7 +37,7 @@ public class CommonAppServiceTests : IClassFixture<WaterSupervisionHost>
         var name = await response.Content.ReadAsStringAsync();
         Assert.True(response.IsSuccessStatusCode, name);
         Assert.EndsWith(".txt", name);
-        var stored = Directory.GetFiles(Path.GetTempPath(), name, SearchOption.AllDirectories).Single();
+        var stored = Path.Combine(_host.UploadRoot, "WaterSupervision", "Project", name);
         Assert.Equal("hello", File.ReadAllText(stored));
     }
 

@@ -17,11 +17,13 @@ public class WaterSupervisionHost : WebApplicationFactory<Program>
     public const string AdminPassword = "1q2w3E*";
     private readonly string _folder = Path.Combine(Path.GetTempPath(), "ws-tests-" + Guid.NewGuid().ToString("N"));
 
+    public string UploadRoot => Path.Combine(_folder, "uploads");
+
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
         Directory.CreateDirectory(_folder);
         builder.UseSetting("ConnectionStrings:Default", $"Data Source={Path.Combine(_folder, "test.db")};Pooling=False");
-        builder.UseSetting("Uploads:Root", Path.Combine(_folder, "uploads"));
+        builder.UseSetting("Uploads:Root", UploadRoot);
     }
 
     public HttpClient Client(string user = AdminName, string password = AdminPassword)
