@@ -30,8 +30,7 @@ namespace Sylavex.CommonService.UserAndOrgs
 
         public async Task HandleEventAsync(AddSectionUserOrgEto eventData)
         {
-            var project = (await _organizations.GetQueryableAsync()).FirstOrDefault(x => x.Code == eventData.ProjectNumber && x.ParentId == null)
-                          ?? await FindOrCreateAsync(eventData.ProjectNumber, eventData.ProjectNumber, null, RootCascadeId);
+            var project = await FindOrCreateAsync(eventData.ProjectNumber, eventData.ProjectNumber, null, RootCascadeId);
             var organization = await FindOrCreateAsync(eventData.SectionNumber, eventData.FullSectionNameShortProjectNameShort, project.Id,
                 project.CascadeId);
             await _eventBus.PublishAsync(new SetSectionCascadedIdEto { SectionNumber = eventData.SectionNumber, CascadeId = organization.CascadeId });
