@@ -209,6 +209,9 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
         var (byNumber, byId) = (AddSection("市", "水务集团"), AddSection("福田"));
         var first = await _client.PostJson(Api + "rectification-notice", new { rectificationNoticeNumber = Unique("ZG"), sectionNumber = byNumber.SectionNumber });
         var second = await _client.PostJson(Api + "rectification-notice", new { rectificationNoticeNumber = Unique("ZG"), sectionID = byId.Id });
+        // A notice without a section is not linked to a section without a number.
+        await _host.Insert(new Section { SectionNumber = null, FullSectionNameShort = Unique("无编号"), CascadeId = ".9.9." });
+        var none = await _client.PostJson(Api + "rectification-notice", new { rectificationNoticeNumber = Unique("ZG") });
 
         Assert.Equal("true", await (await _client.PostAsync($"{Api}rectification-notice/{Text(first, "id")}/refresh", null)).Content.ReadAsStringAsync());
         var refreshed = await _client.GetJson($"{Api}rectification-notice/{Text(first, "id")}");
@@ -221,6 +224,10 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
         var all = await _client.GetJson($"{Api}rectification-notice/{Text(second, "id")}");
         Assert.Equal(byId.SectionNumber, Text(all, "sectionNumber"));
         Assert.Equal(byId.CascadeId, Text(all, "cascadeId"));
+        Assert.Equal("true", await (await _client.PostAsync($"{Api}rectification-notice/{Text(none, "id")}/refresh", null)).Content.ReadAsStringAsync());
+        var alone = await _client.GetJson($"{Api}rectification-notice/{Text(none, "id")}");
+        Assert.Equal(JsonValueKind.Null, alone.GetProperty("sectionID").ValueKind);
+        Assert.Equal(JsonValueKind.Null, alone.GetProperty("cascadeId").ValueKind);
         Assert.Equal(HttpStatusCode.NotFound, (await _client.PostAsync($"{Api}rectification-notice/{Guid.NewGuid()}/refresh", null)).StatusCode);
     }
 
@@ -244,7 +251,10 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
             new { rectificationNoticeNumber = "EX-3", rectificationNoticeName = name, rectificationNoticeDate = "2021-09-01" },
             new { rectificationNoticeNumber = "EX-4", rectificationNoticeName = Unique("其它"), rectificationNoticeDate = "2021-03-15" },
         });
-        var lines = await Download($"{Api}rectification-notice/export-file?Filter={name}&MaxResultCount=100&startDate=2021-01-01&endDate=2021-06-30");
+        // Ten notices outside the dates come first in the list's order: the export is not cut to the list's page.
+        await _client.PostJson(Api + "rectification-notice/list", Enumerable.Range(10, 10)
+            .Select(i => new { rectificationNoticeNumber = $"EY-{i}", rectificationNoticeName = name, rectificationNoticeDate = "2021-09-01" }));
+        var lines = await Download($"{Api}rectification-notice/export-file?Filter={name}&startDate=2021-01-01&endDate=2021-06-30");
         var header = lines[0].Split('\t');
         Assert.Contains("RectificationNoticeNumber", header);
         var column = Array.IndexOf(header, "RectificationNoticeNumber");

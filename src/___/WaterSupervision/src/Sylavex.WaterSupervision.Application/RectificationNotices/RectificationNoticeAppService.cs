@@ -133,12 +133,14 @@ namespace Sylavex.WaterSupervision.RectificationNotices
             return true;
         }
         /// <summary>
-        /// 导出整改通知单：GetListAsync按输入给出的、下发日期在起止日期内的通知单
+        /// 导出整改通知单：GetListAsync按输入过滤（不分页）给出的、下发日期在起止日期内的通知单
         /// </summary>
         public async Task<FileResult> GetExportFile(GetInputDto input, DateTime? startDate = null, DateTime? endDate = null)
         {
             startDate ??= new DateTime(2022, 6, 1);
             endDate ??= DateTime.Now;
+            input.SkipCount = 0;
+            input.MaxResultCount = int.MaxValue;
             var items = (await GetListAsync(input).ConfigureAwait(false)).Items.Where(x => x.RectificationNoticeDate >= startDate && x.RectificationNoticeDate <= endDate);
             var props = typeof(RectificationNoticeDto).GetProperties();
             return ExportTxt("整改通知单", props.Select(p => p.Name), items.Select(x => props.Select(p => p.GetValue(x))));
@@ -166,11 +168,11 @@ namespace Sylavex.WaterSupervision.RectificationNotices
             return true;
         }
         /// <summary>
-        /// 按标段（SectionID，否则标段编号）刷新标段主键、编号、简称与级联编号
+        /// 按标段（SectionID，否则有标段编号时按编号）刷新标段主键、编号、简称与级联编号
         /// </summary>
         private static void RefreshFromSection(RectificationNotice item, IQueryable<Section> sections)
         {
-            var section = sections.FirstOrDefault(x => x.Id == item.SectionID) ?? sections.FirstOrDefault(x => x.SectionNumber == item.SectionNumber);
+            var section = sections.FirstOrDefault(x => x.Id == item.SectionID) ?? (item.SectionNumber.IsNullOrWhiteSpace() ? null : sections.FirstOrDefault(x => x.SectionNumber == item.SectionNumber));
             if (section == null) return;
             item.SectionID = section.Id;
             item.SectionNumber = section.SectionNumber;
