@@ -7,18 +7,18 @@ using Volo.Abp.Caching;
 namespace Sylavex.WaterSupervision.Tests;
 
 /// <summary>
-/// Real-name attendance over HTTP. The platform jobs, PostGenerate and the table jobs need the attendance
-/// platform stand-in on http://127.0.0.1:5300 (.ci/run starts it) answering from stubs/AttendancePlatform/data.json:
+/// Real-name attendance over HTTP. The platform jobs, PostGenerate and the table jobs call the attendance
+/// platform stand-in, which the fixture starts, answering from stubs/AttendancePlatform/data.json:
 /// in 2024-11 project P-OLD-1 has manager M1 (24 normal days and one 缺卡) and director D1 (17 days there and
 /// 2 days, the 20th and 21st, at P-OLD-2); P-OLD-2 has manager M2 (10 days) and no director.
 /// </summary>
-public class RealNameAttendanceTests : IClassFixture<WaterSupervisionHost>
+public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
 {
     private const string Api = "/api/app/real-name-attendance";
     private const string Eng = "8be57197-1987-11eb-a51f-fa163eeb10a3";
     private readonly WaterSupervisionHost _host;
 
-    public RealNameAttendanceTests(WaterSupervisionHost host)
+    public RealNameAttendanceTests(AttendancePlatformHost host)
     {
         _host = host;
     }
