@@ -2,7 +2,9 @@ using Microsoft.AspNetCore.Identity;
 using Sylavex.ClassLibrary;
 using Sylavex.WaterSupervision;
 using Sylavex.WaterSupervision.EntityFrameworkCore;
+using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
 using Volo.Abp.AspNetCore;
+using Volo.Abp.Caching;
 using Volo.Abp.Identity;
 using IdentityRole = Volo.Abp.Identity.IdentityRole;
 using IdentityUser = Volo.Abp.Identity.IdentityUser;
@@ -16,7 +18,8 @@ await SeedAsync(app.Services, app.Configuration);
 app.UseAbp();
 app.Run();
 
-// Makes the schema on a new database, then the role admin and the admin user of appsettings.json, if missing.
+// Makes the schema on a new database, then the role admin and the admin user of appsettings.json, if missing;
+// puts the attendance platform's session cookie of appsettings.json, if any, where the real-name attendance service reads it.
 static async Task SeedAsync(IServiceProvider services, IConfiguration configuration)
 {
     using var scope = services.CreateScope();
@@ -34,6 +37,9 @@ static async Task SeedAsync(IServiceProvider services, IConfiguration configurat
             throw new InvalidOperationException(string.Join("; ", result.Errors.Select(e => e.Description)));
         await users.AddToRoleAsync(user, "admin");
     }
+    var cookie = configuration["AttendancePlatform:Cookie"];
+    if (!string.IsNullOrEmpty(cookie))
+        await scope.ServiceProvider.GetRequiredService<IDistributedCache<IsjCookieDto>>().SetAsync("IsjCookieDto", new IsjCookieDto { Token = cookie });
 }
 
 public partial class Program

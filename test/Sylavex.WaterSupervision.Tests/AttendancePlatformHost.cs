@@ -7,7 +7,7 @@ namespace Sylavex.WaterSupervision.Tests;
 
 /// <summary>
 /// The host, with the attendance platform stand-in (stubs/AttendancePlatform, built with the tests) started on a free
-/// local port for it and stopped when the tests end.
+/// local port for it and stopped when the tests end; the platform's session cookie is given through the host's setting.
 /// </summary>
 public class AttendancePlatformHost : WaterSupervisionHost
 {
@@ -39,6 +39,7 @@ public class AttendancePlatformHost : WaterSupervisionHost
         base.ConfigureWebHost(builder);
         builder.UseSetting("AttendancePlatform:NewBaseUrl", _url);
         builder.UseSetting("AttendancePlatform:OldBaseUrl", _url);
+        builder.UseSetting("AttendancePlatform:Cookie", "SESSION=test");
     }
 
     protected override void Dispose(bool disposing)

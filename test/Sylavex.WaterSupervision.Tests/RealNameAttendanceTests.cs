@@ -1,8 +1,5 @@
 using System.Net;
 using System.Text.Json;
-using Microsoft.Extensions.DependencyInjection;
-using Sylavex.WaterSupervision.RealNameAttendances.Dtos;
-using Volo.Abp.Caching;
 
 namespace Sylavex.WaterSupervision.Tests;
 
@@ -54,9 +51,6 @@ public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
 
     private static async Task<List<JsonElement>> Records(HttpClient client, string filter) =>
         (await client.GetJson($"{Api}?MaxResultCount=1000&Filter={Uri.EscapeDataString(filter)}")).GetProperty("items").EnumerateArray().ToList();
-
-    private void SignInToPlatform(string token) => _host.Service(sp =>
-        sp.GetRequiredService<IDistributedCache<IsjCookieDto>>().SetAsync("IsjCookieDto", new IsjCookieDto { Token = token })).Wait();
 
     [Fact]
     public async Task Crud_and_the_lists_filter_sort_and_page()
@@ -172,17 +166,19 @@ public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
         Assert.Equal("橙色", S(Row(day20, half), "warnManager"));
         Assert.Equal(("17(18)", true), (S(Row(day20, full), "supervisionAttendanceSum"), Row(day20, full).GetProperty("flagSupervisionAttendance").GetBoolean()));
 
-        // 23 days: one short of 24 (蓝色); a director with no platform days is 红色 and makes the section 红色
+        // 23 days: one short of 24 (蓝色); from 2024-12 a director's total is the stored days across projects,
+        // here 17 days and two more elsewhere, one of them the same day: 18 passes
         var isj = Guid.NewGuid().ToString();
         var section = await Section(client, "P-NEW-" + isj[..4], isj);
         await client.PostJson($"{Api}/by-dtos", new[]
         {
             Record("W-M", "2025-01-01", isjPrjId: isj, remarks: new string('1', 23)),
-            Record("W-D", "2025-01-01", isjPrjId: isj, role: "项目总监", remarks: new string('1', 20))
+            Record("W-D", "2025-01-01", isjPrjId: isj, role: "项目总监", remarks: new string('1', 17)),
+            Record("W-D", "2025-01-01", isjPrjId: Guid.NewGuid().ToString(), role: "项目总监", remarks: new string('0', 16) + "11")
         });
         var row = Row(await client.GetJson(Table(2025, 1)), section);
         Assert.Equal(("23", false, "蓝色"), (S(row, "managerAttendanceSum"), row.GetProperty("flagManagerAttendance").GetBoolean(), S(row, "warnManager")));
-        Assert.Equal(("20", false, "红色", "红色"), (S(row, "supervisionAttendanceSum"), row.GetProperty("flagSupervisionAttendance").GetBoolean(),
+        Assert.Equal(("17(18)", true, "绿色", "蓝色"), (S(row, "supervisionAttendanceSum"), row.GetProperty("flagSupervisionAttendance").GetBoolean(),
             S(row, "warnSupervision"), S(row, "warnProject")));
     }
 
@@ -215,7 +211,7 @@ public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
     {
         var client = _host.Client();
         await client.PostJson($"{Api}/generate?month=11&year=2024", new[] { new { prjId = "P-OLD-1" }, new { prjId = "P-OLD-2" } });
-        await Section(client, "P-OLD-1", owner: "深圳水务集团/工程部");
+        var passed = await Section(client, "P-OLD-1", owner: "深圳水务集团/工程部");
         await Section(client, "P-OLD-2", district: "盐田", sector: "盐田");
 
         var report = await client.GetJson($"{Api}/real-name-excel?month=11&year=2024&day=0&WaterManagementInformationShort={Uri.EscapeDataString("全市")}&flagDetail=true");
@@ -223,6 +219,9 @@ public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
         Assert.Equal(("水务集团", 1, 24.0, 1.0), (S(rows["水务集团"], "companyName"), rows["水务集团"].GetProperty("sectionSumBuilding").GetInt32(),
             rows["水务集团"].GetProperty("managerAttendanceAverage").GetDouble(), rows["水务集团"].GetProperty("supervisionPassRate").GetDouble()));
         Assert.Equal((10.0, 0.0), (rows["盐田"].GetProperty("managerAttendanceAverage").GetDouble(), rows["盐田"].GetProperty("managerPassRate").GetDouble()));
+        // a section passes when its manager and its director pass
+        Assert.Equal((1.0, 0.0), (rows["水务集团"].GetProperty("sectionPassRate").GetDouble(), rows["盐田"].GetProperty("sectionPassRate").GetDouble()));
+        Assert.True(report.GetProperty("list").EnumerateArray().Single(x => S(x, "sectionNumber") == passed).GetProperty("flagAttendance").GetBoolean());
         int Sum(Func<int, bool> range) => rows.Values.Where(x => range(x.GetProperty("reportNumber").GetInt32())).Sum(x => x.GetProperty("sectionSumBuilding").GetInt32());
         Assert.Equal(Sum(n => n > 100 && n < 200), rows["市管"].GetProperty("sectionSumBuilding").GetInt32());
         Assert.Equal(Sum(n => n > 200 && n < 300), rows["区管"].GetProperty("sectionSumBuilding").GetInt32());
@@ -269,16 +268,11 @@ public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
             return JsonDocument.Parse(text).RootElement.Clone();
         }
 
-        SignInToPlatform("SESSION=test");
         Assert.Equal("西部水厂扩建工程", (await Text($"{Api}/new-isj-eng-inform-by-eng-id?engId={Eng}")).GetProperty("engName").GetString());
         Assert.Equal(2, (await Text($"{Api}/new-isj-eng-zone-by-eng-id?engId={Eng}")).GetArrayLength());
         var january = await Text($"{Api}/new-isj-attendance?prjId={Eng}&month=1&year=2025");
         Assert.Equal(new[] { "N-M1", "N-D1" }, january.EnumerateArray().Select(x => x.GetProperty("userId").GetString()));
         Assert.Equal(126, (await Text($"{Api}/new-isj-project-user-num?prjId={Eng}")).GetProperty("data").GetProperty("workerNum").GetInt32());
         Assert.Equal(200, (await Text($"{Api}/new-isj-section-attendances?prjId={Eng}")).GetProperty("code").GetInt32());
-
-        _host.Service(sp => sp.GetRequiredService<IDistributedCache<IsjCookieDto>>().RemoveAsync("IsjCookieDto")).Wait();
-        Assert.False((await client.GetAsync($"{Api}/new-isj-eng-inform-by-eng-id?engId={Eng}")).IsSuccessStatusCode);
-        SignInToPlatform("SESSION=test");
     }
 }

@@ -255,9 +255,13 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
     private Task<List<AttendanceInform>> GetIsjAttendance(string prjId, string userId, int month, int year)
         => GetOldRowsAsync<AttendanceInform>(HttpMethod.Post, "/attendance/records", MonthParam(prjId, userId, month, year, 0));
 
-    // 该人员当月（至指定日）在考勤系统中的正常出勤天数
+    // 该人员当月（至指定日）在各项目的出勤天数：2024年12月起按本系统保存的考勤记录，此前按考勤系统中的正常出勤
     private async Task<int> GetAttendanceById(string userId, int month, int year, int day)
     {
+        if (year * 100 + month >= 202412)
+            return (await _repository.GetQueryableAsync().ConfigureAwait(false))
+                .Where(x => x.UserId == userId && x.FlagAttendance && x.PassDate.Year == year && x.PassDate.Month == month && (day == 0 || x.PassDate.Day <= day))
+                .Select(x => x.PassDate.Date).Distinct().Count();
         var rows = await GetOldRowsAsync<AttendanceInform>(HttpMethod.Post, "/attendance/records", MonthParam(null, userId, month, year, day)).ConfigureAwait(false);
         return rows.Where(x => x.result == "正常").Select(x => x.passDate).Distinct().Count();
     }

@@ -204,6 +204,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                             }
                         }
                     }
+                    rnap.FlagAttendance = rnap.FlagManagerAttendance && rnap.FlagSupervisionAttendance;
                     if (string.IsNullOrWhiteSpace(rnap.WarnManager) || string.IsNullOrWhiteSpace(rnap.WarnSupervision))
                         rnap.WarnProject = "红色";
                     else
