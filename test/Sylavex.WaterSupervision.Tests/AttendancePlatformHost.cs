@@ -46,6 +46,5 @@ public class AttendancePlatformHost : WaterSupervisionHost
     {
         base.Dispose(disposing);
         if (!_platform.HasExited) _platform.Kill(true);
-        _platform.Dispose();
     }
 }
