@@ -162,12 +162,11 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
         return lack <= 0 ? "绿色" : lack <= 2 ? "蓝色" : lack <= 4 ? "黄色" : lack <= 6 ? "橙色" : "红色";
     }
 
-    private static string WarnAttendance(List<RealNameAttendance> list, int day)
-    {
-        var days = list.Where(x => x.FlagAttendance && (day == 0 || x.PassDate.Day <= day))
-            .Select(x => x.PassDate.Date).Distinct().Count();
-        return WarnColorOf(days, 24, day);
-    }
+    // 出勤天数：至指定日（0为整月）有出勤的日期数，同日只计一次
+    private static int PresentDays(IEnumerable<RealNameAttendance> rows, int day)
+        => rows.Where(x => x.FlagAttendance && (day == 0 || x.PassDate.Day <= day)).Select(x => x.PassDate.Date).Distinct().Count();
+
+    private static string WarnAttendance(List<RealNameAttendance> list, int day) => WarnColorOf(PresentDays(list, day), 24, day);
 
     private static string SupervisorWarnAttendance(int sum, int day) => WarnColorOf(sum, 18, day);
 
@@ -259,9 +258,8 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
     private async Task<int> GetAttendanceById(string userId, int month, int year, int day)
     {
         if (year * 100 + month >= 202412)
-            return (await _repository.GetQueryableAsync().ConfigureAwait(false))
-                .Where(x => x.UserId == userId && x.FlagAttendance && x.PassDate.Year == year && x.PassDate.Month == month && (day == 0 || x.PassDate.Day <= day))
-                .Select(x => x.PassDate.Date).Distinct().Count();
+            return PresentDays((await _repository.GetQueryableAsync().ConfigureAwait(false))
+                .Where(x => x.UserId == userId && x.PassDate.Year == year && x.PassDate.Month == month).ToList(), day);
         var rows = await GetOldRowsAsync<AttendanceInform>(HttpMethod.Post, "/attendance/records", MonthParam(null, userId, month, year, day)).ConfigureAwait(false);
         return rows.Where(x => x.result == "正常").Select(x => x.passDate).Distinct().Count();
     }
