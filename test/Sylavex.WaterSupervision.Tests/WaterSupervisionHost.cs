@@ -5,8 +5,12 @@ using System.Text.Json;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
+using Sylavex.CommonService.Organizations;
+using Sylavex.CommonService.Users;
+using Sylavex.WaterSupervision.EntityFrameworkCore;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
+using Volo.Abp.Identity;
 
 namespace Sylavex.WaterSupervision.Tests;
 
@@ -33,6 +37,23 @@ public class WaterSupervisionHost : WebApplicationFactory<Program>
             client.DefaultRequestHeaders.Authorization =
                 new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes($"{user}:{password}")));
         return client;
+    }
+
+    /// <summary>A client of a new user outside the admin roles, member of a new organisation with this cascade id.</summary>
+    public async Task<HttpClient> ScopedClient(string cascadeId)
+    {
+        var name = "u" + Tag();
+        using (var scope = Services.CreateScope())
+        {
+            var user = new IdentityUser(name, name + "@ws.local");
+            Assert.True((await scope.ServiceProvider.GetRequiredService<IdentityUserManager>().CreateAsync(user, AdminPassword)).Succeeded);
+            var db = scope.ServiceProvider.GetRequiredService<WaterSupervisionDbContext>();
+            var org = new Organization { Id = Guid.NewGuid(), CascadeId = cascadeId, Name = name };
+            db.Add(org);
+            db.Add(new UserOrganization { UserId = user.Id, OrganizationId = org.Id });
+            await db.SaveChangesAsync();
+        }
+        return Client(name);
     }
 
     /// <summary>A short unique text for numbers and names.</summary>
