@@ -86,7 +86,7 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         // By Id, only the named property: the name sent alongside is not copied.
         await client.PutJson(Api + "company/list", new { dtos = new[] { new { id = id1, companyName = "X", companyNameShort = "壹" } }, props = new[] { "CompanyNameShort" }, flagGuid = true });
         // By business number.
-        await client.PutJson(Api + "company/list", new { dtos = new[] { new { companyNumber = t + "2", companyName = "贰" + t } }, props = new[] { "CompanyName" }, flagGuid = false });
+        await client.PutJson(Api + "company/list", new { dtos = new[] { new { companyNumber = t + "2", companyName = "贰" + t } }, props = new[] { "CompanyName", "Id" }, flagGuid = false });
         // Without props: the whole row by Id.
         await client.PutJson(Api + "company/list", new { dtos = new[] { new { id = id2, companyNumber = t + "2", companyName = "贰" + t, companyNameShort = (string)null } } });
 
@@ -121,8 +121,14 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         var t = Tag();
         var kept = Guid.Parse(Id(await client.PostJson(Api + "company", new { companyNumber = t + "1", companyName = "合并" + t })));
         var merged = Guid.Parse(Id(await client.PostJson(Api + "company", new { companyNumber = t + "2", companyName = "合并" + t })));
+        await client.PostJson(Api + "company", new { companyNumber = t + "3", companyName = "合并" + t });
+        var u = Tag();
+        await client.PostJson(Api + "company/list", new[] { new { companyNumber = u + "1", companyName = "同时" + u }, new { companyNumber = u + "2", companyName = "同时" + u } });
         var (projectId, sectionId) = await Db(db =>
         {
+            var tie = db.Set<Companys.Company>().Where(c => c.CompanyName == "同时" + u).ToList();
+            tie[1].CreationTime = tie[0].CreationTime;
+            db.Add(new Section { SectionNumber = "BE" + u, BuildCompanyID = tie[0].Id, InspectCompanyID = tie[1].Id });
             var project = new Project { ProjectNumber = "XM" + t, OwnerCompanyID = merged };
             var section = new Section { SectionNumber = "BD" + t, AgentCompanyID = merged, BuildCompanyID = merged, InspectCompanyID = kept, OwnerCompanyID = merged };
             db.Add(project);
@@ -132,14 +138,22 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
 
         Assert.True((await client.PostAsync(Api + "company/merge-company-all", null)).IsSuccessStatusCode);
 
+        var left = Guid.Parse(Values(await client.GetJson(Api + "company?Filter=" + u), "id").Single());
         await Db(db =>
         {
+            var tied = db.Set<Section>().Single(s => s.SectionNumber == "BE" + u);
+            Assert.Equal(new Guid?[] { left, left }, new[] { tied.BuildCompanyID, tied.InspectCompanyID });
             Assert.Equal(kept, db.Set<Project>().Single(p => p.Id == projectId).OwnerCompanyID);
             var section = db.Set<Section>().Single(s => s.Id == sectionId);
             Assert.All(new[] { section.AgentCompanyID, section.BuildCompanyID, section.InspectCompanyID, section.OwnerCompanyID }, c => Assert.Equal(kept, c));
             return 0;
         });
         Assert.Equal(new[] { t + "1" }, Values(await client.GetJson(Api + "company?Filter=" + Uri.EscapeDataString("合并" + t)), "companyNumber"));
+
+        // No full name twice: companies without a short name are no duplicates of each other.
+        await client.PostJson(Api + "company/list", new[] { new { companyNumber = t + "6", companyName = "甲" + t, companyNameShort = "" }, new { companyNumber = t + "7", companyName = "乙" + t, companyNameShort = "" } });
+        Assert.True((await client.PostJson(Api + "company/merge-company-all", new { })).GetBoolean());
+        Assert.Equal(new[] { t + "1", t + "6", t + "7" }, Values(await client.GetJson(Api + "company?Filter=" + t + "&Sorting=CompanyNumber"), "companyNumber"));
     }
 
     [Fact]
@@ -221,7 +235,7 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         var t = Tag();
         var ids = await Contacters(client, new { contacterNumber = t + "1", contacterName = "甲" + t }, new { contacterNumber = t + "2", contacterName = "乙" + t });
         await client.PutJson(Api + "contacter/list", new { dtos = new[] { new { id = ids[0], remarks = "备注", contacterName = "X" } }, props = new[] { "Remarks" }, flagGuid = true });
-        await client.PutJson(Api + "contacter/list", new { dtos = new[] { new { contacterNumber = t + "2", contacterMob = "139" } }, props = new[] { "ContacterMob" } });
+        await client.PutJson(Api + "contacter/list", new { dtos = new[] { new { contacterNumber = t + "2", contacterMob = "139" } }, props = new[] { "ContacterMob", "Id" } });
         var page = await client.GetJson(Api + "contacter?Filter=" + t + "&Sorting=ContacterNumber");
         Assert.Equal(new[] { "甲" + t, "乙" + t }, Values(page, "contacterName"));
         Assert.Equal(new[] { "备注", null }, Values(page, "remarks"));
@@ -246,9 +260,14 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
             new { contacterNumber = t + "1", contacterName = "甲" + t, contacterMob = t },
             new { contacterNumber = t + "2", contacterName = "乙" + t, contacterMob = "x" + t });
         var dup = Id(await client.PostJson(Api + "contacter", new { contacterNumber = t + "3", contacterName = "甲" + t, contacterMob = t }));
+        await client.PostJson(Api + "contacter", new { contacterNumber = t + "4", contacterName = "甲" + t, contacterMob = t });
+        var u = Tag();
+        await Contacters(client, new { contacterNumber = u + "1", contacterName = "丙" + u, contacterMob = u }, new { contacterNumber = u + "2", contacterName = "丙" + u, contacterMob = u });
         var (sectionId, projectId) = await Db(db =>
         {
-            var section = new Section { SectionNumber = "BD" + t, AgentContacterID = Guid.Parse(ids[1]), OwnerContacterID = Guid.Parse(dup) };
+            var tie = db.Set<Sylavex.WaterSupervision.Contacters.Contacter>().Where(c => c.ContacterMob == u).ToList();
+            tie[1].CreationTime = tie[0].CreationTime;
+            var section = new Section { SectionNumber = "BD" + t, AgentContacterID = Guid.Parse(ids[1]), OwnerContacterID = Guid.Parse(dup), BuildContacterID = tie[0].Id, InspectContacterID = tie[1].Id };
             var project = new Project { ProjectNumber = "XM" + t, OwnerContacterID = Guid.Parse(dup) };
             db.Add(section);
             db.Add(project);
@@ -259,11 +278,14 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         var url = Api + "contacter/merge-contacter?mergedDto.id=" + ids[1];
         Assert.True((await client.PostJson(url, new { id = ids[0] })).GetBoolean());
         Assert.False((await client.PostJson(url, new { id = ids[0] })).GetBoolean());
+        Assert.False((await client.PostJson(Api + "contacter/merge-contacter?mergedDto.id=" + ids[0], new { id = ids[0] })).GetBoolean());
 
         Assert.True((await client.PostJson(Api + "contacter/merge-contacter-all", new { })).GetBoolean());
+        var left = Guid.Parse(Values(await client.GetJson(Api + "contacter?Filter=" + u), "id").Single());
         await Db(db =>
         {
             var section = db.Set<Section>().Single(s => s.Id == sectionId);
+            Assert.Equal(new Guid?[] { left, left }, new[] { section.BuildContacterID, section.InspectContacterID });
             Assert.Equal((Guid?)Guid.Parse(ids[0]), section.AgentContacterID);
             Assert.Equal((Guid?)Guid.Parse(ids[0]), section.OwnerContacterID);
             Assert.Equal((Guid?)Guid.Parse(ids[0]), db.Set<Project>().Single(p => p.Id == projectId).OwnerContacterID);
@@ -339,6 +361,8 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
             new { expertNumber = t + "2", contacterName = "孙" + t, contacterMob = "137", contacterType = "安全" + t, field = "施工安全", companyNameShort = "设计院" },
             new { expertNumber = t + "3", contacterName = "周" + t, contacterMob = (string)null, contacterType = "水利" + t, field = "泵站", companyNameShort = "水院" },
         });
+        var listed = await client.GetJson(Api + "expert?Filter=" + t + "&" + Select(new { ContacterType = "水利" + t, Field = "泵" }));
+        Assert.Equal(new[] { t + "3" }, Values(listed, "expertNumber"));
         var anonymous = _host.Client(null);
         var byType = await anonymous.GetJson(Api + "expert/expert-list?Filter=" + t + "&" + Select(new { ContacterType = "水利" + t, CompanyNameShort = "水院" }));
         Assert.Equal(new[] { t + "1", t + "3" }, Values(byType, "expertNumber"));
@@ -378,6 +402,7 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         var page = await client.GetJson(Api + "duty-info-occupational?Filter=" + t + "&" + Select(new { Occupational = "项目经理", CertState = "有效" }));
         Assert.Equal(new[] { t + "1" }, Values(page, "dutyInfoOccupationalNumber"));
 
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client(null).PostAsync(Api + "duty-info-occupational/refresh-all", null)).StatusCode);
         Assert.True((await client.PostJson(Api + "duty-info-occupational/refresh-all", new { })).GetBoolean());
         var stored = await client.GetJson(Api + "duty-info-occupational?Filter=" + t);
         var contacter = Items(stored).ToDictionary(i => i.GetProperty("dutyInfoOccupationalNumber").GetString(), i => i.GetProperty("contacterId").ToString());
@@ -407,6 +432,11 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(new[] { "重大", "一般" }, answer.Select(i => i.GetProperty("hazardLevel").GetString()));
         Assert.Equal(new[] { ids[0], "" }, answer.Select(i => i.GetProperty("contacterId").ToString()));
         Assert.All(answer, i => Assert.NotEqual(Guid.Empty.ToString(), Id(i)));
+        var loose = Items(await client.Upload(Api + "duty-info-record/import-data-from-upload-txt", $"DutyInfoRecordNumber\tSupervisionNumber\tHazardNumber\tContacterName\n{t}3\tJD{t}\tH9\t王{t}\n")).Single();
+        Assert.Equal((t + "3", JsonValueKind.Null), (loose.GetProperty("dutyInfoRecordNumber").GetString(), loose.GetProperty("hazardId").ValueKind));
+        var anonymous = _host.Client(null);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync(Api + "duty-info-record/import-data-from-upload-txt", new MultipartFormDataContent { { new StringContent(file), "input", "upload.txt" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsync(Api + "duty-info-record/refresh-all", null)).StatusCode);
 
         var majorRows = await client.GetJson(Api + "duty-info-record/table?Filter=" + t + "&" + Select(new { HazardLevel = "重大", PenaltyStatus = "未处罚" }));
         Assert.Equal(new[] { t + "1" }, Values(majorRows, "dutyInfoRecordNumber"));
@@ -439,7 +469,12 @@ public class CompanyTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(id1, Id(await client.GetJson($"{url}/{id1}")));
 
         await client.PutJson(url + "/list", new { dtos = new[] { new Dictionary<string, object> { ["id"] = id1, ["contacterName"] = "A1" + t } }, props = new[] { "ContacterName" }, flagGuid = true });
-        await client.PutJson(url + "/list", new { dtos = new[] { new Dictionary<string, object> { [number] = t + "2", ["contacterName"] = "B1" + t } }, props = new[] { "ContacterName" } });
+        await client.PutJson(url + "/list", new { dtos = new[] { new Dictionary<string, object> { [number] = t + "2", ["contacterName"] = "B1" + t } }, props = new[] { "ContacterName", "Id" } });
+        var anonymous = _host.Client(null);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync($"{url}?Filter={t}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PostAsJsonAsync(url + "/list", new[] { new Dictionary<string, object> { [number] = t + "3" } })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.PutAsJsonAsync(url + "/list", new { dtos = new[] { new { id = id1, contacterName = "X" } }, props = new[] { "ContacterName" }, flagGuid = true })).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.SendAsync(new HttpRequestMessage(HttpMethod.Delete, url + "/list") { Content = JsonContent.Create(new[] { new { id = id1 } }) })).StatusCode);
         var page = await client.GetJson($"{url}?Filter={t}");
         Assert.Equal(new[] { "A1" + t, "B1" + t }, Values(page, "contacterName").OrderBy(n => n));
         await client.PutJson(url + "/list", new { dtos = new[] { new Dictionary<string, object> { ["id"] = id2, [number] = t + "2x", ["contacterName"] = "B2" + t } } });

@@ -49,6 +49,7 @@ namespace Sylavex.WaterSupervision.DutyInfoWorks
         /// <returns></returns>
         public override async Task<PagedResultDto<DutyInfoWorkDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync();
             IQueryable<DutyInfoWork> query = await _repository.GetQueryableAsync();
             query = await _commonAppService.FilterByCascadeIds(query, flagCascadeId);
             query = FilterByInputFilter(query, input.Filter);
@@ -108,6 +109,7 @@ namespace Sylavex.WaterSupervision.DutyInfoWorks
         #endregion
         public async Task<PagedResultDto<DutyInfoWorkDto>> PostList(List<CreateUpdateDutyInfoWorkDto> input)
         {
+            await CheckCreatePolicyAsync();
             var items = ObjectMapper.Map<List<CreateUpdateDutyInfoWorkDto>, List<DutyInfoWork>>(input);
             await _repository.InsertManyAsync(items);
             var itemDtos = ObjectMapper.Map<List<DutyInfoWork>, List<DutyInfoWorkDto>>(items);
@@ -127,6 +129,7 @@ namespace Sylavex.WaterSupervision.DutyInfoWorks
         }
         public async Task<PagedResultDto<DutyInfoWorkDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync();
             var changeProps= input.Props;
             var dtos = input.Dtos;
             IQueryable<DutyInfoWork> query = await _repository.GetQueryableAsync();
@@ -152,7 +155,7 @@ namespace Sylavex.WaterSupervision.DutyInfoWorks
                             // 获取Dto属性的信息对象
                             var dtopropinfo = dtotype.GetProperty(prop);
                             // 检查属性是否存在
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateDutyInfoWorkDto).GetProperty(prop) != null)
                             {
                                 // 获取属性的值
                                 var value = dtopropinfo.GetValue(item);
@@ -181,6 +184,7 @@ namespace Sylavex.WaterSupervision.DutyInfoWorks
         }
         public async Task<bool> DeleteList(List<DutyInfoWorkDto> input)
         {
+            await CheckDeletePolicyAsync();
             var items = ObjectMapper.Map<List<DutyInfoWorkDto>, List<DutyInfoWork>>(input);
             await _repository.DeleteManyAsync(items);
             return true;

@@ -177,7 +177,7 @@ public class CompanyAppService : CrudAppService<
                     .Where(x => x.Count > 1);
         if (findDuplicate.Count() == 0)
         {
-            findDuplicate = queryCompany.GroupBy(x => new { x.CompanyNameShort })
+            findDuplicate = queryCompany.Where(x => !string.IsNullOrEmpty(x.CompanyNameShort)).GroupBy(x => new { x.CompanyNameShort })
                     .Select(g => new { Name = g.Key.CompanyNameShort, Count = g.Count(), Items = g.ToList() })
                     .Where(x => x.Count > 1);
         }
@@ -185,38 +185,39 @@ public class CompanyAppService : CrudAppService<
         foreach (var duplicate in findDuplicate)
         {
             var item = duplicate.Items.OrderBy(x => x.CreationTime).FirstOrDefault();
-            var merged = duplicate.Items.OrderByDescending(x => x.CreationTime).FirstOrDefault();
+            var merged = duplicate.Items.Where(x => x.Id != item?.Id).ToList();
+            var mergedIds = merged.Select(x => (Guid?)x.Id).ToList();
 
-            if (item == null || merged == null)
+            if (item == null || merged.Count == 0)
                 return false;
             else
             {
                 // 统一Project中的CompanyID
-                var projectOwner = queryProjectOwner.Where(x => x.OwnerCompanyID == merged.Id);
+                var projectOwner = queryProjectOwner.Where(x => mergedIds.Contains(x.OwnerCompanyID));
                 foreach (var p in projectOwner)
                     p.OwnerCompanyID = item.Id;
                 await _projectRepository.UpdateManyAsync(projectOwner).ConfigureAwait(false);
 
-                var sectionAgent = queryProjectAgent.Where(x => x.AgentCompanyID == merged.Id);
+                var sectionAgent = queryProjectAgent.Where(x => mergedIds.Contains(x.AgentCompanyID));
                 foreach (var section in sectionAgent)
                     section.AgentCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionAgent).ConfigureAwait(false);
-                var sectionBuild = queryProjectAgent.Where(x => x.BuildCompanyID == merged.Id);
+                var sectionBuild = queryProjectAgent.Where(x => mergedIds.Contains(x.BuildCompanyID));
                 foreach (var section in sectionBuild)
                     section.BuildCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionBuild).ConfigureAwait(false);
-                var sectionInspect = queryProjectAgent.Where(x => x.InspectCompanyID == merged.Id);
+                var sectionInspect = queryProjectAgent.Where(x => mergedIds.Contains(x.InspectCompanyID));
                 foreach (var section in sectionInspect)
                     section.InspectCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionInspect).ConfigureAwait(false);
 
-                var sectionOwner = queryProjectAgent.Where(x => x.OwnerCompanyID == merged.Id);
+                var sectionOwner = queryProjectAgent.Where(x => mergedIds.Contains(x.OwnerCompanyID));
                 foreach (var section in sectionOwner)
                     section.OwnerCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionOwner).ConfigureAwait(false);
 
 
-                await _companyRepository.DeleteAsync(merged).ConfigureAwait(false);
+                await _companyRepository.DeleteManyAsync(merged).ConfigureAwait(false);
             }
 
         }
@@ -290,6 +291,7 @@ public class CompanyAppService : CrudAppService<
                         var dtopropinfo = dtotype.GetProperty(prop);
 
                         if (propinfo != null && dtopropinfo != null
+                            && typeof(CreateUpdateCompanyDto).GetProperty(prop) != null
                             && propinfo.GetSetMethod() != null
                             && dtopropinfo.GetGetMethod() != null
                             && propinfo.PropertyType.IsAssignableFrom(dtopropinfo.PropertyType))

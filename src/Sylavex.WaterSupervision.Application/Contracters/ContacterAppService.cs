@@ -244,13 +244,15 @@ namespace Sylavex.WaterSupervision.Contacters
 
         public async Task<bool> MergeContacter(ContacterDto dto, ContacterDto mergedDto)
         {
+            await CheckUpdatePolicyAsync();
+            await CheckDeletePolicyAsync();
             //合并在任务分配、项目相关设置以及分区间相关设置
             var sectionQuery = await _sectionRepository.GetQueryableAsync();
             var projectQuery = await _projectRepository.GetQueryableAsync();
             var contacterQuery = await _contacterRepository.GetQueryableAsync();
             var item = contacterQuery.FirstOrDefault(x => x.Id == dto.Id);
             var merged = contacterQuery.FirstOrDefault(x => x.Id == mergedDto.Id);
-            if (item == null || merged == null) return false;
+            if (item == null || merged == null || item.Id == merged.Id) return false;
 
             var projects = projectQuery.Where(x => x.OwnerContacterID == merged.Id);
             foreach (var project in projects)
@@ -289,6 +291,8 @@ namespace Sylavex.WaterSupervision.Contacters
 
         public async Task<bool> MergeContacterAll()
         {
+            await CheckUpdatePolicyAsync();
+            await CheckDeletePolicyAsync();
             var sectionQuery = await _sectionRepository.GetQueryableAsync();
             var projectQuery = await _projectRepository.GetQueryableAsync();
             var contacterQuery = await _contacterRepository.GetQueryableAsync();
@@ -305,41 +309,41 @@ namespace Sylavex.WaterSupervision.Contacters
             foreach (var item in result)
             {
                 var dto = item.Items.OrderBy(x => x.CreationTime).FirstOrDefault();
-                var mergedDto = item.Items.OrderByDescending(x => x.CreationTime).FirstOrDefault();
-                if (dto == null || mergedDto == null) return false;
-                var merged = mergedDto;
-                var projects = projectQuery.Where(x => x.OwnerContacterID == merged.Id);
+                var mergedDtos = item.Items.Where(x => x.Id != dto?.Id).ToList();
+                if (dto == null || mergedDtos.Count == 0) return false;
+                var mergedIds = mergedDtos.Select(x => (Guid?)x.Id).ToList();
+                var projects = projectQuery.Where(x => mergedIds.Contains(x.OwnerContacterID));
                 foreach (var project in projects)
                 {
                     project.OwnerContacterID = dto.Id;
                 }
                 await _projectRepository.UpdateManyAsync(projects);
 
-                var sections = sectionQuery.Where(x => x.AgentContacterID == merged.Id);
+                var sections = sectionQuery.Where(x => mergedIds.Contains(x.AgentContacterID));
                 foreach (var section in sections)
                 {
                     section.AgentContacterID = dto.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
-                sections = sectionQuery.Where(x => x.BuildContacterID == merged.Id);
+                sections = sectionQuery.Where(x => mergedIds.Contains(x.BuildContacterID));
                 foreach (var section in sections)
                 {
                     section.BuildContacterID = dto.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
-                sections = sectionQuery.Where(x => x.InspectContacterID == merged.Id);
+                sections = sectionQuery.Where(x => mergedIds.Contains(x.InspectContacterID));
                 foreach (var section in sections)
                 {
                     section.InspectContacterID = dto.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
-                sections = sectionQuery.Where(x => x.OwnerContacterID == merged.Id);
+                sections = sectionQuery.Where(x => mergedIds.Contains(x.OwnerContacterID));
                 foreach (var section in sections)
                 {
                     section.OwnerContacterID = dto.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
-                await _contacterRepository.DeleteAsync(merged);
+                await _contacterRepository.DeleteManyAsync(mergedDtos);
             }
 
             return true;
@@ -348,6 +352,7 @@ namespace Sylavex.WaterSupervision.Contacters
 
         public async Task<PagedResultDto<ContacterDto>> PostList(List<CreateUpdateContacterDto> input)
         {
+            await CheckCreatePolicyAsync();
             var items = ObjectMapper.Map<List<CreateUpdateContacterDto>, List<Contacter>>(input);
             await _repository.InsertManyAsync(items);
 
@@ -363,6 +368,7 @@ namespace Sylavex.WaterSupervision.Contacters
         }
         public async Task<PagedResultDto<ContacterDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync();
             var changeProps = input.Props;
             var dtos = input.Dtos;
             var changeList = new List<Contacter>();
@@ -386,7 +392,7 @@ namespace Sylavex.WaterSupervision.Contacters
                         {
                             var propinfo = type.GetProperty(prop);
                             var dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateContacterDto).GetProperty(prop) != null)
                             {
                                 var value = dtopropinfo.GetValue(item);
                                 propinfo.SetValue(select, value);
@@ -414,6 +420,7 @@ namespace Sylavex.WaterSupervision.Contacters
 
         public async Task<bool> DeleteList(List<ContacterDto> input)
         {
+            await CheckDeletePolicyAsync();
             var items = ObjectMapper.Map<List<ContacterDto>, List<Contacter>>(input);
             await _repository.DeleteManyAsync(items);
             return true;

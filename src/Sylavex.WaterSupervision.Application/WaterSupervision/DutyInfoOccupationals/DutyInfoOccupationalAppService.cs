@@ -46,6 +46,7 @@ namespace Sylavex.WaterSupervision.DutyInfoOccupationals
 
         public async override Task<PagedResultDto<DutyInfoOccupationalDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync().ConfigureAwait(false);
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             //can check filters
             query = await _commonAppService.FilterByCascadeIds(query, flagCascadeId).ConfigureAwait(false);
@@ -101,6 +102,7 @@ namespace Sylavex.WaterSupervision.DutyInfoOccupationals
         }
         public async Task<PagedResultDto<DutyInfoOccupationalDto>> PostList(List<CreateUpdateDutyInfoOccupationalDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<CreateUpdateDutyInfoOccupationalDto>, List<DutyInfoOccupational>>(input);
             await _repository.InsertManyAsync(items, autoSave: false).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<DutyInfoOccupational>, List<DutyInfoOccupationalDto>>(items);
@@ -114,6 +116,7 @@ namespace Sylavex.WaterSupervision.DutyInfoOccupationals
         }
         public async Task<PagedResultDto<DutyInfoOccupationalDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var changeProps = input.Props;
             var dtos = input.Dtos;
             IQueryable<DutyInfoOccupational> query = await _repository.GetQueryableAsync().ConfigureAwait(false);
@@ -137,7 +140,7 @@ namespace Sylavex.WaterSupervision.DutyInfoOccupationals
                         {
                             PropertyInfo propinfo = type.GetProperty(prop);
                             PropertyInfo dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateDutyInfoOccupationalDto).GetProperty(prop) != null)
                             {
                                 var value = dtopropinfo.GetValue(item);
                                 propinfo.SetValue(select, value);
@@ -164,12 +167,14 @@ namespace Sylavex.WaterSupervision.DutyInfoOccupationals
         }
         public async Task<bool> DeleteList(List<DutyInfoOccupationalDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<DutyInfoOccupationalDto>, List<DutyInfoOccupational>>(input);
             await _repository.DeleteManyAsync(items, autoSave: false).ConfigureAwait(false);
             return true;
         }
         public async Task<bool> RefreshAllAsync()
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             var contacterQuery = await _contacterRepository.GetQueryableAsync().ConfigureAwait(false);
             var dutys = query.Where(x => x.ContacterId == null).ToList();

@@ -59,6 +59,8 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public override async Task<PagedResultDto<DutyInfoProfessionalDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync().ConfigureAwait(false);
+
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
 
             // 级联过滤
@@ -119,6 +121,8 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<PagedResultDto<DutyInfoProfessionalDto>> PostList(List<CreateUpdateDutyInfoProfessionalDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
+
             var items = ObjectMapper.Map<List<CreateUpdateDutyInfoProfessionalDto>, List<DutyInfoProfessional>>(input);
 
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
@@ -132,6 +136,8 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<PagedResultDto<DutyInfoProfessionalDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
+
             var changeProps = input.Props;
             var dtos = input.Dtos;
 
@@ -159,7 +165,7 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
                         {
                             var propinfo = type.GetProperty(prop);
                             var dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateDutyInfoProfessionalDto).GetProperty(prop) != null)
                             {
                                 var value = dtopropinfo.GetValue(item);
                                 propinfo.SetValue(select, value);
@@ -192,6 +198,8 @@ namespace Sylavex.WaterSupervision.DutyInfoProfessionals
 
         public async Task<bool> DeleteList(List<DutyInfoProfessionalDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
+
             var items = ObjectMapper.Map<List<DutyInfoProfessionalDto>, List<DutyInfoProfessional>>(input);
 
             await _repository.DeleteManyAsync(items).ConfigureAwait(false);

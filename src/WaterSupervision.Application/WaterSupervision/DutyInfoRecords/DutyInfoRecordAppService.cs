@@ -57,6 +57,7 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
         }
         public override async Task<PagedResultDto<DutyInfoRecordDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync().ConfigureAwait(false);
             IQueryable<DutyInfoRecord> query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             query = await _commonAppService.FilterByCascadeIds(query, flagCascadeId).ConfigureAwait(false);
             query = FilterByInputFilter(query, input.Filter);
@@ -123,6 +124,7 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
 
         public async Task<PagedResultDto<DutyInfoRecordDto>> PostList(List<CreateUpdateDutyInfoRecordDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<CreateUpdateDutyInfoRecordDto>, List<DutyInfoRecord>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
 
@@ -137,9 +139,10 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
         }
         public async Task<PagedResultDto<DutyInfoRecordDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var changeProps = input.Props;
             var dtos = input.Dtos;
-            IQueryable<DutyInfoRecord> query = await _repository.GetQueryableAsync().ConfigureAwait(false);
+            IQueryable<DutyInfoRecord> query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
             var changeList = new List<DutyInfoRecord>();
             if (changeProps != null)
             {
@@ -159,7 +162,7 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
                         {
                             PropertyInfo propinfo = type.GetProperty(prop);
                             PropertyInfo dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateDutyInfoRecordDto).GetProperty(prop) != null)
                             {
                                 var value = dtopropinfo.GetValue(item);
                                 propinfo.SetValue(select, value);
@@ -192,12 +195,15 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
         /// <returns></returns>
         public async Task<bool> DeleteList(List<DutyInfoRecordDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<DutyInfoRecordDto>, List<DutyInfoRecord>>(input);
-            await _repository.DeleteManyAsync(items).ConfigureAwait(false);
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
+            await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList()).ConfigureAwait(false);
             return true;
         }
         public async Task<PagedResultDto<DutyInfoRecordDto>> ImportDataFromUploadTxt(IFormFile input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
 
             var importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, "WaterSupervision", "DutyInfoRecord").OfType<CreateUpdateDutyInfoRecordDto>().ToList();
             var importListCheck = new List<CreateUpdateDutyInfoRecordDto>();
@@ -221,9 +227,9 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
                 foreach (var dto in importListCheck)
                 {
                     var hazard = hazardList.FirstOrDefault(x => x.SupervisionNumber == dto.SupervisionNumber && x.HazardNumber == dto.HazardNumber);
-                    dto.HazardId = hazard.Id;
-                    dto.HazardLevel = hazard.HazardLevel;
-                    dto.HazardType = hazard.HazardType;
+                    dto.HazardId = hazard?.Id;
+                    dto.HazardLevel = hazard?.HazardLevel;
+                    dto.HazardType = hazard?.HazardType;
                     var contacter = contacterList.Where(x => x.ContacterName == dto.ContacterName);
                     if (contacter.Count() == 1)
                         dto.ContacterId = contacter.FirstOrDefault().Id;
@@ -239,6 +245,7 @@ namespace Sylavex.WaterSupervision.DutyInfoRecords
 
         public async Task<bool> RefreshAllAsync()
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             IQueryable<DutyInfoRecord> query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             IQueryable<Supervision> supervisionQuery = await _supervisionRepository.GetQueryableAsync().ConfigureAwait(false);
             IQueryable<Hazard> hazardQuery = await _hazardRepository.GetQueryableAsync().ConfigureAwait(false);

@@ -60,6 +60,16 @@ namespace Sylavex.WaterSupervision.Experts
 			SelectTypesDto selectTypesDto = new SelectTypesDto();
 			if (!string.IsNullOrWhiteSpace(input.SelectTypes))
 				selectTypesDto = JsonSerializer.Deserialize<SelectTypesDto>(input.SelectTypes);
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterName))
+				query = query.Where(x => x.ContacterName.Contains(selectTypesDto.ContacterName));
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterMob))
+				query = query.Where(x => x.ContacterMob == selectTypesDto.ContacterMob);
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterType))
+				query = query.Where(x => x.ContacterType == selectTypesDto.ContacterType);
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.Field))
+				query = query.Where(x => x.Field.Contains(selectTypesDto.Field));
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.CompanyNameShort))
+				query = query.Where(x => x.CompanyNameShort.Contains(selectTypesDto.CompanyNameShort));
 			var totalCount = query.Count();
 			var items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
 			var itemDtos = ObjectMapper.Map<List<Expert>, List<ExpertDto>>(items);
@@ -111,6 +121,7 @@ namespace Sylavex.WaterSupervision.Experts
 		/// <returns>不分页</returns>
 		public async Task<PagedResultDto<ExpertDto>> PostList(List<CreateUpdateExpertDto> input)
 		{
+			await CheckCreatePolicyAsync().ConfigureAwait(false);
 			var items = ObjectMapper.Map<List<CreateUpdateExpertDto>, List<Expert>>(input);
 			await _repository.InsertManyAsync(items).ConfigureAwait(false);
 			var itemDtos = ObjectMapper.Map<List<Expert>, List<ExpertDto>>(items);
@@ -123,6 +134,7 @@ namespace Sylavex.WaterSupervision.Experts
 		/// <returns></returns>
 		public async Task<PagedResultDto<ExpertDto>> PutList(PutListDto input)
 		{
+			await CheckUpdatePolicyAsync().ConfigureAwait(false);
 			var changeProps = input.Props;
 			var dtos = input.Dtos;
 			var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
@@ -145,7 +157,7 @@ namespace Sylavex.WaterSupervision.Experts
 						{
 							System.Reflection.PropertyInfo propinfo = type.GetProperty(prop);
 							System.Reflection.PropertyInfo dtopropinfo = dtotype.GetProperty(prop);
-							if (propinfo != null && dtopropinfo != null)
+							if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateExpertDto).GetProperty(prop) != null)
 							{
 								var value = dtopropinfo.GetValue(item);
 								propinfo.SetValue(select, value);
@@ -183,6 +195,7 @@ namespace Sylavex.WaterSupervision.Experts
 		/// <returns></returns>
 		public async Task<bool> DeleteList(List<ExpertDto> input)
 		{
+			await CheckDeletePolicyAsync().ConfigureAwait(false);
 			var items = ObjectMapper.Map<List<ExpertDto>, List<Expert>>(input);
 			await _repository.DeleteManyAsync(items).ConfigureAwait(false);
 			return true;
