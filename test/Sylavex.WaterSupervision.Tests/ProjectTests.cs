@@ -136,6 +136,20 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal("宝安建设单位", row.GetProperty("projectBuildUnit").GetString());
         Assert.Equal("-", row.GetProperty("trusteeshipInformation").GetString());
         Assert.Equal(0, (await _client.GetJson($"{Api}/project-table?District=4401")).GetProperty("totalCount").GetInt32());
+
+        var other = await Create("PT002", "旧表工程二");
+        var second = await Create("PT003", "旧表工程三");
+        Db(db =>
+        {
+            foreach (var p in db.Projects.Where(x => x.Id == other || x.Id == second)) { p.ProjectStatusCode = "施工中"; p.Address = "宝安大道2号"; p.StartDate = new DateTime(2025, 3, 1); }
+            db.Projects.Single(x => x.Id == second).DistrictCode = "440306";
+            db.Projects.Single(x => x.Id == id).StartDate = new DateTime(2024, 1, 1);
+        });
+        var page = await _client.GetJson($"{Api}/project-table?District=4403&MaxResultCount=2");
+        Assert.Equal(2, page.GetProperty("totalCount").GetInt32());
+        Assert.Equal("宝安区宝安大道2号", page.GetProperty("items").EnumerateArray().Single(x => x.GetProperty("projectNumber").GetString() == "PT003").GetProperty("projectDistrict").GetString());
+        Assert.Equal(2, (await _client.GetJson($"{Api}/project-table?District=4403&MaxResultCount=1")).GetProperty("totalCount").GetInt32());
+        Assert.Equal(new[] { "PT003" }, Numbers(await _client.GetJson($"{Api}/project-table?District=4403&StartDate=2025-01-01")));
     }
 
     [Fact]
@@ -166,6 +180,10 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         Assert.True(consult.GetProperty("header").GetArrayLength() > 0);
         Assert.Equal(1, Int(Row(consult.GetProperty("content"), "市工务署"), "projectSumWater"));
         Assert.Equal(1, Int(Row(consult.GetProperty("content"), "全市"), "projectSumBuilding"));
+
+        var past = "?startDate=2000-01-01&endDate=2001-01-01"; // before any project was made
+        Assert.Equal(0, Int(Row((await _client.GetJson($"{Api}/classifications{past}")).GetProperty("items"), "全市"), "projectSum"));
+        Assert.Equal(0, Int(Row((await (await _client.PostAsync($"{Api}/consult-statistics{past}", null)).ReadJson()).GetProperty("content"), "全市"), "projectSum"));
     }
 
     [Fact]
@@ -174,6 +192,7 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         await Create("YR001", "年报一", "市", "在建", "某业主", "市质监站", "年报中标甲");
         await Create("YR002", "年报二", "福田", "已完工", "某业主", "区住建部门", "年报中标甲");
         await Create("YR003", "年报三", "市", "在建", "主城区", "市质监站");
+        await Create("YR004", "年报四", "福田", "已完工", "区住建部门", "区住建部门", "年报中标乙");
         var year = (await _client.GetJson($"{Api}/year-report")).GetProperty("result");
         var row = Row(year, "年报中标甲");
         Assert.Equal(2, Int(row, "projectSum"));
@@ -183,6 +202,7 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
 
         var season = (await _client.GetJson($"{Api}/season-report")).GetProperty("result");
         Assert.Equal(2, Int(Row(season, "年报中标甲"), "projectSum"));
+        Assert.Equal((1, 1, 1), (Int(Row(year, "年报中标乙"), "projectSumComplete"), Int(Row(season, "年报中标乙"), "projectSum"), Int(Row(season, "年报中标乙"), "projectSumCompleteWater")));
         var summary = await (await _client.PostAsync($"{Api}/summary", null)).ReadJson();
         Assert.Equal(2, Int(Row(summary.GetProperty("dateReport2").GetProperty("result"), "年报中标甲"), "projectSum"));
         var report = await _client.GetJson($"{Api}/report");
@@ -213,6 +233,16 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         });
         Assert.Equal(1, put.GetProperty("items")[0].GetProperty("projectTimeType").GetInt32());
         Assert.Equal(1, put.GetProperty("totalCount").GetInt32());
+        DateTime Created() => _host.Service(sp => sp.GetRequiredService<WaterSupervisionDbContext>().Projects.Single(x => x.Id == ids[0]).CreationTime);
+        var created = Created();
+        var typed = (await _client.PutJson($"{Api}/list", new
+        {
+            putData = new[] { new { guid = ids[0], typeString = "DateProjectApproval", objStr = "2024-05-01" }, new { guid = ids[0], typeString = "OwnerCompanyID", objStr = ids[1].ToString() },
+                new { guid = ids[0], typeString = "CreationTime", objStr = "2000-01-01" } }
+        })).GetProperty("items");
+        Assert.StartsWith("2024-05-01", typed[0].GetProperty("dateProjectApproval").GetString());
+        Assert.Equal(ids[1], typed[1].GetProperty("ownerCompanyID").GetGuid());
+        Assert.Equal(created, Created());
 
         var delete = new HttpRequestMessage(HttpMethod.Delete, $"{Api}/list") { Content = JsonContent.Create(new[] { new { id = ids[1] } }) };
         Assert.True((await (await _client.SendAsync(delete)).ReadJson()).GetBoolean());
@@ -224,6 +254,7 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
     {
         var text = "ProjectNumber\tProjectName\tSectionStatus\nIM001\t导入一\t在建\nIM002\t导入一\t在建\n";
         Assert.Equal(2, (await _client.Upload($"{Api}/import-data", text)).GetProperty("totalCount").GetInt32());
+        text += "IM003\t导入二\t在建\n"; // 导入一 is stored now
         Assert.Equal(1, (await _client.Upload($"{Api}/import-data-from-upload-txt", text)).GetProperty("totalCount").GetInt32());
         Assert.Equal(3, (await _client.GetJson($"{Api}/async2?Filter=IM00")).GetProperty("totalCount").GetInt32());
     }
@@ -245,6 +276,10 @@ public class ProjectTests : IClassFixture<WaterSupervisionHost>
         });
         Assert.True((await _client.PostJson($"{Api}/input", new[] { new { id } })).GetBoolean());
         Assert.Equal(0, (await _client.GetJson($"{Api}/async2?Filter=IN001")).GetProperty("totalCount").GetInt32());
+        var kept = await Create("IN002", "单位工程二");
+        Db(db => { var p = db.Projects.Single(x => x.Id == kept); p.OwnerCompanyInformation = "本单位"; p.OwnerCompanyID = unit; });
+        Assert.True((await _client.PostJson($"{Api}/input", new[] { new { id = kept, projectNumber = "IN002", projectName = "单位工程二", remarks = "已导入" } })).GetBoolean());
+        Assert.Equal("已导入", (await _client.GetJson($"{Api}/async2?Filter=IN002")).GetProperty("items")[0].GetProperty("remarks").GetString());
     }
 
     [Fact]

@@ -83,7 +83,7 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
         }
        List< ReportProjectDto> reportDtos = new List<ReportProjectDto>();
         var report = new ReportProjectDto();
-        var items = await _repository.GetListAsync();
+        var items = await _repository.GetListAsync(x => x.CreationTime >= startDate && x.CreationTime <= endDate);
         var itemDtos = ObjectMapper.Map<List<Project>, List<ProjectDto>>(items);
         foreach (var project in itemDtos)
         {

@@ -37,7 +37,7 @@ namespace Sylavex.WaterSupervision.Projects
             List<Project> projectDatas;
             ReportProjectDto report = new ReportProjectDto();
             List<ReportProjectDto> listReport = new List<ReportProjectDto>();
-            projectDatas = await _repository.GetListAsync();
+            projectDatas = await _repository.GetListAsync(x => x.CreationTime >= startDate && x.CreationTime <= endDate);
             var projectDto = ObjectMapper.Map<List<Project>, List<ProjectDto>>(projectDatas);
             foreach (var item in projectDto)
             {
@@ -171,9 +171,8 @@ namespace Sylavex.WaterSupervision.Projects
                         card.OwnerCompanyInformation.Contains(input.Filter ?? "") ||
                         card.PrincipalInformation.Contains(input.Filter ?? "")
                     )
-                .WhereIf(!input.StartDate.IsNullOrWhiteSpace(), card => card.StartDate < DateTime.Now.AddDays(-1))
-                .WhereIf(!input.EndDate.IsNullOrWhiteSpace(), card => card.EndDate < DateTime.Now.AddDays(-1))
-                .PageBy(input);
+                .WhereIf(!input.StartDate.IsNullOrWhiteSpace(), card => card.StartDate >= DateTime.Parse(input.StartDate))
+                .WhereIf(!input.EndDate.IsNullOrWhiteSpace(), card => card.EndDate <= DateTime.Parse(input.EndDate));
 
             #region 项目地区,建设单位
 
@@ -187,15 +186,16 @@ namespace Sylavex.WaterSupervision.Projects
 
             #endregion
 
+            var totalCount = queryableSelect2.Select(a => a.t1).Distinct().Count();
             var items = ObjectMapper.Map<List<Project>, List<ProjectTableDto>>
-                (queryableSelect2.Select(a => a.t1).Distinct().ToList());
+                (queryableSelect2.Select(a => a.t1).Distinct().PageBy(input).ToList());
             foreach (var item in items)
             {
                 //项目地区
                 if (queryableSelect2.Select(a => a.t3).Distinct().Where(a => a.Code == item.DistrictCode).Any())
                 {
                     item.ProjectDistrict = queryableSelect2.Select(a => a.t3).Distinct().Where(a => a.Code == item.DistrictCode).FirstOrDefault().Name
-                        + queryableSelect2.Select(a => a.t1).Distinct().Where(a => a.DistrictCode == item.DistrictCode).FirstOrDefault().Address;
+                        + queryableSelect2.Select(a => a.t1).Distinct().Where(a => a.Id == item.Id).FirstOrDefault().Address;
                 }
                 //建设单位
                 if (queryableSelect2.Select(a => a.t2).Where(a => a.ProjectId == item.Id).Any())
@@ -210,7 +210,7 @@ namespace Sylavex.WaterSupervision.Projects
                 item.TrusteeshipInformation = item.TrusteeshipInformation == null ? "-" : item.TrusteeshipInformation;
             }
             return new PagedResultDto<ProjectTableDto>(
-                items.Count,
+                totalCount,
                 items
             );
         }

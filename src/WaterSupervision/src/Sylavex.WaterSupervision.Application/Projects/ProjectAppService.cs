@@ -108,12 +108,12 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
             {
                 Type dtoType = dtoPropertyInfo.PropertyType;
 
-                // 转换值的类型
-                convertedValue = Convert.ChangeType(objStr, dtoType);
+                // 转换值的类型（可空、Guid、枚举等由其类型转换器处理）
+                convertedValue = dtoType == typeof(string) ? objStr : System.ComponentModel.TypeDescriptor.GetConverter(dtoType).ConvertFromString(objStr);
             }
 
             dtoPropertyInfo?.SetValue(dto, convertedValue);
-            entityPropertyInfo?.SetValue(entity, convertedValue);
+            if (dtoPropertyInfo != null) entityPropertyInfo?.SetValue(entity, convertedValue); // 只改更新输入所含的字段
 
             await _repository.UpdateAsync(entity);
             trueList.Add(ObjectMapper.Map<CreateUpdateProjectDto, ProjectDto>(dto));

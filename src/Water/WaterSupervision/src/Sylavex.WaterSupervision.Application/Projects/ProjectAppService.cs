@@ -36,6 +36,8 @@ public partial class ProjectAppService : CrudAppService<Project,
             await AuthorityConstraintValidate(item);
         }
         await _repository.DeleteManyAsync(list);
+        //再导入
+        await _repository.InsertManyAsync(ObjectMapper.Map<List<ProjectDto>, List<Project>>(input));
         return true;
     }
 
@@ -143,8 +145,7 @@ public partial class ProjectAppService : CrudAppService<Project,
             {
                 continue;
             }
-            list.RemoveAll(x => x.CompanyName == dict.Key && (x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市"));
-            var sumReport = new ReportProjectDto();
+            var sumReport = new ReportProjectDto() { CompanyName = dict.Key };
             //全部
             sumReport.ProjectSumBuilding = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumBuilding);
             sumReport.ProjectSumStop = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumStop);
@@ -161,7 +162,8 @@ public partial class ProjectAppService : CrudAppService<Project,
 
             sumReport.ProjectSum = sumReport.ProjectSumBuilding + sumReport.ProjectSumStop + sumReport.ProjectSumComplete + sumReport.ProjectSumAcceptance;
 
-            list.Add(sumReport);
+            list.RemoveAll(x => x.CompanyName == dict.Key && (x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市"));
+            if (sumReport.ProjectSum > 0) list.Add(sumReport);
         }
 
         var nine1 = list.FirstOrDefault(x => x.CompanyName == "主城区");
@@ -275,8 +277,7 @@ public partial class ProjectAppService : CrudAppService<Project,
             {
                 continue;
             }
-            list.RemoveAll(x => x.CompanyName == dict.Key && (x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市"));
-            var sumReport = new ReportProjectDto();
+            var sumReport = new ReportProjectDto() { CompanyName = dict.Key };
             //全部
             sumReport.ProjectSumBuilding = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumBuilding);
             sumReport.ProjectSumStop = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumStop);
@@ -298,7 +299,8 @@ public partial class ProjectAppService : CrudAppService<Project,
             sumReport.ProjectSumCompleteWater = list.Where(x => x.CompanyName == dict.Key && x.ProjectInformationNotGivenText == "区住建部门").Sum(x => x.ProjectSumCompleteWater);
 
 
-            list.Add(sumReport);
+            list.RemoveAll(x => x.CompanyName == dict.Key && (x.ProjectInformationNotGivenText == "区住建部门" || x.ProjectInformationNotGivenText == "主城区" || x.ProjectInformationNotGivenText == "区（市）管理处" || x.ProjectInformationNotGivenText == "市"));
+            if (sumReport.ProjectSum > 0) list.Add(sumReport);
         }
 
         var nine1 = list.FirstOrDefault(x => x.CompanyName == "主城区");

@@ -44,7 +44,7 @@ namespace Sylavex.WaterSupervision.Projects
                 foreach (var item in importList)
                 {
                     var result = itemDtos.Where(x => x.ProjectName == item.ProjectName);
-                    if (result.Count() == 0) itemDtos.Add(item);
+                    if (result.Count() == 0 && !items.Any(x => x.ProjectName == item.ProjectName)) itemDtos.Add(item);
                 }
                 items = ObjectMapper.Map<List<CreateUpdateProjectDto>, List<Project>>(itemDtos);
                 //导入数据基础信息
