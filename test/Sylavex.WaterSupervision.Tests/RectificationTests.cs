@@ -80,6 +80,7 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(1, page.GetProperty("totalCount").GetInt32());
         Assert.Equal(wanted, Text(Items(page)[0], field));
         Assert.True((await _client.GetJson(Api + service)).GetProperty("totalCount").GetInt32() >= 2);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await _host.Client(null).GetAsync(Api + service + query)).StatusCode);
         if (!selectAndTable) return;
         foreach (var form in new[] { "/select", "/table" })
         {
@@ -102,6 +103,14 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(3, posted.Length);
         var ids = posted.Select(x => Text(x, "id")).ToArray();
 
+        // An unsigned caller gets 401 and changes nothing: the lines below find the rows as posted.
+        var anonymous = _host.Client(null);
+        foreach (var (method, body) in new (HttpMethod, object)[] {
+            (HttpMethod.Post, new[] { new Dictionary<string, object> { [number] = Unique("P") } }),
+            (HttpMethod.Put, new { dtos = new[] { new Dictionary<string, object> { ["id"] = ids[1], [number] = "x" } }, props = new[] { Pascal(number) }, flagGuid = true }),
+            (HttpMethod.Delete, ids.Select(id => new { id })) })
+            Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.SendAsync(new HttpRequestMessage(method, Api + service + "/list") { Content = HttpExtensions.JsonContent(body) })).StatusCode);
+
         // Props by Id, Props by number (the class's key), and the whole Dto by Id.
         await _client.PutJson(Api + service + "/list", new { dtos = new[] { new Dictionary<string, object> { ["id"] = ids[0], [number] = a + "x" } }, props = new[] { Pascal(number) }, flagGuid = true });
         var byNumber = await _client.PutJson(Api + service + "/list", new { dtos = new[] { new Dictionary<string, object> { [number] = b, ["cascadeId"] = ".9." } }, props = new[] { "CascadeId" } });
@@ -115,6 +124,17 @@ public class RectificationTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal("true", await (await _client.SendAsync(delete)).Content.ReadAsStringAsync());
         foreach (var id in ids)
             Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}{service}/{id}")).StatusCode);
+
+        if (!service.StartsWith("rectification")) return;
+        // A user of .t.3. changes and deletes only the rows within its scope.
+        var scoped = await _host.ScopedClient(".t.3.");
+        var rows = Items(await _client.PostJson(Api + service + "/list", new[] { ".t.3.1.", ".9." }.Select(c => new Dictionary<string, object> { [number] = Unique("S"), ["cascadeId"] = c })));
+        var (mine, other) = (Text(rows[0], "id"), Text(rows[1], "id"));
+        var put = await scoped.PutJson(Api + service + "/list", new { dtos = new[] { mine, other }.Select(id => new Dictionary<string, object> { ["id"] = id, [number] = "z" }), props = new[] { Pascal(number) }, flagGuid = true });
+        Assert.Equal(mine, Text(Items(put).Single(), "id"));
+        await scoped.SendAsync(new HttpRequestMessage(HttpMethod.Delete, Api + service + "/list") { Content = HttpExtensions.JsonContent(new[] { mine, other }.Select(id => new { id })) });
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"{Api}{service}/{mine}")).StatusCode);
+        Assert.Equal(Text(rows[1], number), Text(await _client.GetJson($"{Api}{service}/{other}"), number));
     }
 
     [Theory]

@@ -50,6 +50,7 @@ namespace Sylavex.WaterSupervision.SectionHolidays
 
         public override async Task<PagedResultDto<SectionHolidayDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync().ConfigureAwait(false);
             IQueryable<SectionHoliday> query = await _repository.GetQueryableAsync().ConfigureAwait(false);
 
             // 根据用户角色穿越级联数据判断
@@ -101,6 +102,7 @@ namespace Sylavex.WaterSupervision.SectionHolidays
 
         public async Task<PagedResultDto<SectionHolidayDto>> PostList(List<CreateUpdateSectionHolidayDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<CreateUpdateSectionHolidayDto>, List<SectionHoliday>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<SectionHoliday>, List<SectionHolidayDto>>(items);
@@ -108,6 +110,7 @@ namespace Sylavex.WaterSupervision.SectionHolidays
         }
         public async Task<PagedResultDto<SectionHolidayDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var props = input.Props;
             var dtos = input.Dtos;
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
@@ -165,6 +168,7 @@ namespace Sylavex.WaterSupervision.SectionHolidays
         }
         public async Task<bool> DeleteList(List<SectionHolidayDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<SectionHolidayDto>, List<SectionHoliday>>(input);
             await _repository.DeleteManyAsync(items).ConfigureAwait(false);
             return true;

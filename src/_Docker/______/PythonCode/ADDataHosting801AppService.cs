@@ -69,6 +69,7 @@ namespace Sylavex.WaterSupervision.SectionEmergencys
         /// <returns></returns>
         public async override Task<PagedResultDto<SectionEmergencyDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync();
 
             var query = await _repository.GetQueryableAsync();
             query = await _commonAppService.FilterByCascadeIds(query, flagCascadeId);
@@ -131,6 +132,7 @@ namespace Sylavex.WaterSupervision.SectionEmergencys
         /// <returns></returns>
         public async Task<PagedResultDto<SectionEmergencyDto>> PostList(List<CreateUpdateSectionEmergencyDto> input)
         {
+            await CheckCreatePolicyAsync();
             var items = ObjectMapper.Map<List<CreateUpdateSectionEmergencyDto>, List<SectionEmergency>>(input);
             await _repository.InsertManyAsync(items);
             var itemDtos = ObjectMapper.Map<List<SectionEmergency>, List<SectionEmergencyDto>>(items);
@@ -164,6 +166,7 @@ namespace Sylavex.WaterSupervision.SectionEmergencys
         /// <returns></returns>
         public async Task<PagedResultDto<SectionEmergencyDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync();
             var changeProps = input.Props;
             var dtos = input.Dtos;
 
@@ -228,6 +231,7 @@ namespace Sylavex.WaterSupervision.SectionEmergencys
         /// <returns></returns>
         public async Task<bool> DeleteList(List<SectionEmergencyDto> input)
         {
+            await CheckDeletePolicyAsync();
             var items = ObjectMapper.Map<List<SectionEmergencyDto>, List<SectionEmergency>>(input);
             await _repository.DeleteManyAsync(items);
             return true;

@@ -37,6 +37,7 @@ namespace Sylavex.WaterSupervision.FeatureUndergroundExcavations
         }
         public override async Task<PagedResultDto<FeatureUndergroundExcavationDto>> GetListAsync(GetInputDto input)
         {
+            await CheckGetListPolicyAsync().ConfigureAwait(false);
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
             query = await _commonAppService.FilterByCascadeIds<FeatureUndergroundExcavation>(query, flagCascadeId).ConfigureAwait(false);
             query = FilterByInputFilter(query, input.Filter);
@@ -81,6 +82,7 @@ namespace Sylavex.WaterSupervision.FeatureUndergroundExcavations
 
         public async Task<PagedResultDto<FeatureUndergroundExcavationDto>> PostList(List<CreateUpdateFeatureUndergroundExcavationDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var items = this.ObjectMapper.Map<List<CreateUpdateFeatureUndergroundExcavationDto>, List < FeatureUndergroundExcavation >> (input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
             var itemDtos = this.ObjectMapper.Map<List<FeatureUndergroundExcavation>, List<FeatureUndergroundExcavationDto>>(items);
@@ -88,6 +90,7 @@ namespace Sylavex.WaterSupervision.FeatureUndergroundExcavations
         }
         public async Task<PagedResultDto<FeatureUndergroundExcavationDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var changeprops = input.Props;
             var dtos = input.Dtos;
             var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
@@ -144,6 +147,7 @@ namespace Sylavex.WaterSupervision.FeatureUndergroundExcavations
         }
         public async Task<bool> DeleteList(List<FeatureUndergroundExcavationDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             var items = this.ObjectMapper.Map<List<FeatureUndergroundExcavationDto>, List<FeatureUndergroundExcavation>>(input);
             await _repository.DeleteManyAsync(items).ConfigureAwait(false);
             return true;

@@ -88,6 +88,7 @@ namespace Sylavex.WaterSupervision.RectificationReplys
 		}
 		public async Task<PagedResultDto<RectificationReplyDto>> ImportDataFromUploadTxt(IFormFile input)
 		{
+			await CheckCreatePolicyAsync();
 			string moduleName = "WaterSupervision";
 			string modelName = "RectificationReply";
 			var createDtos = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateRectificationReplyDto>().ToList();
@@ -130,6 +131,7 @@ namespace Sylavex.WaterSupervision.RectificationReplys
 
 		public async Task<PagedResultDto<RectificationReplyDto>> PostList(List<CreateUpdateRectificationReplyDto> input)
 		{
+			await CheckCreatePolicyAsync();
 			var items = ObjectMapper.Map<List<CreateUpdateRectificationReplyDto>, List<RectificationReply>>(input);
 			await _repository.InsertManyAsync(items);
 
@@ -143,10 +145,11 @@ namespace Sylavex.WaterSupervision.RectificationReplys
 		}
 		public async Task<PagedResultDto<RectificationReplyDto>> PutList(PutListDto input)
 		{
+			await CheckUpdatePolicyAsync();
 			var changeProps = input.Props;
 			var dtos = input.Dtos;
 			var changeList = new List<RectificationReply>();
-			var query = await _repository.GetQueryableAsync();
+			var query = await _commonAppService.FilterByCascadeIds<RectificationReply>(await _repository.GetQueryableAsync(), flagCascadeId);
 			if (changeProps!=null)
 			{
 				Type type = typeof(RectificationReply);
@@ -193,8 +196,10 @@ namespace Sylavex.WaterSupervision.RectificationReplys
 		}
 		public async Task<bool> DeleteList(List<RectificationReplyDto> input)
 		{
+			await CheckDeletePolicyAsync();
 			var items = ObjectMapper.Map<List<RectificationReplyDto>, List<RectificationReply>>(input);
-			await _repository.DeleteManyAsync(items);
+			var query = await _commonAppService.FilterByCascadeIds<RectificationReply>(await _repository.GetQueryableAsync(), flagCascadeId);
+			await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList());
 			return true;
 		}
 	}

@@ -105,6 +105,7 @@ namespace Sylavex.WaterSupervision.RectificationNotices
 
         public async Task<PagedResultDto<RectificationNoticeDto>> ImportDataFromUploadTxt(IFormFile input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var moduleName = "WaterSupervision";
             var modelName = "RectificationNotice";
 
@@ -202,6 +203,7 @@ namespace Sylavex.WaterSupervision.RectificationNotices
         }
         public async Task<PagedResultDto<RectificationNoticeDto>> PostList(List<CreateUpdateRectificationNoticeDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<CreateUpdateRectificationNoticeDto>, List<RectificationNotice>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<RectificationNotice>, List<RectificationNoticeDto>>(items);
@@ -215,10 +217,11 @@ namespace Sylavex.WaterSupervision.RectificationNotices
         }
         public async Task<PagedResultDto<RectificationNoticeDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var changeProps = input.Props;
             var dtos = input.Dtos;
             var changeList = new List<RectificationNotice>();
-            var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
             if (changeProps != null)
             {
                 var type = typeof(RectificationNotice);
@@ -265,8 +268,10 @@ namespace Sylavex.WaterSupervision.RectificationNotices
         }
         public async Task<bool> DeleteList(List<RectificationNoticeDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<RectificationNoticeDto>, List<RectificationNotice>>(input);
-            await _repository.DeleteManyAsync(items).ConfigureAwait(false);
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
+            await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList()).ConfigureAwait(false);
             return true;
         }
     }
