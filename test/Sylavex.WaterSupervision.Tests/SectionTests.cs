@@ -91,9 +91,9 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         var id = created.GetProperty("id").GetString();
         Assert.Equal(p, (await _client.GetJson($"{Api}/{id}")).GetProperty("sectionNumber").GetString());
 
-        // UpdateAsync recomputes the derived fields; without a project the section stays as it is
-        var updated = await _client.PutJson($"{Api}/{id}", new { sectionNumber = "ignored" });
-        Assert.Equal(p, updated.GetProperty("sectionNumber").GetString());
+        // UpdateAsync applies its input, then recomputes the derived fields
+        var updated = await _client.PutJson($"{Api}/{id}", new { sectionNumber = p + "U" });
+        Assert.Equal(p + "U", updated.GetProperty("sectionNumber").GetString());
         Assert.Equal(0, updated.GetProperty("supervisionSum").GetInt32());
 
         Assert.True((await _client.DeleteAsync($"{Api}/{id}")).IsSuccessStatusCode);
@@ -105,7 +105,17 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     public async Task Update_refreshes_names_and_counts_from_the_database()
     {
         var (_, section) = await Site(Tag());
-        AssertRefreshed(await _client.PutJson($"{Api}/{section.Id}", new { sectionNumber = section.SectionNumber }));
+        AssertRefreshed(await _client.PutJson($"{Api}/{section.Id}", await _client.GetJson($"{Api}/{section.Id}")));
+
+        // a bid section whose project is gone keeps its names; its contacter is not appended again
+        var lost = await _host.Insert(new Section { SectionNumber = Tag(), FlagBidSection = true, ProjectID = Guid.NewGuid(), FullSectionName = "旧名",
+            OwnerContacterID = section.OwnerContacterID, OwnerCompanyInformation = "建管中心/张三/13800000001" });
+        for (var i = 0; i < 2; i++)
+        {
+            var dto = await _client.PutJson($"{Api}/{lost.Id}", await _client.GetJson($"{Api}/{lost.Id}"));
+            Assert.Equal("旧名", dto.GetProperty("fullSectionName").GetString());
+            Assert.Equal("建管中心/张三/13800000001", dto.GetProperty("ownerCompanyInformation").GetString());
+        }
     }
 
     [Fact]
@@ -113,6 +123,14 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
     {
         var (_, one) = await Site(Tag());
         AssertRefreshed(await (await _client.PostAsync($"{Api}/{one.Id}/refresh", null)).ReadJson());
+        var lost = await _host.Insert(new Section { SectionNumber = Tag(), FlagBidSection = true, ProjectID = Guid.NewGuid(), FullSectionName = "旧名",
+            OwnerContacterID = one.OwnerContacterID, OwnerCompanyInformation = "建管中心/张三/13800000001" });
+        for (var i = 0; i < 2; i++)
+        {
+            var dto = await (await _client.PostAsync($"{Api}/{lost.Id}/refresh", null)).ReadJson();
+            Assert.Equal("旧名", dto.GetProperty("fullSectionName").GetString());
+            Assert.Equal("建管中心/张三/13800000001", dto.GetProperty("ownerCompanyInformation").GetString());
+        }
 
         var (_, two) = await Site(Tag());
         var list = await _client.PostJson($"{Api}/refresh-list", new[] { two.Id });
@@ -157,6 +175,8 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         foreach (var path in new[] { "/items-by-select-options", "/table-list", "/for-table", "/fyc-list-for-table", "/select-paged-list" })
             Assert.Equal(new[] { p + "A", p + "B" }, await List(both, path));
         Assert.Equal(4, (await List(new { }, "/items-by-select-options")).Length);
+        foreach (var path in new[] { "/items-by-select-options", "/table-list" })
+            Assert.Equal(4, (await List(new { SectionStatus = Array.Empty<string>(), WaterManagementInformationShort = Array.Empty<string>() }, path)).Length);
     }
 
     [Fact]
@@ -211,7 +231,10 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         Assert.True((await (await _client.SendAsync(new HttpRequestMessage(HttpMethod.Delete, $"{Api}/list")
             { Content = HttpExtensions.JsonContent(new[] { new { id = a.Id } }) })).ReadJson()).GetBoolean());
         Assert.Null(await _host.Find<Section>(a.Id));
-        Assert.True((await _client.PostJson($"{Api}/upsert-list", new[] { new { id = idB, sectionNumber = p + "B" } })).GetBoolean());
+        // upsert updates the known section and inserts the new one
+        Assert.True((await _client.PostJson($"{Api}/upsert-list", new object[] { new { id = idB, sectionNumber = p + "B", remarks = "u" }, new { sectionNumber = p + "C" } })).GetBoolean());
+        Assert.Equal("u", (await _host.Find<Section>(idB)).Remarks);
+        Assert.NotNull(await Number(p + "C"));
     }
 
     [Fact]
@@ -271,10 +294,13 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal("再来", (await Number(p + "A")).SectionProgress);
         Assert.Equal("在建", (await Number(p + "A")).SectionStatus);
 
-        // the status imports pass no rows on while their switch is off
-        Assert.Equal(0, (await _client.Upload($"{Api}/match-isj-list", text, method: HttpMethod.Put)).GetProperty("totalCount").GetInt32());
-        Assert.Equal(0, (await _client.Upload($"{Api}/import-excel-status", text)).GetProperty("totalCount").GetInt32());
-        Assert.Equal("在建", (await Number(p + "A")).SectionStatus);
+        // the status imports set the status of the rows that carry one
+        var status = $"SectionNumber\tSectionStatus\n{p}A\t长期停工\n{p}B\t\n";
+        Assert.Equal(1, (await _client.Upload($"{Api}/match-isj-list", status, method: HttpMethod.Put)).GetProperty("totalCount").GetInt32());
+        Assert.Equal("长期停工", (await Number(p + "A")).SectionStatus);
+        Assert.Equal("已完工", (await Number(p + "B")).SectionStatus);
+        Assert.Equal(1, (await _client.Upload($"{Api}/import-excel-status", status.Replace("长期停工", "已验收"))).GetProperty("totalCount").GetInt32());
+        Assert.Equal("已验收", (await Number(p + "A")).SectionStatus);
     }
 
     private static Dictionary<string, int[]> Rows(JsonElement rows) => rows.EnumerateArray().ToDictionary(
@@ -314,6 +340,10 @@ public class SectionTests : IClassFixture<WaterSupervisionHost>
             Assert.Equal(new[] { 2, 3, 1, 1, 1, 1, 2 }, Delta(b, a, "全市"));
             Assert.Equal(a["全市"], a["市管"].Zip(a["区管"], (x, y) => x + y).ToArray());
         }
+        // a period before any section was made counts none
+        const string past = "startDate=2000-01-01&endDate=2000-12-31";
+        Assert.Equal(0, (await _client.GetJson($"{Api}/classifications?{past}")).GetProperty("child").GetArrayLength());
+        Assert.Equal(0, (await _client.GetJson($"{Api}/report-list?{past}")).GetProperty("item2").GetArrayLength());
     }
 
     [Fact]

@@ -55,8 +55,13 @@ namespace Sylavex.WaterSupervision.Sections
         [Route("upsert-list")]
         public async Task<bool> UpsertListAsync([FromBody] List<SectionDto> input)
         {
+            await CheckCreatePolicyAsync();
+            await CheckUpdatePolicyAsync();
             var sections = ObjectMapper.Map<List<SectionDto>, List<Section>>(input);
-            await _repository.DeleteManyAsync(sections);
+            var query = await _repository.GetQueryableAsync();
+            foreach (var dto in input.Where(x => query.Any(y => y.Id == x.Id)))
+                ObjectMapper.Map(dto, query.First(x => x.Id == dto.Id));
+            await _repository.InsertManyAsync(sections.Where(x => !query.Any(y => y.Id == x.Id)).ToList());
             return true;
         }
     }

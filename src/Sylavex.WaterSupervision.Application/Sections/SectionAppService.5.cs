@@ -26,8 +26,10 @@ namespace Sylavex.WaterSupervision.Sections
     {
         public override async Task<SectionDto> UpdateAsync(Guid id, CreateUpdateSectionDto input)
         {
+            await CheckUpdatePolicyAsync();
             bool bProject = true, bContacter = true;
             var item = await _repository.GetAsync(id);
+            ObjectMapper.Map(input, item);
 
             var pCompany = await _contacterRepository.GetListAsync(
                         x => x.Id == item.AgentContacterID ||
@@ -43,7 +45,7 @@ namespace Sylavex.WaterSupervision.Sections
             var pSupervision = await _supervisionRepository.GetListAsync(x => x.SectionID == item.Id);
             var pRiskSource = await _riskSourceRepository.GetListAsync(x => x.SectionID == item.Id);
 
-            if (item.FlagBidSection)
+            if (item.FlagBidSection && pProject.Any(x => x.Id == item.ProjectID))
             {
                 var project = pProject.FirstOrDefault(x => x.Id == item.ProjectID);
                 item.FullSectionName = project.ProjectName + item.SectionName;

@@ -53,8 +53,8 @@ namespace Sylavex.WaterSupervision.Sections
                     query = query.Where(x => x.DangerousProjectBuildingSum > 0 || x.RiskSourceBuildingSum > 0);
                 }
             }
-            if (selectTypesDto.SectionStatus != null) query = query.Where("it.SectionStatus in @0 ", selectTypesDto.SectionStatus);
-            if (selectTypesDto.WaterManagementInformationShort != null) query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypesDto.WaterManagementInformationShort);
+            if (selectTypesDto.SectionStatus != null && selectTypesDto.SectionStatus.Count() > 0) query = query.Where("it.SectionStatus in @0 ", selectTypesDto.SectionStatus);
+            if (selectTypesDto.WaterManagementInformationShort != null && selectTypesDto.WaterManagementInformationShort.Count() > 0) query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypesDto.WaterManagementInformationShort);
             query = query.OrderBy("WaterManagementInformationShort").ThenBy("OwnerCompanyInformation");
             var totalCount = query.Count();
             var items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
@@ -73,6 +73,7 @@ namespace Sylavex.WaterSupervision.Sections
 
         public async Task<PagedResultDto<SectionDto>> PostList(List<CreateUpdateSectionDto> input)
         {
+            await CheckCreatePolicyAsync();
             var items = ObjectMapper.Map<List<CreateUpdateSectionDto>, List<Section>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
             var itemDtos = ObjectMapper.Map<List<Section>, List<SectionDto>>(items);
@@ -81,6 +82,7 @@ namespace Sylavex.WaterSupervision.Sections
 
         public async Task<bool> DeleteList(List<SectionDto> input)
         {
+            await CheckDeletePolicyAsync();
             var items = ObjectMapper.Map<List<SectionDto>, List<Section>>(input);
             await _repository.DeleteManyAsync(items).ConfigureAwait(false);
             return true;
@@ -90,7 +92,7 @@ namespace Sylavex.WaterSupervision.Sections
             var moduleName = "WaterSupervision";
             var modelName = "Section";
             var importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateSectionDto>().ToList();
-            var itemDtos = new List<CreateUpdateSectionDto>();
+            var itemDtos = importList.Where(x => !string.IsNullOrEmpty(x.SectionStatus)).ToList();
             bool flagPutProp = false;
 #pragma warning disable CS0162 // 检测到无法访问的代码
             if (flagPutProp) itemDtos = importList;

@@ -49,10 +49,10 @@ public partial class SectionAppService : CrudAppService<Section,
             }
         }
         //根据标段状态查询
-        if (selectTypes.SectionStatus != null)
+        if (selectTypes.SectionStatus != null && selectTypes.SectionStatus.Count() > 0)
             query = query.Where("it.SectionStatus in @0 ", selectTypes.SectionStatus);
 
-        if (selectTypes.WaterManagementInformationShort != null)
+        if (selectTypes.WaterManagementInformationShort != null && selectTypes.WaterManagementInformationShort.Count() > 0)
             query = query.Where("it.WaterManagementInformationShort in @0 ", selectTypes.WaterManagementInformationShort);
         query = query.OrderBy(x => x.WaterManagementInformationShort).ThenBy(x => x.OwnerCompanyInformation);
 

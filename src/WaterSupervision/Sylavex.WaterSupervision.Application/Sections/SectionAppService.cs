@@ -33,8 +33,8 @@ namespace Sylavex.WaterSupervision.Sections
             List<ReportSectionDto> reportDtoList = new List<ReportSectionDto>(); // 最终返回的模块统计列表
             ReportSectionDto report = new ReportSectionDto();
 
-            // 步骤 1: 一次性检索所有项目数据，避免循环内的重复数据库往返 (性能优化)
-            var sectionsDto = ObjectMapper.Map<List<Section>, List<SectionDto>>((await _repository.GetListAsync()).ToList());
+            // 步骤 1: 一次性检索时间段内的所有项目数据，避免循环内的重复数据库往返 (性能优化)
+            var sectionsDto = ObjectMapper.Map<List<Section>, List<SectionDto>>((await _repository.GetListAsync(x => x.CreationTime >= startDate && x.CreationTime <= endDate)).ToList());
 
             #region 替换部分单位的归属公司和所属单位为全称
             foreach (SectionDto section in sectionsDto)

@@ -42,7 +42,7 @@ public partial class SectionAppService : CrudAppService<Section,
         }
         var reportDtos = new List<Sylavex.WaterSupervision.ReportSectionDto>();
         ReportSectionDto report = new ReportSectionDto();
-        var items = (await _repository.GetListAsync()).ToList();
+        var items = (await _repository.GetListAsync(x => x.CreationTime >= startDate && x.CreationTime <= endDate)).ToList();
         var itemDtos = ObjectMapper.Map<List<Section>, List<SectionDto>>(items);
         foreach ( var section in itemDtos)
         {

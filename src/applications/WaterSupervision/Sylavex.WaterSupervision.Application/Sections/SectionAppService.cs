@@ -30,6 +30,7 @@ namespace Sylavex.WaterSupervision.Sections
         /// <returns></returns>
         public async Task<PagedResultDto<SectionDto>> ImportExcel(IFormFile input)
         {
+            await CheckUpdatePolicyAsync();
             //临时增加的
             var tag = "WaterSupervision";
             var parentId = "Section";
@@ -99,6 +100,7 @@ namespace Sylavex.WaterSupervision.Sections
         /// <returns></returns>
         public async Task<PagedResultDto<SectionDto>> PostListGuid(List<CreateUpdateSectionDto> input)
         {
+            await CheckCreatePolicyAsync();
             var model = ObjectMapper.Map<List<CreateUpdateSectionDto>, List<Section>>(input);
             await _repository.InsertManyAsync(model);
             var dto = ObjectMapper.Map<List<Section>, List<SectionDto>>(model);
@@ -111,6 +113,7 @@ namespace Sylavex.WaterSupervision.Sections
         /// <returns></returns>
         public async Task<PagedResultDto<SectionDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync();
 
             var p = input.Props;
 
@@ -204,9 +207,9 @@ namespace Sylavex.WaterSupervision.Sections
                 .OfType<CreateUpdateSectionDto>()
                 .ToList();
 
-            var input1 = new List<CreateUpdateSectionDto>();
+            var input1 = importDtos.Where(x => !string.IsNullOrEmpty(x.SectionStatus)).ToList();
 
-            // 如果允许更新空数据,input1还是全部数据，否则应=input
+            // 如果允许更新空数据,input1为全部数据，否则只取有标段状态的数据
             bool flag1 = false;
             if (flag1 == true) input1 = importDtos;
 

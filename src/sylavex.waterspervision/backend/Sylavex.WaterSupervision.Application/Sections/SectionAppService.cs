@@ -33,7 +33,7 @@ public partial class SectionAppService : CrudAppService<
         if (item.OwnerContacterID != null && item.OwnerContacterID != Guid.Empty)
         {
             var Contacter = contacterList.Where(x => x.Id == item.OwnerContacterID).FirstOrDefault();
-            if (Contacter != null) item.OwnerCompanyInformation = item.OwnerCompanyInformation + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
+            if (Contacter != null) item.OwnerCompanyInformation = item.OwnerCompanyInformation?.Split('/')[0] + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
         }
         if (item.InspectCompanyID != null && item.InspectCompanyID != Guid.Empty)
         {
@@ -43,7 +43,7 @@ public partial class SectionAppService : CrudAppService<
         if (item.InspectContacterID != null && item.InspectContacterID != Guid.Empty)
         {
             var Contacter = contacterList.Where(x => x.Id == item.InspectContacterID).FirstOrDefault();
-            if (Contacter != null) item.InspectCompanyInformation = item.InspectCompanyInformation + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
+            if (Contacter != null) item.InspectCompanyInformation = item.InspectCompanyInformation?.Split('/')[0] + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
         }
         if (item.BuildCompanyID != null && item.BuildCompanyID != Guid.Empty)
         {
@@ -53,7 +53,7 @@ public partial class SectionAppService : CrudAppService<
         if (item.BuildContacterID != null && item.BuildContacterID != Guid.Empty)
         {
             var Contacter = contacterList.Where(x => x.Id == item.BuildContacterID).FirstOrDefault();
-            if (Contacter != null) item.BuildCompanyInformation = item.BuildCompanyInformation + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
+            if (Contacter != null) item.BuildCompanyInformation = item.BuildCompanyInformation?.Split('/')[0] + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
         }
         if (item.AgentCompanyID != null && item.AgentCompanyID != Guid.Empty)
         {
@@ -63,7 +63,7 @@ public partial class SectionAppService : CrudAppService<
         if (item.AgentContacterID != null && item.AgentContacterID != Guid.Empty)
         {
             var Contacter = contacterList.Where(x => x.Id == item.AgentContacterID).FirstOrDefault();
-            if (Contacter != null) item.AgentCompanyInformation = item.AgentCompanyInformation + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
+            if (Contacter != null) item.AgentCompanyInformation = item.AgentCompanyInformation?.Split('/')[0] + "/" + Contacter.ContacterName + "/" + Contacter.ContacterMob;
         }
         return item;
     }
@@ -113,7 +113,7 @@ public partial class SectionAppService : CrudAppService<
         var projectList = await _projectRepository.GetListAsync(x => x.Id == item.ProjectID);
         var supervisionList = await _supervisionRepository.GetListAsync(x=>x.SectionID==item.Id);
         var riskSourceList=await _riskSourceRepository.GetListAsync(x=>x.SectionID==item.Id);
-        if (item.FlagBidSection)
+        if (item.FlagBidSection && projectList.Any(x => x.Id == item.ProjectID))
         {
             var projectitem=projectList.FirstOrDefault(x => x.Id == item.ProjectID);
             item.FullSectionName = projectitem.ProjectName + item.SectionName;

@@ -18,6 +18,7 @@ namespace Sylavex.WaterSupervision.Sections
 	{
 		public async Task<PagedResultDto<Dtos.SectionDto>> ImportDataFromUploadTxt(IFormFile input)
 		{
+			await CheckCreatePolicyAsync();
 			string moduleName = "WaterSupervision";
 			string modelName = "Section";
 			var importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<Dtos.CreateUpdateSectionDto>().ToList();
@@ -188,6 +189,7 @@ namespace Sylavex.WaterSupervision.Sections
 
 		public async Task<PagedResultDto<Dtos.SectionDto>> ImportSectionPropData(IFormFile input)
 		{
+			await CheckUpdatePolicyAsync();
 			string moduleName = "WaterSupervision";
 			string modelName = "Section";
 			var importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<Dtos.CreateUpdateSectionDto>().ToList();
