@@ -281,6 +281,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 
 		public async Task<PagedResultDto<RiskSourceDto>> ImportDataFromUploadTxt(IFormFile input)
 		{
+			await CheckCreatePolicyAsync().ConfigureAwait(false);
 
 
 
@@ -339,6 +340,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 
 		public async Task<PagedResultDto<RiskSourceDto>> PostList(List<CreateUpdateRiskSourceDto> input)
 		{
+			await CheckCreatePolicyAsync().ConfigureAwait(false);
 			var items = ObjectMapper.Map<List<CreateUpdateRiskSourceDto>, List<RiskSource>>(input);
 			await _repository.InsertManyAsync(items).ConfigureAwait(false);
 			var itemDtos = ObjectMapper.Map<List<RiskSource>, List<RiskSourceDto>>(items);
@@ -357,9 +359,10 @@ namespace Sylavex.WaterSupervision.RiskSources
 		public async Task<PagedResultDto<RiskSourceDto>> PutList(PutListDto input)
 
 		{
+			await CheckUpdatePolicyAsync().ConfigureAwait(false);
 			string[] changeProps = input.Props;
 			List<RiskSourceDto> dtos = input.Dtos;
-			var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
+			var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
 			var changeList = new List<RiskSource>();
 			if (changeProps != null)
 			{
@@ -380,7 +383,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 						{
 							PropertyInfo propinfo = type.GetProperty(prop);
 							PropertyInfo dtopropinfo = dtotype.GetProperty(prop);
-							if (propinfo != null && dtopropinfo != null)
+							if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateRiskSourceDto).GetProperty(prop) != null)
 							{
 
 								object value = dtopropinfo.GetValue(item);
@@ -410,8 +413,10 @@ namespace Sylavex.WaterSupervision.RiskSources
 
 		public async Task<bool> DeleteList(List<RiskSourceDto> input)
 		{
+			await CheckDeletePolicyAsync().ConfigureAwait(false);
 			List<RiskSource> items = ObjectMapper.Map<List<RiskSourceDto>, List<RiskSource>>(input);
-			await _repository.DeleteManyAsync(items).ConfigureAwait(false);
+			var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
+			await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList()).ConfigureAwait(false);
 			return true;
 
 		}

@@ -59,6 +59,11 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
     private static Dictionary<string, object> Dto(string number, string numberKey, string name, string nameKey) =>
         new() { [numberKey] = number, [nameKey] = name };
 
+    // the ids of two new rows named 甲: one in the cascade scope .t.3., one outside it
+    private async Task<string[]> InAndOutOfScope(string route, string numberKey, string nameKey) =>
+        (await _client.PostJson($"/api/app/{route}/list", new[] { ".t.3.1.", ".t.4.1." }.Select(c => new Dictionary<string, object> { [numberKey] = Tag(), [nameKey] = "甲", ["cascadeId"] = c })))
+        .GetProperty("items").EnumerateArray().Select(x => x.GetProperty("id").GetString()).ToArray();
+
     // ---- the jobs every service has ----
 
     [Theory, MemberData(nameof(Services))]
@@ -108,6 +113,20 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         whole["id"] = id;
         await _client.PutJson($"/api/app/{route}/list", new { dtos = new[] { whole } });
         Assert.Equal("丙", (await _client.GetJson($"/api/app/{route}/{id}")).GetProperty(nameKey).GetString());
+
+        // a prop outside the update input (the key) is left as it is
+        whole[nameKey] = "丁";
+        whole["id"] = Guid.NewGuid();
+        await _client.PutJson($"/api/app/{route}/list", new { dtos = new[] { whole }, props = new[] { "Id", propName } });
+        Assert.Equal("丁", (await _client.GetJson($"/api/app/{route}/{id}")).GetProperty(nameKey).GetString());
+
+        // a user outside the admin roles changes the rows of its own scope only (supervisors have none)
+        if (route == "supervisor") return;
+        var rows = await InAndOutOfScope(route, numberKey, nameKey);
+        await (await _host.ScopedClient(".t.3.")).PutJson($"/api/app/{route}/list",
+            new { dtos = rows.Select(x => new Dictionary<string, object> { ["id"] = x, [nameKey] = "乙" }), props = new[] { propName }, flagGuid = true });
+        Assert.Equal("乙", (await _client.GetJson($"/api/app/{route}/{rows[0]}")).GetProperty(nameKey).GetString());
+        Assert.Equal("甲", (await _client.GetJson($"/api/app/{route}/{rows[1]}")).GetProperty(nameKey).GetString());
     }
 
     [Theory, MemberData(nameof(Services))]
@@ -117,6 +136,14 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         var request = new HttpRequestMessage(HttpMethod.Delete, $"/api/app/{route}/list") { Content = JsonContent.Create(new[] { new { id } }) };
         Assert.True((await (await _client.SendAsync(request)).ReadJson()).GetBoolean());
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/app/{route}/{id}")).StatusCode);
+
+        // a user outside the admin roles deletes the rows of its own scope only (supervisors have none)
+        if (route == "supervisor") return;
+        var rows = await InAndOutOfScope(route, numberKey, nameKey);
+        request = new HttpRequestMessage(HttpMethod.Delete, $"/api/app/{route}/list") { Content = JsonContent.Create(rows.Select(x => new { id = x })) };
+        Assert.True((await (await (await _host.ScopedClient(".t.3.")).SendAsync(request)).ReadJson()).GetBoolean());
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/app/{route}/{rows[0]}")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/api/app/{route}/{rows[1]}")).StatusCode);
     }
 
     [Theory, MemberData(nameof(Services))]

@@ -124,6 +124,7 @@ public class LocationAppService : CrudAppService<
 
     public async Task<PagedResultDto<LocationDto>> ImportDataFromUploadTxt(IFormFile input)
     {
+        await CheckCreatePolicyAsync().ConfigureAwait(false);
         string moduleName = "WaterSupervision";
         string modelName = "Location";
         List<Sylavex.WaterSupervision.Locations.Dtos.CreateUpdateLocationDto> insertItems = Sylavex.ClassLibrary.SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<Sylavex.WaterSupervision.Locations.Dtos.CreateUpdateLocationDto>().ToList();
@@ -182,6 +183,7 @@ public class LocationAppService : CrudAppService<
     #region POST+PUT+DELETE
     public async Task<PagedResultDto<LocationDto>> PostList(List<CreateUpdateLocationDto> input)
     {
+        await CheckCreatePolicyAsync().ConfigureAwait(false);
         var items = ObjectMapper.Map<List<CreateUpdateLocationDto>, List<Location>>(input);
         await _repository.InsertManyAsync(items).ConfigureAwait(false);
         var itemDtos = ObjectMapper.Map<List<Location>, List<LocationDto>>(items);
@@ -198,11 +200,12 @@ public class LocationAppService : CrudAppService<
 
     public async Task<PagedResultDto<LocationDto>> PutList(PutListDto input)
     {
+        await CheckUpdatePolicyAsync().ConfigureAwait(false);
         var changeProps = input.Props;
         var dtos = input.Dtos;
 
         var changeList = new List<Location>();
-        var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
+        var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
         if (changeProps != null)
         {
             var type = typeof(Location);
@@ -227,7 +230,7 @@ public class LocationAppService : CrudAppService<
                     {
                         System.Reflection.PropertyInfo propinfo = type.GetProperty(prop);
                         System.Reflection.PropertyInfo dtopropinfo = dtotype.GetProperty(prop);
-                        if (propinfo != null && dtopropinfo != null)
+                        if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateLocationDto).GetProperty(prop) != null)
                         {
                             var value = dtopropinfo.GetValue(item);
                             propinfo.SetValue(select, value);
@@ -258,8 +261,10 @@ public class LocationAppService : CrudAppService<
 
     public async Task<bool> DeleteList(List<LocationDto> input)
     {
+        await CheckDeletePolicyAsync().ConfigureAwait(false);
         var items = ObjectMapper.Map<List<LocationDto>, List<Location>>(input);
-        await _repository.DeleteManyAsync(items).ConfigureAwait(false);
+        var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
+        await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList()).ConfigureAwait(false);
         return true;
     }
     #endregion

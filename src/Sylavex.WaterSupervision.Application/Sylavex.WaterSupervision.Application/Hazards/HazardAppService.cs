@@ -188,6 +188,7 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardDto>> ImportDataFromUploadTxt(IFormFile input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var moduleName = "WaterSupervision";
             var modelName = "Hazard";
 
@@ -562,6 +563,7 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardDto>> PostList(List<CreateUpdateHazardDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<CreateUpdateHazardDto>, List<Hazard>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
 
@@ -574,12 +576,13 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<PagedResultDto<HazardDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var changeProps = input.Props;
             var dtos = input.Dtos;
 
             var changeList = new List<Hazard>();
 
-            var query = await _repository.GetQueryableAsync().ConfigureAwait(false);
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
 
             if (changeProps != null)
             {
@@ -599,7 +602,7 @@ namespace Sylavex.WaterSupervision.Hazards
                         {
                             var propinfo = type.GetProperty(prop);
                             var dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateHazardDto).GetProperty(prop) != null)
                             {
                                 var value = dtopropinfo.GetValue(item);
                                 propinfo.SetValue(select, value);
@@ -633,8 +636,10 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<bool> DeleteList(List<HazardDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             var items = ObjectMapper.Map<List<HazardDto>, List<Hazard>>(input);
-            await _repository.DeleteManyAsync(items).ConfigureAwait(false);
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync().ConfigureAwait(false), flagCascadeId).ConfigureAwait(false);
+            await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList()).ConfigureAwait(false);
             return true;
         }
 

@@ -188,6 +188,7 @@ namespace Sylavex.WaterSupervision.Supervisors
         /// <returns></returns>
         public async Task<PagedResultDto<SupervisorDto>> ImportDataFromUploadTxt(IFormFile input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             string moduleName = nameof(WaterSupervision);
             string modelName = nameof(Supervisor);
             var data = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName);
@@ -212,6 +213,7 @@ namespace Sylavex.WaterSupervision.Supervisors
         /// <returns></returns>
         public async Task<PagedResultDto<SupervisorDto>> PostList(List<CreateUpdateSupervisorDto> input)
         {
+            await CheckCreatePolicyAsync().ConfigureAwait(false);
             List<Supervisor> items = ObjectMapper.Map<List<CreateUpdateSupervisorDto>, List<Supervisor>>(input);
             await _repository.InsertManyAsync(items).ConfigureAwait(false);
 
@@ -242,6 +244,7 @@ namespace Sylavex.WaterSupervision.Supervisors
         /// <returns></returns>
         public async Task<PagedResultDto<SupervisorDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync().ConfigureAwait(false);
             var changeProps = input.Props; // 可变属性名称列表
             var dtos = input.Dtos; // 输入的dtos
 
@@ -272,7 +275,7 @@ namespace Sylavex.WaterSupervision.Supervisors
                         {
                             var propinfo = type.GetProperty(prop);
                             var dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateSupervisorDto).GetProperty(prop) != null)
                             {
 
                                 var value = dtopropinfo.GetValue(item);
@@ -318,6 +321,7 @@ namespace Sylavex.WaterSupervision.Supervisors
         /// <returns></returns>
         public async Task<bool> DeleteList(List<SupervisorDto> input)
         {
+            await CheckDeletePolicyAsync().ConfigureAwait(false);
             List<Supervisor> items = ObjectMapper.Map<List<SupervisorDto>, List<Supervisor>>(input);
             await _repository.DeleteManyAsync(items).ConfigureAwait(false);
             return true;

@@ -153,6 +153,7 @@ namespace Sylavex.WaterSupervision.Supervisions
 
         public async Task<PagedResultDto<SupervisionDto>> ImportDataFromUploadTxt(IFormFile input)
         {
+            await CheckCreatePolicyAsync();
             var moduleName = "WaterSupervision";
             var modelName = "Supervision";
 
@@ -299,6 +300,7 @@ namespace Sylavex.WaterSupervision.Supervisions
 
         public async Task<PagedResultDto<SupervisionDto>> PostList(List<CreateUpdateSupervisionDto> input)
         {
+            await CheckCreatePolicyAsync();
             var items = ObjectMapper.Map<List<CreateUpdateSupervisionDto>, List<Supervision>>(input);
             await _repository.InsertManyAsync(items);
             var itemDtos = ObjectMapper.Map<List<Supervision>, List<SupervisionDto>>(items);
@@ -306,8 +308,9 @@ namespace Sylavex.WaterSupervision.Supervisions
         }
         public async Task<PagedResultDto<SupervisionDto>> PutList(PutListDto input)
         {
+            await CheckUpdatePolicyAsync();
             var dtos = input.Dtos;
-            var query = await _repository.GetQueryableAsync();
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync(), flagCascadeId);
             var changeList = new List<Supervision>();
             if (input.Props != null)
             {
@@ -327,7 +330,7 @@ namespace Sylavex.WaterSupervision.Supervisions
                         {
                             var propinfo = type.GetProperty(prop);
                             var dtopropinfo = dtotype.GetProperty(prop);
-                            if (propinfo != null && dtopropinfo != null)
+                            if (propinfo != null && dtopropinfo != null && typeof(CreateUpdateSupervisionDto).GetProperty(prop) != null)
                             {
                                 var value = dtopropinfo.GetValue(item);
                                 propinfo.SetValue(select, value);
@@ -354,8 +357,10 @@ namespace Sylavex.WaterSupervision.Supervisions
         }
         public async Task<bool> DeleteList(List<SupervisionDto> input)
         {
+            await CheckDeletePolicyAsync();
             var items = ObjectMapper.Map<List<SupervisionDto>, List<Supervision>>(input);
-            await _repository.DeleteManyAsync(items);
+            var query = await _commonAppService.FilterByCascadeIds(await _repository.GetQueryableAsync(), flagCascadeId);
+            await _repository.DeleteManyAsync(items.Where(x => query.Any(y => y.Id == x.Id)).ToList());
             return true;
         }
 
