@@ -245,7 +245,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 			foreach (var dict in WaterSupervisionConsts.DictSubordinate)
 			{
 				var dto = reportDtos.Where(x => x.CompanyName == dict.Key).FirstOrDefault();
-				if (dto.Sum==0)
+				if (dto.Sum==0 && dto != ss)
 				{
 					reportDtos.Remove(dto);
 				}

@@ -325,6 +325,14 @@ public class SupervisionTests : IClassFixture<WaterSupervisionHost>
         Assert.Equal(".0.52.1.", imported.GetProperty("cascadeId").GetString());
         Assert.Equal("深圳市水务工程建设管理中心", imported.GetProperty("managementCompany").GetString());
 
+        // an inspection of a city section without owner information leaves the unit empty
+        var bare = await AddSection("市", owner: null);
+        var bareNumber = Tag();
+        await _client.PostJson("/api/app/supervision", new { sectionID = bare.Id, supervisionNumber = bareNumber });
+        var bareItem = (await _client.Upload("/api/app/hazard/import-data-from-upload-txt", $"SupervisionNumber\tHazardNumber\n{bareNumber}\t{Tag()}\n")).GetProperty("items")[0];
+        Assert.Equal(bare.Id.ToString(), bareItem.GetProperty("sectionID").GetString());
+        await _client.PostJson("/api/app/hazard", new { supervisionNumber = bareNumber, hazardNumber = Tag() });
+
         var id = (await _client.PostJson("/api/app/hazard", new { supervisionNumber, hazardNumber = Tag() })).GetProperty("id").GetString();
         Assert.True((await _client.PostJson("/api/app/hazard/refresh-all", new { })).GetBoolean());
         var refreshed = await _client.GetJson($"/api/app/hazard/{id}");

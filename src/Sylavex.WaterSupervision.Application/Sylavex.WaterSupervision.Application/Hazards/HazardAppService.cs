@@ -219,7 +219,7 @@ namespace Sylavex.WaterSupervision.Hazards
                             item.ManagementCompany = section.WaterManagementInformationShort;
                         else
                         {
-                            item.ManagementCompany = section.OwnerCompanyInformation.Split("/")[0];
+                            item.ManagementCompany = section.OwnerCompanyInformation?.Split("/")[0];
                         }
                     }
 
@@ -281,7 +281,7 @@ namespace Sylavex.WaterSupervision.Hazards
                                 item.ManagementCompany = section.WaterManagementInformationShort;
                             else
                             {
-                                item.ManagementCompany = section.OwnerCompanyInformation.Split("/")[0];
+                                item.ManagementCompany = section.OwnerCompanyInformation?.Split("/")[0];
                             }
                         }
                         count++;
