@@ -72,6 +72,7 @@ public class IsjProjectWhiteListReportAppService : CrudAppService<
 
     public async Task<bool> ImportDataFromUploadTxt(IFormFile input)
     {
+        await CheckCreatePolicyAsync();
         string moduleName = "WaterSupervision";
         string modelName = "IsjProjectWhiteListReport";
         List<CreateUpdateIsjProjectWhiteListReportDto> itemsList = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateIsjProjectWhiteListReportDto>().ToList();
@@ -81,6 +82,7 @@ public class IsjProjectWhiteListReportAppService : CrudAppService<
         return true;
     }
     public async Task<bool> IsjMatchSection() {
+        await CheckUpdatePolicyAsync();
         var query = await _repository.GetQueryableAsync();
         var sectionList = (await _sectionRepository.GetListAsync()).ToList();
         foreach (var isj in query.ToList())
