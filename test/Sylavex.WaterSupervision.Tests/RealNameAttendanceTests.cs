@@ -200,10 +200,12 @@ public class RealNameAttendanceTests : IClassFixture<AttendancePlatformHost>
         var december = Row(await client.GetJson(Table(2024, 12)), section);
         Assert.Equal(("E-NEW", "5"), (S(december, "managerUserName"), S(december, "managerAttendanceSum")));
 
-        // without FlagAttendance: from 2024-12 the sections that have a platform id, before it those without an old id
+        // without FlagAttendance: from 2024-12 the sections that have a platform id, before it those that have an old id
+        var newOnly = await Section(client, null, Guid.NewGuid().ToString());
         var plain = await client.GetJson(Table(2025, 1, flag: false));
         Assert.Contains(plain.GetProperty("items").EnumerateArray(), x => S(x, "sectionNumber") == section);
-        Assert.DoesNotContain((await client.GetJson(Table(2024, 11, flag: false))).GetProperty("items").EnumerateArray(), x => S(x, "sectionNumber") == section);
+        var old = (await client.GetJson(Table(2024, 11, flag: false))).GetProperty("items").EnumerateArray().Select(x => S(x, "sectionNumber")).ToList();
+        Assert.Equal((true, false), (old.Contains(section), old.Contains(newOnly)));
     }
 
     [Fact]

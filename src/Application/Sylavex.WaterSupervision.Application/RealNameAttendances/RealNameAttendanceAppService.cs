@@ -222,7 +222,10 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
         }, null);
 
     private static string GetMemberFromStr(string json, string name)
-        => JsonDocument.Parse(json).RootElement.TryGetProperty(name, out var value) ? value.GetRawText() : null;
+    {
+        using var document = JsonDocument.Parse(json);
+        return document.RootElement.TryGetProperty(name, out var value) ? value.GetRawText() : null;
+    }
 
     private static string GetDataFromStr(string json) => GetMemberFromStr(json, "data");
 

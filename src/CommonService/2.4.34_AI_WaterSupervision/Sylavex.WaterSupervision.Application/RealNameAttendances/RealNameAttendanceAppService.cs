@@ -58,7 +58,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                             where x.PassDate.Year == year
                             where x.PassDate.Month == month
                             select x;
-                    if (year <= 2024 && month < 12)
+                    if (year * 100 + month < 202412)
                     {
                         q = from x in queryable
                             where x.PrjId == rnap.PrjId
@@ -174,10 +174,10 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
             }
             else
             {
-                if (filter.Year >= 2024 && filter.Month >= 12)
-                    rnalist = rnalist.Where(x => x.IsjPrjId == null).ToList();
+                if (filter.Year * 100 + filter.Month >= 202412)
+                    rnalist = rnalist.Where(x => x.IsjPrjId != null).ToList();
                 else
-                    rnalist = rnalist.Where(x => string.IsNullOrWhiteSpace(x.PrjId)).ToList();
+                    rnalist = rnalist.Where(x => !string.IsNullOrWhiteSpace(x.PrjId)).ToList();
             }
 
             foreach (var rnap in rnalist)

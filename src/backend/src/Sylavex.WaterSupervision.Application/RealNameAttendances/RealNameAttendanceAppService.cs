@@ -107,7 +107,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 if (selectTypesDto.Year * 100 + selectTypesDto.Month >= 202412)
                     itemDtos = itemDtos.Where(x => x.IsjPrjId != null).ToList();
                 else
-                    itemDtos = itemDtos.Where(x => string.IsNullOrWhiteSpace(x.PrjId)).ToList();
+                    itemDtos = itemDtos.Where(x => !string.IsNullOrWhiteSpace(x.PrjId)).ToList();
             }
             else
             {

@@ -43,7 +43,7 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
             item.Year = year;
             item.Month = month;
 
-            var list = query.Where(x => x.PrjId == item.PrjId && x.PassDate >= firstDayOfMonth && x.PassDate <= lastDayOfMonth).ToList();
+            var list = query.Where(x => x.PrjId == item.PrjId && x.PassDate >= firstDayOfMonth && x.PassDate < lastDayOfMonth.AddDays(1)).ToList();
 
 
 

@@ -86,7 +86,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 foreach (char c in chars)
                 {
                     i++;
-                    if (c.ToString().Equals("1"))
+                    if (c.ToString().Equals("1") && i <= DateTime.DaysInMonth(item.PassDate.Year, item.PassDate.Month))
                     {
                         var dto = System.Text.Json.JsonSerializer.Deserialize<CreateUpdateRealNameAttendanceDto>(System.Text.Json.JsonSerializer.Serialize(item));
                         dto.PassDate = new DateTime(item.PassDate.Year, item.PassDate.Month, i);
