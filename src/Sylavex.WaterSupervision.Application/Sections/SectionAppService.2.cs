@@ -58,10 +58,11 @@ namespace Sylavex.WaterSupervision.Sections
             await CheckCreatePolicyAsync();
             await CheckUpdatePolicyAsync();
             var sections = ObjectMapper.Map<List<SectionDto>, List<Section>>(input);
-            var query = await _repository.GetQueryableAsync();
-            foreach (var dto in input.Where(x => query.Any(y => y.Id == x.Id)))
-                ObjectMapper.Map(dto, query.First(x => x.Id == dto.Id));
-            await _repository.InsertManyAsync(sections.Where(x => !query.Any(y => y.Id == x.Id)).ToList());
+            var ids = input.Select(x => x.Id).ToList();
+            var stored = (await _repository.GetQueryableAsync()).Where(x => ids.Contains(x.Id)).ToList();
+            foreach (var dto in input.Where(x => stored.Any(y => y.Id == x.Id)))
+                ObjectMapper.Map(dto, stored.First(x => x.Id == dto.Id));
+            await _repository.InsertManyAsync(sections.Where(x => !stored.Any(y => y.Id == x.Id)).ToList());
             return true;
         }
     }

@@ -64,12 +64,7 @@ namespace Sylavex.WaterSupervision.Experts
 				query = query.Where(x => x.ContacterName.Contains(selectTypesDto.ContacterName));
 			if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterMob))
 				query = query.Where(x => x.ContacterMob == selectTypesDto.ContacterMob);
-			if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterType))
-				query = query.Where(x => x.ContacterType == selectTypesDto.ContacterType);
-			if (!string.IsNullOrWhiteSpace(selectTypesDto.Field))
-				query = query.Where(x => x.Field.Contains(selectTypesDto.Field));
-			if (!string.IsNullOrWhiteSpace(selectTypesDto.CompanyNameShort))
-				query = query.Where(x => x.CompanyNameShort.Contains(selectTypesDto.CompanyNameShort));
+			query = FilterBySelectTypes(query, selectTypesDto);
 			var totalCount = query.Count();
 			var items = query.Skip(input.SkipCount).Take(input.MaxResultCount).ToList();
 			var itemDtos = ObjectMapper.Map<List<Expert>, List<ExpertDto>>(items);
@@ -96,6 +91,19 @@ namespace Sylavex.WaterSupervision.Experts
 			PagedResultDto<ExpertDto> result = await GetListAsync(input).ConfigureAwait(false);
 			List<ExpertTableDto> itemDtos = ObjectMapper.Map<List<ExpertDto>, List<ExpertTableDto>>((List<ExpertDto>)result.Items);
 			return new PagedResultDto<ExpertTableDto>(result.TotalCount, itemDtos);
+		}
+		/// <summary>
+		/// 按类型、领域、单位简称过滤
+		/// </summary>
+		private static IQueryable<Expert> FilterBySelectTypes(IQueryable<Expert> query, SelectTypesDto selectTypesDto)
+		{
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterType))
+				query = query.Where(x => x.ContacterType == selectTypesDto.ContacterType);
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.Field))
+				query = query.Where(x => x.Field.Contains(selectTypesDto.Field));
+			if (!string.IsNullOrWhiteSpace(selectTypesDto.CompanyNameShort))
+				query = query.Where(x => x.CompanyNameShort.Contains(selectTypesDto.CompanyNameShort));
+			return query;
 		}
 		/// <summary>
 		/// 统一过滤器
@@ -210,12 +218,7 @@ namespace Sylavex.WaterSupervision.Experts
 			if (!string.IsNullOrWhiteSpace(input.SelectTypes))
 			{
 				selectTypesDto = JsonSerializer.Deserialize<SelectTypesDto>(input.SelectTypes);
-				if (!string.IsNullOrWhiteSpace(selectTypesDto.ContacterType))
-					query = query.Where(x => x.ContacterType == selectTypesDto.ContacterType);
-				if (!string.IsNullOrWhiteSpace(selectTypesDto.Field))
-					query = query.Where(x => x.Field.Contains(selectTypesDto.Field));
-				if (!string.IsNullOrWhiteSpace(selectTypesDto.CompanyNameShort))
-					query = query.Where(x => x.CompanyNameShort.Contains(selectTypesDto.CompanyNameShort));
+				query = FilterBySelectTypes(query, selectTypesDto);
 			}
 			query = query.OrderByDescending(x => x.ContacterType).ThenBy(x => x.ExpertNumber);
 			var totalCount = query.Count();
