@@ -18,7 +18,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
         {
             var report = new ReportDictRealNameAttendanceDto();
             var reportList = new List<ReportDictRealNameAttendanceDto>();
-            var attendanceDict = new GetInputDto()
+            var tableInput = new GetInputDto()
             {
                 MaxResultCount = 1000,
                 SkipCount = 0,
@@ -28,21 +28,21 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
             else if (WaterManagementInformationShort == "市管") selectTypes.WaterManagementInformationShort = new List<string> { "市" };
             else selectTypes.WaterManagementInformationShort = new List<string> { WaterManagementInformationShort };
 
-            attendanceDict.SelectTypes = JsonSerializer.Serialize(selectTypes);
+            tableInput.SelectTypes = JsonSerializer.Serialize(selectTypes);
 
-            var attendances = await GetListTableAsync(attendanceDict).ConfigureAwait(false);
+            var attendances = await GetListTableAsync(tableInput).ConfigureAwait(false);
             var list = attendances.Items.ToList();
 
             foreach (var item in list)
             {
-                var temp = 0;
+                var reportNumber = 0;
                 if (item.WaterManagementInformationShort == "市")
                 {
                     if (item.OwnerCompanyInformation == null) item.OwnerCompanyInformation = "市其它";
                     else
                     {
                         item.OwnerCompanyInformation = item.OwnerCompanyInformation.Split("/")[0];
-                        if (!WaterSupervisionConsts.DictSubordinate.TryGetValue(item.OwnerCompanyInformation, out temp) || temp < 100 || temp > 300)
+                        if (!WaterSupervisionConsts.DictSubordinate.TryGetValue(item.OwnerCompanyInformation, out reportNumber) || reportNumber < 100 || reportNumber > 300)
                             item.OwnerCompanyInformation = WaterSupervisionConsts.DictCompany.TryGetValue(item.OwnerCompanyInformation, out var v) ? v : "市其它";
                     }
                 }
@@ -118,14 +118,14 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 }
                 reportList.Add(report);
             }
-            var report1 = reportList.FirstOrDefault(x => x.CompanyName == "市管");
-            var report2 = reportList.FirstOrDefault(x => x.CompanyName == "区管");
-            var report3 = reportList.FirstOrDefault(x => x.CompanyName == "全市");
+            var cityManagedReport = reportList.FirstOrDefault(x => x.CompanyName == "市管");
+            var districtManagedReport = reportList.FirstOrDefault(x => x.CompanyName == "区管");
+            var wholeCityReport = reportList.FirstOrDefault(x => x.CompanyName == "全市");
             foreach (var item in reportList)
             {
                 var tempReport = new ReportDictRealNameAttendanceDto();
-                if (item.ReportNumber > 100 && item.ReportNumber < 200) tempReport = report1;
-                if (item.ReportNumber > 200 && item.ReportNumber < 300) tempReport = report2;
+                if (item.ReportNumber > 100 && item.ReportNumber < 200) tempReport = cityManagedReport;
+                if (item.ReportNumber > 200 && item.ReportNumber < 300) tempReport = districtManagedReport;
                 tempReport.SectionSumBuilding += item.SectionSumBuilding;
                 tempReport.ManagerInputRate += item.ManagerInputRate;
                 tempReport.SupervisionInputRate += item.SupervisionInputRate;
@@ -140,22 +140,22 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 tempReport.Orange += item.Orange;
                 tempReport.Red += item.Red;
             }
-            var list_2 = new List<ReportDictRealNameAttendanceDto>();
-            list_2.Add(report1);
-            list_2.Add(report2);
-            report3.SectionSumBuilding = list_2.Sum(x => x.SectionSumBuilding);
-            report3.ManagerInputRate = list_2.Sum(x => x.ManagerInputRate);
-            report3.SupervisionInputRate = list_2.Sum(x => x.SupervisionInputRate);
-            report3.ManagerAttendanceAverage = list_2.Sum(x => x.ManagerAttendanceAverage);
-            report3.SupervisionAttendanceAverage = list_2.Sum(x => x.SupervisionAttendanceAverage);
-            report3.ManagerPassRate = list_2.Sum(x => x.ManagerPassRate);
-            report3.SupervisionPassRate = list_2.Sum(x => x.SupervisionPassRate);
-            report3.SectionPassRate = list_2.Sum(x => x.SectionPassRate);
-            report3.Green = list_2.Sum(x => x.Green);
-            report3.Blue = list_2.Sum(x => x.Blue);
-            report3.Yellow = list_2.Sum(x => x.Yellow);
-            report3.Orange = list_2.Sum(x => x.Orange);
-            report3.Red = list_2.Sum(x => x.Red);
+            var subtotalReports = new List<ReportDictRealNameAttendanceDto>();
+            subtotalReports.Add(cityManagedReport);
+            subtotalReports.Add(districtManagedReport);
+            wholeCityReport.SectionSumBuilding = subtotalReports.Sum(x => x.SectionSumBuilding);
+            wholeCityReport.ManagerInputRate = subtotalReports.Sum(x => x.ManagerInputRate);
+            wholeCityReport.SupervisionInputRate = subtotalReports.Sum(x => x.SupervisionInputRate);
+            wholeCityReport.ManagerAttendanceAverage = subtotalReports.Sum(x => x.ManagerAttendanceAverage);
+            wholeCityReport.SupervisionAttendanceAverage = subtotalReports.Sum(x => x.SupervisionAttendanceAverage);
+            wholeCityReport.ManagerPassRate = subtotalReports.Sum(x => x.ManagerPassRate);
+            wholeCityReport.SupervisionPassRate = subtotalReports.Sum(x => x.SupervisionPassRate);
+            wholeCityReport.SectionPassRate = subtotalReports.Sum(x => x.SectionPassRate);
+            wholeCityReport.Green = subtotalReports.Sum(x => x.Green);
+            wholeCityReport.Blue = subtotalReports.Sum(x => x.Blue);
+            wholeCityReport.Yellow = subtotalReports.Sum(x => x.Yellow);
+            wholeCityReport.Orange = subtotalReports.Sum(x => x.Orange);
+            wholeCityReport.Red = subtotalReports.Sum(x => x.Red);
             foreach (var dict in WaterSupervisionConsts.DictSubordinate)
             {
                 var tempItem = reportList.FirstOrDefault(x => x.CompanyName == dict.Key);
