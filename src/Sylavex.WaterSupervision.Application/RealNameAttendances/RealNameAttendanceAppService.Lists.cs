@@ -44,13 +44,13 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
             var selectList = GetSelectList();
             var entityDtos = new List<RealNameAttendanceTableDto>();
 
-            foreach (var p1 in sectionList.Items)
+            foreach (var section in sectionList.Items)
             {
-                var moduleResult = CalculateModules(query, p1, DateTime.Now);
+                var moduleResult = CalculateModules(query, section, DateTime.Now);
                 var dto = new RealNameAttendanceTableDto
                 {
-                    Id = Guid.Parse(p1.Id),
-                    Name = p1.Name,
+                    Id = Guid.Parse(section.Id),
+                    Name = section.Name,
                     ProvinceIsCount = moduleResult.ProvinceIsCount,
                     CityIsCount = moduleResult.CityIsCount,
                     CountyIsCount = moduleResult.CountyIsCount,
@@ -63,13 +63,13 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                     VillageCount = moduleResult.VillageCount,
                     AllCount = moduleResult.AllCount,
                     RealNameFlagCount = moduleResult.RealNameFlagCount,
-                    RiverType = selectList.RiverType[p1.RiverType],
+                    RiverType = selectList.RiverType[section.RiverType],
                     UnComCount = moduleResult.AllCount - moduleResult.ComCount,
                     ComCount = moduleResult.AllCount - moduleResult.UnComCount,
                     Title = ""
                 };
                 // 将字符串日期转换为 DateTime（已知格式 yyyy-MM-dd）。
-                if (DateTime.TryParseExact(p1.Date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
+                if (DateTime.TryParseExact(section.Date, "yyyy-MM-dd", null, System.Globalization.DateTimeStyles.None, out var parsedDate))
                 {
                     var startDate = parsedDate.AddDays(-(int)parsedDate.DayOfWeek).Date;
                     var endDate = startDate.AddDays(6);
@@ -78,7 +78,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 else
                 {
                     // 解析失败时保持原值，让调用方知道数据格式有问题
-                    dto.Date = p1.Date;
+                    dto.Date = section.Date;
                 }
                 entityDtos.Add(dto);
             }
