@@ -26,19 +26,17 @@ public partial class RealNameAttendanceAppService : CrudAppService<RealNameAtten
     public async Task<bool> PostGenerate(List<RealNameAttendanceTableDto> input, int month, int year)
     {
         var query = await _repository.GetQueryableAsync();
-        var data = input;
 
         List<CreateUpdateRealNameAttendanceDto> datalist = new List<CreateUpdateRealNameAttendanceDto>(); ;
-        DateTime date = new DateTime(year, month, 1);
 
 
-        DateTime firstDayOfMonth = new DateTime(date.Year, date.Month, 1);
+        DateTime firstDayOfMonth = new DateTime(year, month, 1);
         DateTime lastDayOfMonth = firstDayOfMonth.AddMonths(1).AddDays(-1);
 
 
 
 
-        foreach (var item in data)
+        foreach (var item in input)
         {
             item.Year = year;
             item.Month = month;
