@@ -31,8 +31,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
             string baseUrl = "https://construct.zjj.sz.gov.cn/smzhfzz/api/ztcp/smz/eng/{0}?sign=YOUR_SIGN";
             string url = string.Format(baseUrl, engId);
             var json = await GetRequestAsync(url, cookie.Token);
-            var result = GetDataFromStr(json);
-            return result;
+            return GetDataFromStr(json);
         }
 
         public async Task<string> GetNewIsjEngZoneByEngId(string engId = "8be57197-1987-11eb-a51f-fa163eeb10a3") {
@@ -40,8 +39,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
             string url = "https://construct.zjj.sz.gov.cn/smzhfzz/api/ztcp/smz/eng/zone/page/list?sign=YOUR_SIGN";
             var param = new { engId = engId };
             string json = await PostRequestAsync(url, param, cookie.Token);
-            var result = GetRowsFromStr(json);
-            return result;
+            return GetRowsFromStr(json);
         }
 
 
@@ -65,22 +63,19 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 engId = prjId
             };
             string json = await PostRequestAsync(url, param, cookie.Token);
-            var result = GetRowsFromStr(json);
-            return result;
+            return GetRowsFromStr(json);
         }
 
         public async Task<string> GetNewIsjProjectUserNum(string prjId) {
             string baseUrl = "https://construct.zjj.sz.gov.cn/smzhfzz/api/ztcp/smz/eng/overview/getEngOverviewData/{0}?sign=YOUR_SIGN";
             string url = string.Format(baseUrl, prjId);
-            var json = await PostRequestRealNameAsync(url, "");
-            return json;
+            return await PostRequestRealNameAsync(url, "");
         }
 
         public async Task<string> GetNewIsjSectionAttendances(string prjId) {
             string baseUrl = "https://construct.zjj.sz.gov.cn/smzhfzz/api/ztcp/smz/eng/overview/getEngOverviewData/{0}?sign=YOUR_SIGN";
             string url = string.Format(baseUrl, prjId);
-            var json = await PostRequestRealNameAsync(url, "");
-            return json;
+            return await PostRequestRealNameAsync(url, "");
         }
 
         public async Task<PagedResultDto<RealNameAttendanceTableDto>> GetListTableAsync(GetInputDto input)
