@@ -124,8 +124,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                                 rnap.SupervisionUserName = userInfo.UserName;
                                 rnap.SupervisionAttendanceSum = overSum.ToString();
 
-                                var pcWh = await GetAttendanceById(userInfo.UserId, month, year, day);
-                                var cqSum = pcWh;
+                                var cqSum = await GetAttendanceById(userInfo.UserId, month, year, day);
                                 if (cqSum > overSum)
                                 {
                                     rnap.SupervisionAttendanceSum +=
@@ -144,8 +143,7 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                                     $",{userInfo.UserName}";
                                 rnap.SupervisionAttendanceSum += $",{overSum.ToString()}";
 
-                                var pcWh = await GetAttendanceById(userInfo.UserId, month, year, day);
-                                var cqSum = pcWh;
+                                var cqSum = await GetAttendanceById(userInfo.UserId, month, year, day);
                                 if (cqSum > overSum)
                                 {
                                     rnap.SupervisionAttendanceSum +=
