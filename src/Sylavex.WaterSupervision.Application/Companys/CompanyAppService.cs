@@ -168,7 +168,7 @@ public class CompanyAppService : CrudAppService<
         await CheckUpdatePolicyAsync().ConfigureAwait(false);
         await CheckDeletePolicyAsync().ConfigureAwait(false);
 
-        var queryProjectAgent = await _sectionRepository.GetQueryableAsync().ConfigureAwait(false);
+        var querySection = await _sectionRepository.GetQueryableAsync().ConfigureAwait(false);
         var queryProjectOwner = await _projectRepository.GetQueryableAsync().ConfigureAwait(false);
         var queryCompany = await _companyRepository.GetQueryableAsync().ConfigureAwait(false);
 
@@ -198,20 +198,20 @@ public class CompanyAppService : CrudAppService<
                     p.OwnerCompanyID = item.Id;
                 await _projectRepository.UpdateManyAsync(projectOwner).ConfigureAwait(false);
 
-                var sectionAgent = queryProjectAgent.Where(x => mergedIds.Contains(x.AgentCompanyID));
+                var sectionAgent = querySection.Where(x => mergedIds.Contains(x.AgentCompanyID));
                 foreach (var section in sectionAgent)
                     section.AgentCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionAgent).ConfigureAwait(false);
-                var sectionBuild = queryProjectAgent.Where(x => mergedIds.Contains(x.BuildCompanyID));
+                var sectionBuild = querySection.Where(x => mergedIds.Contains(x.BuildCompanyID));
                 foreach (var section in sectionBuild)
                     section.BuildCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionBuild).ConfigureAwait(false);
-                var sectionInspect = queryProjectAgent.Where(x => mergedIds.Contains(x.InspectCompanyID));
+                var sectionInspect = querySection.Where(x => mergedIds.Contains(x.InspectCompanyID));
                 foreach (var section in sectionInspect)
                     section.InspectCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionInspect).ConfigureAwait(false);
 
-                var sectionOwner = queryProjectAgent.Where(x => mergedIds.Contains(x.OwnerCompanyID));
+                var sectionOwner = querySection.Where(x => mergedIds.Contains(x.OwnerCompanyID));
                 foreach (var section in sectionOwner)
                     section.OwnerCompanyID = item.Id;
                 await _sectionRepository.UpdateManyAsync(sectionOwner).ConfigureAwait(false);

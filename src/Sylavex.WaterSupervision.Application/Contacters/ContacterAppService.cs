@@ -306,44 +306,44 @@ namespace Sylavex.WaterSupervision.Contacters
                              Items = g.ToList()
                          };
             result = result.Where(x => x.Count > 1);
-            foreach (var item in result)
+            foreach (var duplicate in result)
             {
-                var dto = item.Items.OrderBy(x => x.CreationTime).FirstOrDefault();
-                var mergedDtos = item.Items.Where(x => x.Id != dto?.Id).ToList();
-                if (dto == null || mergedDtos.Count == 0) return false;
-                var mergedIds = mergedDtos.Select(x => (Guid?)x.Id).ToList();
+                var item = duplicate.Items.OrderBy(x => x.CreationTime).FirstOrDefault();
+                var merged = duplicate.Items.Where(x => x.Id != item?.Id).ToList();
+                if (item == null || merged.Count == 0) return false;
+                var mergedIds = merged.Select(x => (Guid?)x.Id).ToList();
                 var projects = projectQuery.Where(x => mergedIds.Contains(x.OwnerContacterID));
                 foreach (var project in projects)
                 {
-                    project.OwnerContacterID = dto.Id;
+                    project.OwnerContacterID = item.Id;
                 }
                 await _projectRepository.UpdateManyAsync(projects);
 
                 var sections = sectionQuery.Where(x => mergedIds.Contains(x.AgentContacterID));
                 foreach (var section in sections)
                 {
-                    section.AgentContacterID = dto.Id;
+                    section.AgentContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
                 sections = sectionQuery.Where(x => mergedIds.Contains(x.BuildContacterID));
                 foreach (var section in sections)
                 {
-                    section.BuildContacterID = dto.Id;
+                    section.BuildContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
                 sections = sectionQuery.Where(x => mergedIds.Contains(x.InspectContacterID));
                 foreach (var section in sections)
                 {
-                    section.InspectContacterID = dto.Id;
+                    section.InspectContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
                 sections = sectionQuery.Where(x => mergedIds.Contains(x.OwnerContacterID));
                 foreach (var section in sections)
                 {
-                    section.OwnerContacterID = dto.Id;
+                    section.OwnerContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
-                await _contacterRepository.DeleteManyAsync(mergedDtos);
+                await _contacterRepository.DeleteManyAsync(merged);
             }
 
             return true;
