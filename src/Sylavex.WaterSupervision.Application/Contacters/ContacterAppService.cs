@@ -161,8 +161,8 @@ namespace Sylavex.WaterSupervision.Contacters
                 {
                     item.FlagDuty = true;
                     item.DutySum = dutys.Count();
-                    var mdus = dutys.Where(x => x.HazardLevel == "重大");
-                    item.DutyMajorSum = mdus.Count();
+                    var majorDutys = dutys.Where(x => x.HazardLevel == "重大");
+                    item.DutyMajorSum = majorDutys.Count();
                 }
             }
             return true;
@@ -179,8 +179,8 @@ namespace Sylavex.WaterSupervision.Contacters
                 if (dutys.Count() > 0)
                 {
                     item.DutySum = dutys.Count();
-                    var mdus = dutys.Where(x => x.HazardLevel == "重大");
-                    item.DutyMajorSum = mdus.Count();
+                    var majorDutys = dutys.Where(x => x.HazardLevel == "重大");
+                    item.DutyMajorSum = majorDutys.Count();
                 }
             }
             return true;
@@ -192,8 +192,8 @@ namespace Sylavex.WaterSupervision.Contacters
             var modelName = nameof(Contacter);
             var importList = SylavexClassLibrary.ImportDataFromUploadTxt(file, moduleName, modelName).OfType<CreateUpdateContacterDto>().ToList();
             var items = new List<CreateUpdateContacterDto>();
-            var contacterRepos = (await _contacterRepository.GetQueryableAsync()).ToList();
-            var companyRepos = (await _companyRepository.GetQueryableAsync()).ToList();
+            var contacterList = (await _contacterRepository.GetQueryableAsync()).ToList();
+            var companyList = (await _companyRepository.GetQueryableAsync()).ToList();
 
             bool flagNewInform = false;
             if (flagNewInform)
@@ -210,7 +210,7 @@ namespace Sylavex.WaterSupervision.Contacters
                         var contacterMob = information.Split('/')[2];
                         if (!string.IsNullOrEmpty(companyName))
                         {
-                            var company = companyRepos.FirstOrDefault(x => x.CompanyName == companyName);
+                            var company = companyList.FirstOrDefault(x => x.CompanyName == companyName);
                             if (company != null)
                             {
                                 newContacter.CompanyID = company.Id;
@@ -219,7 +219,7 @@ namespace Sylavex.WaterSupervision.Contacters
                         }
                         if (!string.IsNullOrEmpty(contacterMob))
                         {
-                            var contacter = contacterRepos.FirstOrDefault(x => x.ContacterMob == contacterMob);
+                            var contacter = contacterList.FirstOrDefault(x => x.ContacterMob == contacterMob);
                             if (contacter == null)
                             {
                                 newContacter.ContacterName = contacterName;
