@@ -161,8 +161,8 @@ namespace Sylavex.WaterSupervision.Contacters
                 {
                     item.FlagDuty = true;
                     item.DutySum = dutys.Count();
-                    var mdus = dutys.Where(x => x.HazardLevel == "重大");
-                    item.DutyMajorSum = mdus.Count();
+                    var majorDutys = dutys.Where(x => x.HazardLevel == "重大");
+                    item.DutyMajorSum = majorDutys.Count();
                 }
             }
             return true;
@@ -179,8 +179,8 @@ namespace Sylavex.WaterSupervision.Contacters
                 if (dutys.Count() > 0)
                 {
                     item.DutySum = dutys.Count();
-                    var mdus = dutys.Where(x => x.HazardLevel == "重大");
-                    item.DutyMajorSum = mdus.Count();
+                    var majorDutys = dutys.Where(x => x.HazardLevel == "重大");
+                    item.DutyMajorSum = majorDutys.Count();
                 }
             }
             return true;
@@ -192,8 +192,8 @@ namespace Sylavex.WaterSupervision.Contacters
             var modelName = nameof(Contacter);
             var importList = SylavexClassLibrary.ImportDataFromUploadTxt(file, moduleName, modelName).OfType<CreateUpdateContacterDto>().ToList();
             var items = new List<CreateUpdateContacterDto>();
-            var contacterRepos = (await _contacterRepository.GetQueryableAsync()).ToList();
-            var companyRepos = (await _companyRepository.GetQueryableAsync()).ToList();
+            var contacterList = (await _contacterRepository.GetQueryableAsync()).ToList();
+            var companyList = (await _companyRepository.GetQueryableAsync()).ToList();
 
             bool flagNewInform = false;
             if (flagNewInform)
@@ -210,7 +210,7 @@ namespace Sylavex.WaterSupervision.Contacters
                         var contacterMob = information.Split('/')[2];
                         if (!string.IsNullOrEmpty(companyName))
                         {
-                            var company = companyRepos.FirstOrDefault(x => x.CompanyName == companyName);
+                            var company = companyList.FirstOrDefault(x => x.CompanyName == companyName);
                             if (company != null)
                             {
                                 newContacter.CompanyID = company.Id;
@@ -219,7 +219,7 @@ namespace Sylavex.WaterSupervision.Contacters
                         }
                         if (!string.IsNullOrEmpty(contacterMob))
                         {
-                            var contacter = contacterRepos.FirstOrDefault(x => x.ContacterMob == contacterMob);
+                            var contacter = contacterList.FirstOrDefault(x => x.ContacterMob == contacterMob);
                             if (contacter == null)
                             {
                                 newContacter.ContacterName = contacterName;
@@ -306,44 +306,44 @@ namespace Sylavex.WaterSupervision.Contacters
                              Items = g.ToList()
                          };
             result = result.Where(x => x.Count > 1);
-            foreach (var item in result)
+            foreach (var duplicate in result)
             {
-                var dto = item.Items.OrderBy(x => x.CreationTime).FirstOrDefault();
-                var mergedDtos = item.Items.Where(x => x.Id != dto?.Id).ToList();
-                if (dto == null || mergedDtos.Count == 0) return false;
-                var mergedIds = mergedDtos.Select(x => (Guid?)x.Id).ToList();
+                var item = duplicate.Items.OrderBy(x => x.CreationTime).FirstOrDefault();
+                var merged = duplicate.Items.Where(x => x.Id != item?.Id).ToList();
+                if (item == null || merged.Count == 0) return false;
+                var mergedIds = merged.Select(x => (Guid?)x.Id).ToList();
                 var projects = projectQuery.Where(x => mergedIds.Contains(x.OwnerContacterID));
                 foreach (var project in projects)
                 {
-                    project.OwnerContacterID = dto.Id;
+                    project.OwnerContacterID = item.Id;
                 }
                 await _projectRepository.UpdateManyAsync(projects);
 
                 var sections = sectionQuery.Where(x => mergedIds.Contains(x.AgentContacterID));
                 foreach (var section in sections)
                 {
-                    section.AgentContacterID = dto.Id;
+                    section.AgentContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
                 sections = sectionQuery.Where(x => mergedIds.Contains(x.BuildContacterID));
                 foreach (var section in sections)
                 {
-                    section.BuildContacterID = dto.Id;
+                    section.BuildContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
                 sections = sectionQuery.Where(x => mergedIds.Contains(x.InspectContacterID));
                 foreach (var section in sections)
                 {
-                    section.InspectContacterID = dto.Id;
+                    section.InspectContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
                 sections = sectionQuery.Where(x => mergedIds.Contains(x.OwnerContacterID));
                 foreach (var section in sections)
                 {
-                    section.OwnerContacterID = dto.Id;
+                    section.OwnerContacterID = item.Id;
                 }
                 await _sectionRepository.UpdateManyAsync(sections);
-                await _contacterRepository.DeleteManyAsync(mergedDtos);
+                await _contacterRepository.DeleteManyAsync(merged);
             }
 
             return true;
