@@ -101,7 +101,7 @@ namespace Sylavex.WaterSupervision.SectionMonthlys
         {
             string moduleName = "WaterSupervision";
             string modelName = "SectionMonthly";
-            List<CreateUpdateSectionMonthlyDto> creates = new List<object>(SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)).OfType<CreateUpdateSectionMonthlyDto>().ToList();
+            List<CreateUpdateSectionMonthlyDto> creates = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateSectionMonthlyDto>().ToList();
             bool flagImportDebug = true;
             if (flagImportDebug && creates.Count > 0)
             {
