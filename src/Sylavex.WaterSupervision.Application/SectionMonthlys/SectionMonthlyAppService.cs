@@ -72,12 +72,7 @@ namespace Sylavex.WaterSupervision.SectionMonthlys
             DateTime dt = new DateTime(2024, 6, 30);
             var query = await _sectionRepository.GetQueryableAsync().ConfigureAwait(false);
             List<Section> sections = query.ToList();
-            List<Section> results = new();
-            foreach (var d in sections)
-            {
-                results.Add(d);
-            }
-            var dtos = ObjectMapper.Map<List<Section>, List<CreateUpdateSectionMonthlyDto>>(results);
+            var dtos = ObjectMapper.Map<List<Section>, List<CreateUpdateSectionMonthlyDto>>(sections);
             foreach (var d in dtos)
             {
                 d.Month = dt;
