@@ -72,12 +72,7 @@ namespace Sylavex.WaterSupervision.SectionMonthlys
             DateTime dt = new DateTime(2024, 6, 30);
             var query = await _sectionRepository.GetQueryableAsync().ConfigureAwait(false);
             List<Section> sections = query.ToList();
-            List<Section> results = new();
-            foreach (var d in sections)
-            {
-                results.Add(d);
-            }
-            var dtos = ObjectMapper.Map<List<Section>, List<CreateUpdateSectionMonthlyDto>>(results);
+            var dtos = ObjectMapper.Map<List<Section>, List<CreateUpdateSectionMonthlyDto>>(sections);
             foreach (var d in dtos)
             {
                 d.Month = dt;
@@ -101,7 +96,7 @@ namespace Sylavex.WaterSupervision.SectionMonthlys
         {
             string moduleName = "WaterSupervision";
             string modelName = "SectionMonthly";
-            List<CreateUpdateSectionMonthlyDto> creates = new List<object>(SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)).OfType<CreateUpdateSectionMonthlyDto>().ToList();
+            List<CreateUpdateSectionMonthlyDto> creates = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateSectionMonthlyDto>().ToList();
             bool flagImportDebug = true;
             if (flagImportDebug && creates.Count > 0)
             {
