@@ -106,8 +106,7 @@ public partial class SectionAppService : CrudAppService<
     {
         bool flagInformation = true;
         bool flagStatistics = true;
-        var q = await _repository.GetAsync(id);
-        var item = q;
+        var item = await _repository.GetAsync(id);
         var contacterList = await _contacterRepository.GetListAsync(x => x.Id == item.AgentContacterID || x.Id == item.BuildContacterID || x.Id == item.InspectContacterID || x.Id == item.OwnerContacterID);
         var companyList = await _companyRepository.GetListAsync(x => x.Id == item.AgentCompanyID || x.Id == item.BuildCompanyID || x.Id == item.InspectCompanyID || x.Id == item.OwnerCompanyID);
         var projectList = await _projectRepository.GetListAsync(x => x.Id == item.ProjectID);

@@ -33,8 +33,8 @@ namespace Sylavex.WaterSupervision.Sections
             ids = sectionList.Select(x => x.ProjectID).ToList();
             var projectList = await _projectRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
             var sids = sectionList.Select(x => x.Id).ToList();
-            var supervisionList = await _supervisionRepository.GetListAsync(x => sids.Contains((Guid)x.SectionID)).ConfigureAwait(false);
-            var riskSourceList = await _riskSourceRepository.GetListAsync(x => sids.Contains((Guid)x.SectionID)).ConfigureAwait(false);
+            var supervisionList = await _supervisionRepository.GetListAsync(x => sids.Contains(x.SectionID)).ConfigureAwait(false);
+            var riskSourceList = await _riskSourceRepository.GetListAsync(x => sids.Contains(x.SectionID)).ConfigureAwait(false);
             foreach (var item in sectionList)
             {
                 UpdateInformations(item, projectList, companyList, contacterList);

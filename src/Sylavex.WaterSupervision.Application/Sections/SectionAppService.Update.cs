@@ -27,16 +27,16 @@ namespace Sylavex.WaterSupervision.Sections
         public override async Task<SectionDto> UpdateAsync(Guid id, CreateUpdateSectionDto input)
         {
             await CheckUpdatePolicyAsync();
-            bool bProject = true, bContacter = true;
+            bool flagStatistics = true, flagInformation = true;
             var item = await _repository.GetAsync(id);
             ObjectMapper.Map(input, item);
 
-            var pCompany = await _contacterRepository.GetListAsync(
+            var pContacter = await _contacterRepository.GetListAsync(
                         x => x.Id == item.AgentContacterID ||
                              x.Id == item.BuildContacterID ||
                              x.Id == item.InspectContacterID ||
                              x.Id == item.OwnerContacterID);
-            var pContacter = await _companyRepository.GetListAsync(
+            var pCompany = await _companyRepository.GetListAsync(
                         x => x.Id == item.AgentCompanyID ||
                              x.Id == item.BuildCompanyID ||
                              x.Id == item.InspectCompanyID ||
@@ -52,10 +52,10 @@ namespace Sylavex.WaterSupervision.Sections
                 item.FullSectionNameShort = project.ProjectNameShort + item.SectionNameShort;
             }
 
-            if (bProject) item = UpdateStatistics(item, pSupervision, pRiskSource);
-            if (bContacter)
+            if (flagStatistics) item = UpdateStatistics(item, pSupervision, pRiskSource);
+            if (flagInformation)
             {
-                item = UpdateInformations(item, pProject, pContacter, pCompany);
+                item = UpdateInformations(item, pProject, pCompany, pContacter);
                 item = UpdateSectionName(item, pProject) ?? item;
             }
 
