@@ -32,10 +32,10 @@ namespace Sylavex.WaterSupervision.Sections
         {
             await CheckUpdatePolicyAsync();
             //临时增加的
-            var tag = "WaterSupervision";
-            var parentId = "Section";
+            var moduleName = "WaterSupervision";
+            var modelName = "Section";
 
-            var input1 = SylavexClassLibrary.ImportDataFromUploadTxt(input, tag, parentId)
+            var importList = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)
                 .OfType<CreateUpdateSectionDto>()
                 .ToList();
 
@@ -48,10 +48,10 @@ namespace Sylavex.WaterSupervision.Sections
 
 
             // 创建一个新的 Section 列表
-            List<Section> sections1 = new();
+            List<Section> updatedSections = new();
 
             // 遍历输入的每个 dto
-            foreach (var dto in input1)
+            foreach (var dto in importList)
             {
                 // 在数据库中查找与 dto.SectionNumber 相同的 Section
                 var section = sections.Where(x => dto.SectionNumber == x.SectionNumber).FirstOrDefault();
@@ -79,16 +79,16 @@ namespace Sylavex.WaterSupervision.Sections
 
                     }
 
-                    sections1.Add(section);
+                    updatedSections.Add(section);
 
                 }
             }
             // 更新数据库中的记录
-            await _repository.UpdateManyAsync(sections1);   
-            var dto1 = new List<SectionDto>(ObjectMapper.Map<List<Section>, List<SectionDto>>(sections1));
+            await _repository.UpdateManyAsync(updatedSections);   
+            var itemDtos = new List<SectionDto>(ObjectMapper.Map<List<Section>, List<SectionDto>>(updatedSections));
 
 
-            return new PagedResultDto<SectionDto>(dto1.Count(), dto1);
+            return new PagedResultDto<SectionDto>(itemDtos.Count(), itemDtos);
         }
 
 
@@ -200,31 +200,30 @@ namespace Sylavex.WaterSupervision.Sections
         public async Task<PagedResultDto<SectionDto>> ImportExcelStatus(IFormFile input)
         {
 
-            var tag = "WaterSupervision";
-            var parentId = "Section";
+            var moduleName = "WaterSupervision";
+            var modelName = "Section";
 
-            var importDtos = SylavexClassLibrary.ImportDataFromUploadTxt(input, tag, parentId)
+            var importDtos = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)
                 .OfType<CreateUpdateSectionDto>()
                 .ToList();
 
-            var input1 = importDtos.Where(x => !string.IsNullOrEmpty(x.SectionStatus)).ToList();
+            var itemDtos = importDtos.Where(x => !string.IsNullOrEmpty(x.SectionStatus)).ToList();
 
-            // 如果允许更新空数据,input1为全部数据，否则只取有标段状态的数据
-            bool flag1 = false;
-            if (flag1 == true) input1 = importDtos;
+            // 如果允许更新空数据,itemDtos为全部数据，否则只取有标段状态的数据
+            bool flagPutProp = false;
+            if (flagPutProp == true) itemDtos = importDtos;
 
-            PutListDto inpu = new()
+            PutListDto inputdata = new()
             {
-                Dtos = ObjectMapper.Map<List<CreateUpdateSectionDto>, List<SectionDto>>(input1),
+                Dtos = ObjectMapper.Map<List<CreateUpdateSectionDto>, List<SectionDto>>(itemDtos),
                 Props = new string[]{ "SectionStatus"} ,
                 FlagGuid=false,//不根据Id
 
 
             };
-            var test2= await PutList(inpu);
 
 
-            return test2;
+            return await PutList(inputdata);
 
         }
 
