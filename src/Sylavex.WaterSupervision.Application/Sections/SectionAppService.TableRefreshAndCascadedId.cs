@@ -34,23 +34,23 @@ public partial class SectionAppService : CrudAppService<
         ids.AddRange(es.Select(x => x.BuildContacterID));
         ids.AddRange(es.Select(x => x.InspectContacterID));
         ids.AddRange(es.Select(x => x.OwnerContacterID));
-        var cs = await _contacterRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
+        var contacterList = await _contacterRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
         ids = es.Select(x => x.AgentCompanyID).ToList();
         ids.AddRange(es.Select(x => x.BuildCompanyID));
         ids.AddRange(es.Select(x => x.InspectCompanyID));
         ids.AddRange(es.Select(x => x.OwnerCompanyID));
-        var cps = await _companyRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
+        var companyList = await _companyRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
         ids = es.Select(x => x.ProjectID).ToList();
-        var ps = await _projectRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
+        var projectList = await _projectRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
         var sids = es.Select(x => x.Id).ToList();
-        var sps = await _supervisionRepository.GetListAsync(x => sids.Contains(x.SectionID)).ConfigureAwait(false);
-        var rs = await _riskSourceRepository.GetListAsync(x => sids.Contains(x.SectionID)).ConfigureAwait(false);
+        var supervisionList = await _supervisionRepository.GetListAsync(x => sids.Contains(x.SectionID)).ConfigureAwait(false);
+        var riskSourceList = await _riskSourceRepository.GetListAsync(x => sids.Contains(x.SectionID)).ConfigureAwait(false);
 
         foreach (var e in es)
         {
-            UpdateInformations(e, ps,cps,cs);
-            UpdateStatistics(e, sps,rs);
-            UpdateSectionName(e, ps);
+            UpdateInformations(e, projectList,companyList,contacterList);
+            UpdateStatistics(e, supervisionList,riskSourceList);
+            UpdateSectionName(e, projectList);
         }
 
         await _repository.UpdateManyAsync(es).ConfigureAwait(false);
