@@ -33,7 +33,7 @@ namespace Sylavex.WaterSupervision.Sections
             List<ReportSectionDto> reportDtoList = new List<ReportSectionDto>(); // 最终返回的模块统计列表
             ReportSectionDto report = new ReportSectionDto();
 
-            // 步骤 1: 一次性检索时间段内的所有项目数据，避免循环内的重复数据库往返 (性能优化)
+            // 一次性检索时间段内的所有项目数据，避免循环内的重复数据库往返 (性能优化)
             var sectionsDto = ObjectMapper.Map<List<Section>, List<SectionDto>>((await _repository.GetListAsync(x => x.CreationTime >= startDate && x.CreationTime <= endDate)).ToList());
 
             #region 替换部分单位的归属公司和所属单位为全称
@@ -72,8 +72,8 @@ namespace Sylavex.WaterSupervision.Sections
             }
             #endregion
 
-            // --- 步骤 2: 在内存中进行一次分组，以 模块.水管单位简称.所属单位 合并所有统计数据 ---
-            var modelSec = sectionsDto
+            // --- 在内存中进行一次分组，以 模块.水管单位简称.所属单位 合并所有统计数据 ---
+            var projectGroups = sectionsDto
                 .Where(section => section.SectionStatus != "已验收")
                 .GroupBy(section => new
                 {
@@ -89,7 +89,7 @@ namespace Sylavex.WaterSupervision.Sections
                     g.Key.OwnerCompanyInformation
                 });
 
-            // 步骤 3: 遍历 DictSubordinate 生成报表行
+            // 遍历 DictSubordinate 生成报表行
             foreach (var dict in WaterSupervisionConsts.DictSubordinate)
             {
                 report = new ReportSectionDto();
@@ -101,12 +101,12 @@ namespace Sylavex.WaterSupervision.Sections
                 if (dict.Value < 200)
                 {
                     // 市管合并下的单位 (内存操作)
-                    report.ProjectSum = modelSec
+                    report.ProjectSum = projectGroups
                         .Where(x => x.OwnerCompanyInformation == dict.Key)
                         .Select(x => x.ProjectNumber)
                         .Distinct()
                         .Count();
-                    #region 第1阶段 计算各阶段的标段数量
+                    #region 计算各阶段的标段数量
                     report.SectionSumBuilding = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "在建").Count();
                     report.SectionSumStop = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "长期停工").Count();
                     report.SectionSumComplete = sectionsDto.Where(section => section.OwnerCompanyInformation == dict.Key && section.SectionStatus == "已完工").Count();
@@ -138,12 +138,12 @@ namespace Sylavex.WaterSupervision.Sections
                 else
                 {
                     // 区管公司下的单位 (内存操作)
-                    report.ProjectSum = modelSec
+                    report.ProjectSum = projectGroups
                         .Where(x => x.WaterManagementInformationShort == dict.Key)
                         .Select(x => x.ProjectNumber)
                         .Distinct()
                         .Count();
-                    #region 第1阶段  计算各阶段的标段数量
+                    #region 计算各阶段的标段数量
                     report.SectionSumBuilding = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "在建").Count();
                     report.SectionSumStop = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "长期停工").Count();
                     report.SectionSumComplete = sectionsDto.Where(section => section.WaterManagementInformationShort == dict.Key && section.SectionStatus == "已完工").Count();
