@@ -101,14 +101,14 @@ public partial class SectionAppService : CrudAppService<Section,
             }
             reportDtos.Add(report);
         }
-        var selectProject = reportDtos.Where(x => x.CompanyName == "市管").FirstOrDefault();  
-        var selectEnforce = reportDtos.Where(x => x.CompanyName == "区管").FirstOrDefault(); 
+        var reportTown = reportDtos.Where(x => x.CompanyName == "市管").FirstOrDefault();  
+        var reportDistrict = reportDtos.Where(x => x.CompanyName == "区管").FirstOrDefault(); 
         var selectAll = reportDtos.Where(x => x.CompanyName == "全市").FirstOrDefault();
         foreach (var dto in reportDtos)
         {
             var select= new ReportSectionDto();
-            if (dto.ReportNumber>100&&dto.ReportNumber<200) select = selectProject;
-            if (dto.ReportNumber > 200 && dto.ReportNumber < 300) select = selectEnforce;
+            if (dto.ReportNumber>100&&dto.ReportNumber<200) select = reportTown;
+            if (dto.ReportNumber > 200 && dto.ReportNumber < 300) select = reportDistrict;
             select.ProjectSum = select.ProjectSum + dto.ProjectSum;
             select.SectionSum = select.SectionSum + dto.SectionSum;
             select.SectionSumBuilding = select.SectionSumBuilding + dto.SectionSumBuilding; 
@@ -122,8 +122,8 @@ public partial class SectionAppService : CrudAppService<Section,
             select.ReplySum = select.ReplySum + dto.ReplySum;
         } 
         var tempList = new List<ReportSectionDto>() ;
-        tempList.Add(selectProject);
-        tempList.Add(selectEnforce); 
+        tempList.Add(reportTown);
+        tempList.Add(reportDistrict); 
         selectAll.ProjectSum = tempList.Sum(x=> x.ProjectSum);
         selectAll.SectionSum = tempList.Sum(x => x.SectionSum);
         selectAll.SectionSumBuilding = tempList.Sum(x => x.SectionSumBuilding);
