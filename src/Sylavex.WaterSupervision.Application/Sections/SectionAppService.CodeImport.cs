@@ -82,12 +82,12 @@ namespace Sylavex.WaterSupervision.Sections
                     var companyDtos = new List<CreateUpdateCompanyDto>();
                     foreach (var sectionDto in items) {
                         //1 单位
-                        var companys2 = new List<string>() { 
+                        var informList = new List<string>() { 
                             sectionDto.OwnerCompanyInformation,
                             sectionDto.InspectCompanyInformation,
                             sectionDto.BuildCompanyInformation
                         };
-                        foreach (var dto in companys2) {
+                        foreach (var dto in informList) {
                             if (string.IsNullOrEmpty(dto)) continue;
                             string companyName = dto.Split('/')[0];
                             string contacterName = dto.Split('/')[1];
@@ -122,7 +122,7 @@ namespace Sylavex.WaterSupervision.Sections
                 //2对已经插入合同段表数据进行业主号（监理号、施工号、质检号）解析
                 var flagUpdate = true;
                 if (flagUpdate) {
-                    UpdateImform(oldsections, items, companys, contactors);
+                    UpdateInformationsFromImport(oldsections, items, companys, contactors);
 
                     if (sectionUps.Count > 0) {
                         await _repository.UpdateManyAsync(sectionUps);
@@ -130,8 +130,8 @@ namespace Sylavex.WaterSupervision.Sections
                 }
             }
 
-            var flagUpdate2 = true;
-            if (flagUpdate2) {
+            var flagDebugPropsName = true;
+            if (flagDebugPropsName) {
 
                 foreach (var secitem in oldsections)
                 {
@@ -165,8 +165,8 @@ namespace Sylavex.WaterSupervision.Sections
                 }
             }
 
-            var flagUpdate3 = false;
-            if (flagUpdate3) {
+            var flagDebugProps = false;
+            if (flagDebugProps) {
 
                 oldsections = UpdateProp(oldsections, items);
 

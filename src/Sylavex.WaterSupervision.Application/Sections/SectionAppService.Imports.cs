@@ -33,11 +33,11 @@ namespace Sylavex.WaterSupervision.Sections
 				foreach (var itemDto in importList)
 				{
 					var result = itemDtos.Where(x => x.SectionNumber == itemDto.SectionNumber);
-					bool flagAlread = false;
+					bool flagAlready = false;
 					if (items.Where(x => x.SectionNumber == itemDto.SectionNumber).Count() > 0)
-						flagAlread = true;
+						flagAlready = true;
 
-					if (result.Count() <= 0 && flagAlread == false)
+					if (result.Count() <= 0 && flagAlready == false)
 						itemDtos.Add(itemDto);
 				}
 
@@ -114,7 +114,7 @@ namespace Sylavex.WaterSupervision.Sections
 				if (flagUpdateInform)
 				{
 					//更新单位信息                   
-					UpdateImform(items, importList, companyRepos, contacterRepos);
+					UpdateInformationsFromImport(items, importList, companyRepos, contacterRepos);
 					if (sections.Count > 0)
 						await _repository.UpdateManyAsync(sections);
 				}
@@ -237,7 +237,7 @@ namespace Sylavex.WaterSupervision.Sections
 		/// <param name="companyRepos"></param>
 		/// <param name="contacterRepos"></param>
 		/// <returns></returns>
-		private List<Section> UpdateImform(List<Section> items, List<Dtos.CreateUpdateSectionDto> importList, List<Company> companyRepos, List<Contacter> contacterRepos)
+		private List<Section> UpdateInformationsFromImport(List<Section> items, List<Dtos.CreateUpdateSectionDto> importList, List<Company> companyRepos, List<Contacter> contacterRepos)
 		{
 			List<Section> sections = new();
 			foreach (var itemDto in importList)
