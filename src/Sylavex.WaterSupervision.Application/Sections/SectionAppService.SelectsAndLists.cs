@@ -66,8 +66,8 @@ namespace Sylavex.WaterSupervision.Sections
             if (String.IsNullOrWhiteSpace(inputFilter))
                 return query;
             string[] PropertyNames = { "Id", "SectionNumber", "FullSectionName", "FullSectionNameShort" };
-            Expression<Func<Section, Boolean>> hexp = LambdaExpressionBuilder.GetCommonFilterExpression<Section>(PropertyNames, inputFilter);
-            query = query.Where(hexp);
+            Expression<Func<Section, Boolean>> filterExpression = LambdaExpressionBuilder.GetCommonFilterExpression<Section>(PropertyNames, inputFilter);
+            query = query.Where(filterExpression);
             return query;
         }
 

@@ -82,8 +82,8 @@ public partial class SectionAppService : CrudAppService<Section,
         var count = query.Count(); //统计数量
 
         var list = query.ToList();
-        var services = ObjectMapper.Map<List<Section>, List<SectionDto>>(list); //转换一下方式
-        var sectionSelectDto = ObjectMapper.Map<List<SectionDto>, List<SectionSelectDto>>(services); //再次转换一下方式
+        var sectionDtos = ObjectMapper.Map<List<Section>, List<SectionDto>>(list); //转换一下方式
+        var sectionSelectDto = ObjectMapper.Map<List<SectionDto>, List<SectionSelectDto>>(sectionDtos); //再次转换一下方式
 
         return new PagedResultDto<SectionSelectDto>(count, sectionSelectDto); //组件返回列表
 
