@@ -357,18 +357,18 @@ namespace Sylavex.WaterSupervision.Hazards
 
             var dtmiddle = DateTime.Now;
 
-            var supervisioQuery = await _supervisionRepository.GetQueryableAsync().ConfigureAwait(false);
+            var supervisionQuery = await _supervisionRepository.GetQueryableAsync().ConfigureAwait(false);
 
-            supervisioQuery = supervisioQuery.Where(x => x.SupervisionDate >= startDate && x.SupervisionDate <= endDate);
+            supervisionQuery = supervisionQuery.Where(x => x.SupervisionDate >= startDate && x.SupervisionDate <= endDate);
 
-            var supervisionList = supervisioQuery.ToList();
+            var supervisionList = supervisionQuery.ToList();
 
             var ids = supervisionList.Select(x => x.SectionID);
             var sectionList = await _sectionRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
 
             var companyList = await _companyRepository.GetQueryableAsync().ConfigureAwait(false);
 
-            var aGroup = supervisionList
+            var supervisionSections = supervisionList
                              .GroupJoin(sectionList, supervision => supervision.SectionID, section => (Guid?)section.Id,
                                (supervision, bgp) => new { supervision, bgp })
                              .SelectMany(a => a.bgp.DefaultIfEmpty(), (a, b) => new
@@ -378,7 +378,7 @@ namespace Sylavex.WaterSupervision.Hazards
                                  OwnerCompanyID = b?.OwnerCompanyID ?? Guid.Empty
                              });
 
-            var supervisionResult = aGroup
+            var supervisionResult = supervisionSections
                              .GroupJoin(companyList, b2 => b2.OwnerCompanyID, company => company.Id,
                                (b2, cgp) => new { b2, cgp })
                              .SelectMany(a => a.cgp.DefaultIfEmpty(),
@@ -467,15 +467,15 @@ namespace Sylavex.WaterSupervision.Hazards
                     select.GetType().GetProperty(hazardType).SetValue(select, count);
                 }
             }
-            var select1 = reportDtos
+            var cityReport = reportDtos
                 .Where(x => x.CompanyName == "市管")
                 .FirstOrDefault();
 
-            var select2 = reportDtos
+            var districtReport = reportDtos
                 .Where(x => x.CompanyName == "区管")
                 .FirstOrDefault();
 
-            var select3 = reportDtos
+            var totalReport = reportDtos
                 .Where(x => x.CompanyName == "全市")
                 .FirstOrDefault();
 
@@ -483,9 +483,9 @@ namespace Sylavex.WaterSupervision.Hazards
             {
                 var select = new ReportHazardDto();
                 if (dto.ReportNumber > 100 && dto.ReportNumber < 200)
-                    select = select1;
+                    select = cityReport;
                 if (dto.ReportNumber > 200 && dto.ReportNumber < 300)
-                    select = select2;
+                    select = districtReport;
                 select.SupervisionSum += dto.SupervisionSum;
                 select.PersonnelDuty += dto.PersonnelDuty;
                 select.RiskControl += dto.RiskControl;
@@ -501,27 +501,27 @@ namespace Sylavex.WaterSupervision.Hazards
                 select.ConstructWaste += dto.ConstructWaste;
                 select.Other += dto.Other;
             }
-            var addother = resultSupervision.Count() - select1.SupervisionSum - select2.SupervisionSum;
+            var addother = resultSupervision.Count() - cityReport.SupervisionSum - districtReport.SupervisionSum;
 
             report = reportDtos
                        .Where(x => x.CompanyName == "区其它")
                        .FirstOrDefault();
             report.SupervisionSum += addother;
-            select2.SupervisionSum += addother;
-            select3.SupervisionSum = resultSupervision.Count();
-            select3.PersonnelDuty = select1.PersonnelDuty + select2.PersonnelDuty;
-            select3.RiskControl = select1.RiskControl + select2.RiskControl;
-            select3.FloodControl = select1.FloodControl + select2.FloodControl;
-            select3.Violations = select1.Violations + select2.Violations;
-            select3.DangerousProject = select1.DangerousProject + select2.DangerousProject;
-            select3.SafetyHazards = select1.SafetyHazards + select2.SafetyHazards;
-            select3.ElectricityFire = select1.ElectricityFire + select2.ElectricityFire;
-            select3.CivilizedConstruction = select1.CivilizedConstruction + select2.CivilizedConstruction;
-            select3.QualityControl = select1.QualityControl + select2.QualityControl;
-            select3.RealName = select1.RealName + select2.RealName;
-            select3.Epidemic = select1.Epidemic + select2.Epidemic;
-            select3.ConstructWaste = select1.ConstructWaste + select2.ConstructWaste;
-            select3.Other = select1.Other + select2.Other;
+            districtReport.SupervisionSum += addother;
+            totalReport.SupervisionSum = resultSupervision.Count();
+            totalReport.PersonnelDuty = cityReport.PersonnelDuty + districtReport.PersonnelDuty;
+            totalReport.RiskControl = cityReport.RiskControl + districtReport.RiskControl;
+            totalReport.FloodControl = cityReport.FloodControl + districtReport.FloodControl;
+            totalReport.Violations = cityReport.Violations + districtReport.Violations;
+            totalReport.DangerousProject = cityReport.DangerousProject + districtReport.DangerousProject;
+            totalReport.SafetyHazards = cityReport.SafetyHazards + districtReport.SafetyHazards;
+            totalReport.ElectricityFire = cityReport.ElectricityFire + districtReport.ElectricityFire;
+            totalReport.CivilizedConstruction = cityReport.CivilizedConstruction + districtReport.CivilizedConstruction;
+            totalReport.QualityControl = cityReport.QualityControl + districtReport.QualityControl;
+            totalReport.RealName = cityReport.RealName + districtReport.RealName;
+            totalReport.Epidemic = cityReport.Epidemic + districtReport.Epidemic;
+            totalReport.ConstructWaste = cityReport.ConstructWaste + districtReport.ConstructWaste;
+            totalReport.Other = cityReport.Other + districtReport.Other;
 
 
             foreach (var dict in WaterSupervisionConsts.DictSubordinate)
