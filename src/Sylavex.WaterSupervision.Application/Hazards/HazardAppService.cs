@@ -192,8 +192,7 @@ namespace Sylavex.WaterSupervision.Hazards
             var moduleName = "WaterSupervision";
             var modelName = "Hazard";
 
-            var itemsTemp = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName);
-            var items = itemsTemp.OfType<CreateUpdateHazardDto>().ToList();
+            var items = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateHazardDto>().ToList();
             var flagDebugImport = true;
             if (flagDebugImport && items.Count > 0)
             {
@@ -242,7 +241,6 @@ namespace Sylavex.WaterSupervision.Hazards
             var flagSupervisionUpdate = true;
             if (flagSupervisionUpdate)
             {
-                var count = 0;
                 foreach (var item in query)
                 {
                     if (item.SectionID == null)
@@ -284,7 +282,6 @@ namespace Sylavex.WaterSupervision.Hazards
                                 item.ManagementCompany = section.OwnerCompanyInformation?.Split("/")[0];
                             }
                         }
-                        count++;
                     }
                 }
             }
@@ -327,8 +324,6 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<Object> GetClassificationsAsync(DateTime? startDate = null, DateTime? endDate = null)
         {
-            var dtstart = DateTime.Now;
-
             if (startDate == null)
             {
                 startDate = new DateTime(2023, 06, 27);
@@ -354,8 +349,6 @@ namespace Sylavex.WaterSupervision.Hazards
                });
 
             var resultList = result.ToList();
-
-            var dtmiddle = DateTime.Now;
 
             var supervisionQuery = await _supervisionRepository.GetQueryableAsync().ConfigureAwait(false);
 
@@ -426,11 +419,6 @@ namespace Sylavex.WaterSupervision.Hazards
                     report.SupervisionSum += companyResult.Count();
                 }
             }
-
-            var otherShi = resultSupervision
-                    .Where(x => x.WaterManagementInformationShort == "市" && x.CompanyNameShort == "");
-            var otherQu = resultSupervision
-                    .Where(x => x.WaterManagementInformationShort != null && x.CompanyNameShort == "");
 
             report = reportDtos
                        .Where(x => x.CompanyName == "市其它")
@@ -545,10 +533,6 @@ namespace Sylavex.WaterSupervision.Hazards
                 headers.Add(header);
             }
             headers.Add(new Header { title = "小计", value = "sum" });
-
-            var dtend = DateTime.Now;
-            var tses = dtend - dtstart;
-            TimeSpan stmiddle = dtmiddle - dtstart;
 
             return new { headers, reportDtos };
         }
