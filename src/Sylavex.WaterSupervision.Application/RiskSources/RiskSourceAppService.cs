@@ -180,14 +180,14 @@ namespace Sylavex.WaterSupervision.RiskSources
 				{
 					select = reportDtos.Where(x => x.CompanyName == "市其它").FirstOrDefault();
 				}
-				WaterSupervisionConsts.DictDangerousProjectType.TryGetValue(item.RiskSourceType ?? "", out string inform1);
-				if (inform1 == null)
+				WaterSupervisionConsts.DictDangerousProjectType.TryGetValue(item.RiskSourceType ?? "", out string dangerousProjectType);
+				if (dangerousProjectType == null)
 				{
-					inform1 = "OtherRisk";
+					dangerousProjectType = "OtherRisk";
 				}
 
-				var oldCount = (int)select.GetType().GetProperty(inform1).GetValue(select);
-				select.GetType().GetProperty(inform1).SetValue(select, oldCount + item.Count);
+				var oldCount = (int)select.GetType().GetProperty(dangerousProjectType).GetValue(select);
+				select.GetType().GetProperty(dangerousProjectType).SetValue(select, oldCount + item.Count);
 
 			}
 
@@ -288,8 +288,7 @@ namespace Sylavex.WaterSupervision.RiskSources
 			var moduleName = "WaterSupervision";
 			var modelName = nameof(RiskSource);
 
-			var ss = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName);
-			var newTxtInputDtos = ss.OfType<CreateUpdateRiskSourceDto>().ToList();
+			var newTxtInputDtos = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateRiskSourceDto>().ToList();
 			bool flagPostList = true;
 			if (flagPostList&&newTxtInputDtos.Count > 0)
 			{
