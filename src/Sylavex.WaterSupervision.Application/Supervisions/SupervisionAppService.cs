@@ -157,7 +157,7 @@ namespace Sylavex.WaterSupervision.Supervisions
             var moduleName = "WaterSupervision";
             var modelName = "Supervision";
 
-            var list = ((List<object>)SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName)).OfType<CreateUpdateSupervisionDto>().ToList();
+            var list = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateSupervisionDto>().ToList();
             var sectionList = (await _sectionRepository.GetListAsync()).ToList();
 
 
@@ -262,7 +262,7 @@ namespace Sylavex.WaterSupervision.Supervisions
             (a, b) => new { a.item.SupervisionNumber, a.item.SupervisionTopic, WaterManagementInformationShort = b?.WaterManagementInformationShort ?? string.Empty }
             );
 
-            var resultGroup = result.GroupBy(sg => sg.SupervisionTopic).Select(newGroup => newGroup);
+            var resultGroup = result.GroupBy(sg => sg.SupervisionTopic);
 
 
             var reportDtos = new List<ReportSupervisionDto>();
