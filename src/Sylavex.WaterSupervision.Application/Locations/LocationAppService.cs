@@ -114,9 +114,9 @@ public class LocationAppService : CrudAppService<
         {
             return query;
         }
-        string[] propertieStrings = new string[] { "Id", "LocationName","SectionID"  };
-        var exists = Sylavex.ClassLibrary.LambdaExpressionBuilder.GetCommonFilterExpression<Location>(propertieStrings, inputFilter);
-        query = query.Where(exists);
+        string[] propertyNames = new string[] { "Id", "LocationName","SectionID"  };
+        var filter = Sylavex.ClassLibrary.LambdaExpressionBuilder.GetCommonFilterExpression<Location>(propertyNames, inputFilter);
+        query = query.Where(filter);
         return query;
     }
 
