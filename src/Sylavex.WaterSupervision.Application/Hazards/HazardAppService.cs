@@ -192,8 +192,7 @@ namespace Sylavex.WaterSupervision.Hazards
             var moduleName = "WaterSupervision";
             var modelName = "Hazard";
 
-            var itemsTemp = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName);
-            var items = itemsTemp.OfType<CreateUpdateHazardDto>().ToList();
+            var items = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, modelName).OfType<CreateUpdateHazardDto>().ToList();
             var flagDebugImport = true;
             if (flagDebugImport && items.Count > 0)
             {
@@ -242,7 +241,6 @@ namespace Sylavex.WaterSupervision.Hazards
             var flagSupervisionUpdate = true;
             if (flagSupervisionUpdate)
             {
-                var count = 0;
                 foreach (var item in query)
                 {
                     if (item.SectionID == null)
@@ -284,7 +282,6 @@ namespace Sylavex.WaterSupervision.Hazards
                                 item.ManagementCompany = section.OwnerCompanyInformation?.Split("/")[0];
                             }
                         }
-                        count++;
                     }
                 }
             }
@@ -327,8 +324,6 @@ namespace Sylavex.WaterSupervision.Hazards
 
         public async Task<Object> GetClassificationsAsync(DateTime? startDate = null, DateTime? endDate = null)
         {
-            var dtstart = DateTime.Now;
-
             if (startDate == null)
             {
                 startDate = new DateTime(2023, 06, 27);
@@ -355,20 +350,18 @@ namespace Sylavex.WaterSupervision.Hazards
 
             var resultList = result.ToList();
 
-            var dtmiddle = DateTime.Now;
+            var supervisionQuery = await _supervisionRepository.GetQueryableAsync().ConfigureAwait(false);
 
-            var supervisioQuery = await _supervisionRepository.GetQueryableAsync().ConfigureAwait(false);
+            supervisionQuery = supervisionQuery.Where(x => x.SupervisionDate >= startDate && x.SupervisionDate <= endDate);
 
-            supervisioQuery = supervisioQuery.Where(x => x.SupervisionDate >= startDate && x.SupervisionDate <= endDate);
-
-            var supervisionList = supervisioQuery.ToList();
+            var supervisionList = supervisionQuery.ToList();
 
             var ids = supervisionList.Select(x => x.SectionID);
             var sectionList = await _sectionRepository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
 
             var companyList = await _companyRepository.GetQueryableAsync().ConfigureAwait(false);
 
-            var aGroup = supervisionList
+            var supervisionSections = supervisionList
                              .GroupJoin(sectionList, supervision => supervision.SectionID, section => (Guid?)section.Id,
                                (supervision, bgp) => new { supervision, bgp })
                              .SelectMany(a => a.bgp.DefaultIfEmpty(), (a, b) => new
@@ -378,7 +371,7 @@ namespace Sylavex.WaterSupervision.Hazards
                                  OwnerCompanyID = b?.OwnerCompanyID ?? Guid.Empty
                              });
 
-            var supervisionResult = aGroup
+            var supervisionResult = supervisionSections
                              .GroupJoin(companyList, b2 => b2.OwnerCompanyID, company => company.Id,
                                (b2, cgp) => new { b2, cgp })
                              .SelectMany(a => a.cgp.DefaultIfEmpty(),
@@ -427,11 +420,6 @@ namespace Sylavex.WaterSupervision.Hazards
                 }
             }
 
-            var otherShi = resultSupervision
-                    .Where(x => x.WaterManagementInformationShort == "市" && x.CompanyNameShort == "");
-            var otherQu = resultSupervision
-                    .Where(x => x.WaterManagementInformationShort != null && x.CompanyNameShort == "");
-
             report = reportDtos
                        .Where(x => x.CompanyName == "市其它")
                        .FirstOrDefault();
@@ -467,15 +455,15 @@ namespace Sylavex.WaterSupervision.Hazards
                     select.GetType().GetProperty(hazardType).SetValue(select, count);
                 }
             }
-            var select1 = reportDtos
+            var cityReport = reportDtos
                 .Where(x => x.CompanyName == "市管")
                 .FirstOrDefault();
 
-            var select2 = reportDtos
+            var districtReport = reportDtos
                 .Where(x => x.CompanyName == "区管")
                 .FirstOrDefault();
 
-            var select3 = reportDtos
+            var totalReport = reportDtos
                 .Where(x => x.CompanyName == "全市")
                 .FirstOrDefault();
 
@@ -483,9 +471,9 @@ namespace Sylavex.WaterSupervision.Hazards
             {
                 var select = new ReportHazardDto();
                 if (dto.ReportNumber > 100 && dto.ReportNumber < 200)
-                    select = select1;
+                    select = cityReport;
                 if (dto.ReportNumber > 200 && dto.ReportNumber < 300)
-                    select = select2;
+                    select = districtReport;
                 select.SupervisionSum += dto.SupervisionSum;
                 select.PersonnelDuty += dto.PersonnelDuty;
                 select.RiskControl += dto.RiskControl;
@@ -501,27 +489,27 @@ namespace Sylavex.WaterSupervision.Hazards
                 select.ConstructWaste += dto.ConstructWaste;
                 select.Other += dto.Other;
             }
-            var addother = resultSupervision.Count() - select1.SupervisionSum - select2.SupervisionSum;
+            var addother = resultSupervision.Count() - cityReport.SupervisionSum - districtReport.SupervisionSum;
 
             report = reportDtos
                        .Where(x => x.CompanyName == "区其它")
                        .FirstOrDefault();
             report.SupervisionSum += addother;
-            select2.SupervisionSum += addother;
-            select3.SupervisionSum = resultSupervision.Count();
-            select3.PersonnelDuty = select1.PersonnelDuty + select2.PersonnelDuty;
-            select3.RiskControl = select1.RiskControl + select2.RiskControl;
-            select3.FloodControl = select1.FloodControl + select2.FloodControl;
-            select3.Violations = select1.Violations + select2.Violations;
-            select3.DangerousProject = select1.DangerousProject + select2.DangerousProject;
-            select3.SafetyHazards = select1.SafetyHazards + select2.SafetyHazards;
-            select3.ElectricityFire = select1.ElectricityFire + select2.ElectricityFire;
-            select3.CivilizedConstruction = select1.CivilizedConstruction + select2.CivilizedConstruction;
-            select3.QualityControl = select1.QualityControl + select2.QualityControl;
-            select3.RealName = select1.RealName + select2.RealName;
-            select3.Epidemic = select1.Epidemic + select2.Epidemic;
-            select3.ConstructWaste = select1.ConstructWaste + select2.ConstructWaste;
-            select3.Other = select1.Other + select2.Other;
+            districtReport.SupervisionSum += addother;
+            totalReport.SupervisionSum = resultSupervision.Count();
+            totalReport.PersonnelDuty = cityReport.PersonnelDuty + districtReport.PersonnelDuty;
+            totalReport.RiskControl = cityReport.RiskControl + districtReport.RiskControl;
+            totalReport.FloodControl = cityReport.FloodControl + districtReport.FloodControl;
+            totalReport.Violations = cityReport.Violations + districtReport.Violations;
+            totalReport.DangerousProject = cityReport.DangerousProject + districtReport.DangerousProject;
+            totalReport.SafetyHazards = cityReport.SafetyHazards + districtReport.SafetyHazards;
+            totalReport.ElectricityFire = cityReport.ElectricityFire + districtReport.ElectricityFire;
+            totalReport.CivilizedConstruction = cityReport.CivilizedConstruction + districtReport.CivilizedConstruction;
+            totalReport.QualityControl = cityReport.QualityControl + districtReport.QualityControl;
+            totalReport.RealName = cityReport.RealName + districtReport.RealName;
+            totalReport.Epidemic = cityReport.Epidemic + districtReport.Epidemic;
+            totalReport.ConstructWaste = cityReport.ConstructWaste + districtReport.ConstructWaste;
+            totalReport.Other = cityReport.Other + districtReport.Other;
 
 
             foreach (var dict in WaterSupervisionConsts.DictSubordinate)
@@ -545,10 +533,6 @@ namespace Sylavex.WaterSupervision.Hazards
                 headers.Add(header);
             }
             headers.Add(new Header { title = "小计", value = "sum" });
-
-            var dtend = DateTime.Now;
-            var tses = dtend - dtstart;
-            TimeSpan stmiddle = dtmiddle - dtstart;
 
             return new { headers, reportDtos };
         }
