@@ -83,47 +83,47 @@ public partial class ProjectAppService : CrudAppService<Project,
 
         //循环清单
         var headers = new List<Header>();
-        var obj = await _projectRepository.GetPagedListAsync(null, 0, int.MaxValue, "sortnumber asc");
+        var projectList = await _repository.GetPagedListAsync(null, 0, int.MaxValue, "sortnumber asc");
         
-        var units1 = obj.ToList();
-        foreach (var input in units1)
+        var projects = projectList.ToList();
+        foreach (var project in projects)
         {
 
             var report = new ReportProjectDto();
             //排除主城区 各部门单位
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "在建")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "在建")
             {
                 continue;
             }
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "长期停工")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "长期停工")
             {
                 continue;
             }
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "已完工")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "已完工")
             {
                 continue;
             }
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "已验收")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "已验收")
             {
                 continue;
             }
             //中标企业
-            report.CompanyName = input.WinBidCompanyInformation;
-            report.ProjectInformationNotGivenText = input.OwnerCompanyInformation;
+            report.CompanyName = project.WinBidCompanyInformation;
+            report.ProjectInformationNotGivenText = project.OwnerCompanyInformation;
             //全部
-            report.ProjectSumBuilding = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建").Count();
-            report.ProjectSumStop = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Count();
-            report.ProjectSumComplete = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Count();
-            report.ProjectSumAcceptance = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已验收").Count();
+            report.ProjectSumBuilding = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建").Count();
+            report.ProjectSumStop = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工").Count();
+            report.ProjectSumComplete = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工").Count();
+            report.ProjectSumAcceptance = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已验收").Count();
             //市质监
-            report.ProjectSumBuildingCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Count();
-            report.ProjectSumStopCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Count();
-            report.ProjectSumCompleteCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Count();
+            report.ProjectSumBuildingCity = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Count();
+            report.ProjectSumStopCity = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Count();
+            report.ProjectSumCompleteCity = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Count();
 
             //住建部门
-            report.ProjectSumBuildingDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Count();
-            report.ProjectSumStopDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
-            report.ProjectSumCompleteDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
+            report.ProjectSumBuildingDistrict = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Count();
+            report.ProjectSumStopDistrict = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
+            report.ProjectSumCompleteDistrict = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Count();
             report.ProjectSum=report.ProjectSumBuilding+ report.ProjectSumStop+ report.ProjectSumComplete+ report.ProjectSumAcceptance ;
 
             //如果已经重复
@@ -137,9 +137,9 @@ public partial class ProjectAppService : CrudAppService<Project,
 
             
         }
-        var gotList = list.Where(x => x.CompanyName != null).GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
+        var companySums = list.Where(x => x.CompanyName != null).GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
         //查询第2项的公司
-        foreach (var dict in gotList)
+        foreach (var dict in companySums)
         {
             if(dict .Key =="主城区"|| dict.Key=="区（市）管理处"||dict.Key=="市")
             {
@@ -213,52 +213,52 @@ public partial class ProjectAppService : CrudAppService<Project,
 
         //循环清单
         var headers = new List<Header>();
-        var obj = await _projectRepository.GetPagedListAsync(null, 0, int.MaxValue, "sortnumber asc");
+        var projectList = await _repository.GetPagedListAsync(null, 0, int.MaxValue, "sortnumber asc");
 
-        var units1 = obj.ToList();
-        foreach (var input in units1)
+        var projects = projectList.ToList();
+        foreach (var project in projects)
         {
 
             var report = new ReportProjectDto();
             //排除主城区 各部门单位
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "在建")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "在建")
             {
                 continue;
             }
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "长期停工")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "长期停工")
             {
                 continue;
             }
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "已完工")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "已完工")
             {
                 continue;
             }
-            if (input.WaterManagementInformationShort == "市" && input.OwnerCompanyInformation == "主城区" && input.SectionStatus == "已验收")
+            if (project.WaterManagementInformationShort == "市" && project.OwnerCompanyInformation == "主城区" && project.SectionStatus == "已验收")
             {
                 continue;
             }
 
-            report.CompanyName = input.WinBidCompanyInformation;
-            report.ProjectInformationNotGivenText = input.OwnerCompanyInformation;
+            report.CompanyName = project.WinBidCompanyInformation;
+            report.ProjectInformationNotGivenText = project.OwnerCompanyInformation;
             //全部
-            report.ProjectSumBuilding = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumWater);
-            report.ProjectSumStop = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumWater);
-            report.ProjectSumComplete = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumWater);
-            report.ProjectSumAcceptance = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已验收").Sum(x => x.ProjectSumWater);
+            report.ProjectSumBuilding = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumWater);
+            report.ProjectSumStop = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumWater);
+            report.ProjectSumComplete = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumWater);
+            report.ProjectSumAcceptance = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已验收").Sum(x => x.ProjectSumWater);
             //市质监
-            report.ProjectSumBuildingCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
-            report.ProjectSumStopCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
-            report.ProjectSumCompleteCity = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
+            report.ProjectSumBuildingCity = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
+            report.ProjectSumStopCity = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
+            report.ProjectSumCompleteCity = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "市质监站").Sum(x => x.ProjectSumWater);
 
             //住建部门
-            report.ProjectSumBuildingDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
-            report.ProjectSumStopDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
-            report.ProjectSumCompleteDistrict = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
+            report.ProjectSumBuildingDistrict = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
+            report.ProjectSumStopDistrict = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
+            report.ProjectSumCompleteDistrict = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工" && x.SupervisingAuthorityInformation == "区住建部门").Sum(x => x.ProjectSumWater);
             report.ProjectSum = report.ProjectSumBuilding + report.ProjectSumStop + report.ProjectSumComplete + report.ProjectSumAcceptance;
             //上半年
-            report.ProjectSumBuildingWater = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumBuildingWater);
-            report.ProjectSumStopWater = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumStopWater);
-            report.ProjectSumCompleteWater = all.Where(x => x.WinBidCompanyInformation == input.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumCompleteWater);
+            report.ProjectSumBuildingWater = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "在建").Sum(x => x.ProjectSumBuildingWater);
+            report.ProjectSumStopWater = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "长期停工").Sum(x => x.ProjectSumStopWater);
+            report.ProjectSumCompleteWater = all.Where(x => x.WinBidCompanyInformation == project.WinBidCompanyInformation && x.SectionStatus == "已完工").Sum(x => x.ProjectSumCompleteWater);
             //如果已经重复
             if (list.Any(x => x.CompanyName == report.CompanyName))
             {
@@ -269,9 +269,9 @@ public partial class ProjectAppService : CrudAppService<Project,
             list.Add(report);
 
         }
-        var gotList = list.Where(x => x.CompanyName != null).GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
+        var companySums = list.Where(x => x.CompanyName != null).GroupBy(x => x.CompanyName).ToDictionary(g => g.Key, g => g.Sum(x => x.ProjectSum));
         //查询第2项的公司
-        foreach (var dict in gotList)
+        foreach (var dict in companySums)
         {
             if (dict.Key == "主城区" || dict.Key == "区（市）管理处" || dict.Key == "市")
             {

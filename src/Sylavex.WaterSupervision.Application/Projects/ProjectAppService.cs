@@ -38,7 +38,6 @@ public partial class ProjectAppService
     CommonAppService _commonAppService;
 
     private readonly IDistributedEventBus _distributedEventBus;
-    private IProjectRepository _projectRepository => _repository;
     private readonly IRepository<EquipmentType, Guid> _typeRepository;
     private readonly IRepository<BuildUnit, Guid> _buildUnitRepository;
     private readonly IRepository<Country, Guid> _countryRepository;
