@@ -56,15 +56,15 @@ namespace Sylavex.WaterSupervision.Projects
                         //值交换
                         foreach (var prop in props)
                         {
-                            var value = dtoType.GetProperty(prop);
-                            var toValue = sourceType.GetProperty(prop);
+                            var dtoProperty = dtoType.GetProperty(prop);
+                            var entityProperty = sourceType.GetProperty(prop);
                             // 检查是否找到了属性，且为可编辑字段  
-                            if (toValue != null && value != null
+                            if (entityProperty != null && dtoProperty != null
                                 && editableType.GetProperty(prop) != null
-                                && toValue.GetSetMethod() != null)
+                                && entityProperty.GetSetMethod() != null)
                             {
-                                var ValeObj = value.GetValue(item);
-                                toValue.SetValue(model, ValeObj);
+                                var value = dtoProperty.GetValue(item);
+                                entityProperty.SetValue(model, value);
                             }
                         }
                     }
@@ -115,18 +115,18 @@ namespace Sylavex.WaterSupervision.Projects
         {
             var result = new List<ProjectTableDto>();
 
-            var queryable = (await Repository.GetListAsync(x => ids.Contains(x.Id)));
+            var projects = (await Repository.GetListAsync(x => ids.Contains(x.Id)));
             var sectionList = (await _sectionRepository.GetListAsync(x => ids.Contains(x.ProjectID)));
 
-            foreach (var item in queryable)
+            foreach (var item in projects)
             {
-                var reval = ObjectMapper.Map<Project, ProjectTableDto>(item);
+                var tableDto = ObjectMapper.Map<Project, ProjectTableDto>(item);
                 var sectionItems = sectionList.Where(x => x.ProjectID == item.Id).ToList();
-                reval.SectionNames = string.Join(",", sectionItems.Select(x => x.SectionName));
+                tableDto.SectionNames = string.Join(",", sectionItems.Select(x => x.SectionName));
                 //标准时间
                 if (item.ProjectTimeType == 1)
-                    reval = CalculateSectionSumTable(reval, sectionItems);
-                result.Add(reval);
+                    tableDto = CalculateSectionSumTable(tableDto, sectionItems);
+                result.Add(tableDto);
             }
 
             return new PagedResultDto<ProjectTableDto>(result.Count(), result);
