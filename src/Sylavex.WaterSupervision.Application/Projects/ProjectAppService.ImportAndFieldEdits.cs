@@ -23,9 +23,9 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
     }
     public async Task<PagedResultDto<ProjectDto>> ImportData(IFormFile input)
     {
-        var sheetName = "WaterSupervision";
+        var moduleName = "WaterSupervision";
         var entityName = "Project";
-        var dtos = SylavexClassLibrary.ImportDataFromUploadTxt(input, sheetName, entityName).OfType<CreateUpdateProjectDto>().ToList();
+        var dtos = SylavexClassLibrary.ImportDataFromUploadTxt(input, moduleName, entityName).OfType<CreateUpdateProjectDto>().ToList();
         var trueDto = new List<CreateUpdateProjectDto>();
         var trueDict = (await _repository.GetQueryableAsync()).ToList();
         var isInsert = true;
@@ -43,9 +43,9 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
         var isTrueContacter = false;
         if (isTrueContacter)
         {
-            var Contacter = (await _contacterRepository.GetQueryableAsync()).ToList();
-            var Company = (await _companyRepository.GetQueryableAsync()).ToList();
-            trueDict = UpdateOwnerInform(trueDict, dtos, Company, Contacter);
+            var contacters = (await _contacterRepository.GetQueryableAsync()).ToList();
+            var companies = (await _companyRepository.GetQueryableAsync()).ToList();
+            trueDict = UpdateOwnerInform(trueDict, dtos, companies, contacters);
 
             if (trueDict.Count > 0)
             {
@@ -80,8 +80,6 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
     {
         var entityObj = await _repository.GetQueryableAsync();
         var entityList = entityObj.ToList();
-
-        var entityDto = await _repository.GetListAsync();
 
         var trueList = new List<ProjectDto>();
         var entityType = typeof(Project);

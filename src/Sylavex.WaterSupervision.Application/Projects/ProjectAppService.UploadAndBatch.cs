@@ -152,11 +152,11 @@ namespace Sylavex.WaterSupervision.Projects
                         }
                         if (!string.IsNullOrEmpty(contacterMob))
                         { 
-                            var condater = contacterRepos.Where(x => x.ContacterMob == contacterMob).FirstOrDefault();
-                            if (condater != null)
+                            var contacter = contacterRepos.Where(x => x.ContacterMob == contacterMob).FirstOrDefault();
+                            if (contacter != null)
                             {
-                                item.OwnerContacterID = condater.Id;
-                                item.OwnerCompanyInformation = item.OwnerCompanyInformation +"/"+ condater.ContacterName + "/" +  condater.ContacterMob;
+                                item.OwnerContacterID = contacter.Id;
+                                item.OwnerCompanyInformation = item.OwnerCompanyInformation +"/"+ contacter.ContacterName + "/" +  contacter.ContacterMob;
                             }
                         }
                     }
