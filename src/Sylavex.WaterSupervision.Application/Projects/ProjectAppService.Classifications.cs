@@ -99,8 +99,8 @@ public partial class ProjectAppService : CrudAppService<Project, ProjectDto, Gui
                     WaterSupervisionConsts.DictSubordinate.TryGetValue(project.OwnerCompanyInformation, out number);
                     if (number < 100 || number > 300)
                     {
-                        bool flatAndIsIdentified = WaterSupervisionConsts.DictCompany.TryGetValue(project.OwnerCompanyInformation, out var inform);
-                        if (!flatAndIsIdentified)
+                        bool isKnownCompany = WaterSupervisionConsts.DictCompany.TryGetValue(project.OwnerCompanyInformation, out var inform);
+                        if (!isKnownCompany)
                         {
                             inform = "市其它";
                         }
