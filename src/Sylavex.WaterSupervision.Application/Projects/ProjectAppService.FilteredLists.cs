@@ -101,8 +101,8 @@ public partial class ProjectAppService : CrudAppService<
 
         var totalCount = queryable.Count();
         var dbResult = queryable.ToList();
-        var dbResult2 = ObjectMapper.Map<List<Project>, List<ProjectDto>>(dbResult);
-        var dtoResult = ObjectMapper.Map<List<ProjectDto>, List<ProjectSelectDto>>(dbResult2);
+        var projectDtos = ObjectMapper.Map<List<Project>, List<ProjectDto>>(dbResult);
+        var dtoResult = ObjectMapper.Map<List<ProjectDto>, List<ProjectSelectDto>>(projectDtos);
         return new PagedResultDto<ProjectSelectDto>(
            totalCount,
            dtoResult

@@ -22,11 +22,11 @@ public partial class ProjectAppService : CrudAppService<
     public async Task<PagedResultDto<ProjectTableDto>> GetTableListAsync(List<Guid?> ids)
     {
         var entities = await _repository.GetListAsync(x => ids.Contains(x.Id)).ConfigureAwait(false);
-        var sectionIds = await _sectionRepository.GetListAsync(x => ids.Contains(x.ProjectID)).ConfigureAwait(false);
+        var sectionList = await _sectionRepository.GetListAsync(x => ids.Contains(x.ProjectID)).ConfigureAwait(false);
         foreach (var entity in entities)
         {
             //配水量计算
-            CalculateSectionSum(entity, sectionIds);
+            CalculateSectionSum(entity, sectionList);
         }
         await _repository.UpdateManyAsync(entities, true)
             .ConfigureAwait(false);

@@ -85,9 +85,9 @@ public partial class ProjectAppService
             }
             if (item.WaterManagementInformationShort == "市")
             {
-                if (WaterSupervisionConsts.DictCompany.TryGetValue(inform, out var up))
+                if (WaterSupervisionConsts.DictCompany.TryGetValue(inform, out var cityUnit))
                 {
-                    inform = up;
+                    inform = cityUnit;
                 }
             }
 
@@ -159,7 +159,6 @@ public partial class ProjectAppService
         query = await _commonAppService.FilterByCascadeIds(query, flagCascadeId).ConfigureAwait(false);
         query = query.OrderBy("ProjectNumber DESC");
         query = query.Where(x => x.FlagPushCommonService == false);
-        int totalCount = query.Count();
         var items = query.ToList();
         var prjids = items.Select(x => x.Id).ToList();
         var sections = await _sectionRepository.GetListAsync(x => prjids.Contains((Guid)x.ProjectID)).ConfigureAwait(false);
