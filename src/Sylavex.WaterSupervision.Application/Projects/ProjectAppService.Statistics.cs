@@ -92,13 +92,13 @@ namespace Sylavex.WaterSupervision.Projects
                 report.ProjectSumWater = report.ProjectSumBuildingWater + report.ProjectSumStopWater + report.ProjectSumCompleteWater;//在管水务项目
                 listReport.Add(report);
             }
-            var cityManaged = listReport.Where(x => x.CompanyName == "市管").FirstOrDefault();
+            var cityReport = listReport.Where(x => x.CompanyName == "市管").FirstOrDefault();
             var district = listReport.Where(x => x.CompanyName == "区管").FirstOrDefault();
             var city = listReport.Where(x => x.CompanyName == "全市").FirstOrDefault();
             foreach (var item in listReport)
             {
                 ReportProjectDto dto = new ReportProjectDto();
-                if (item.ReportNumber > 100 && item.ReportNumber < 200) dto = cityManaged;
+                if (item.ReportNumber > 100 && item.ReportNumber < 200) dto = cityReport;
                 if (item.ReportNumber > 200 && item.ReportNumber < 300) dto = district;
                 dto.ProjectSum += item.ProjectSum;
                 dto.ProjectSumBuilding += item.ProjectSumBuilding;
@@ -111,7 +111,7 @@ namespace Sylavex.WaterSupervision.Projects
                 dto.ProjectSumCompleteWater += item.ProjectSumCompleteWater;
             }
             List<ReportProjectDto> listReport1 = new();
-            listReport1.Add(cityManaged);
+            listReport1.Add(cityReport);
             listReport1.Add(district);
             city.ProjectSum = listReport1.Sum(x => x.ProjectSum);
             city.ProjectSumBuilding = listReport1.Sum(x => x.ProjectSumBuilding);

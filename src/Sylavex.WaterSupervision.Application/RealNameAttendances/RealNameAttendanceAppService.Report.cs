@@ -118,14 +118,14 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 }
                 reportList.Add(report);
             }
-            var cityManagedReport = reportList.FirstOrDefault(x => x.CompanyName == "市管");
-            var districtManagedReport = reportList.FirstOrDefault(x => x.CompanyName == "区管");
-            var wholeCityReport = reportList.FirstOrDefault(x => x.CompanyName == "全市");
+            var cityReport = reportList.FirstOrDefault(x => x.CompanyName == "市管");
+            var districtReport = reportList.FirstOrDefault(x => x.CompanyName == "区管");
+            var totalReport = reportList.FirstOrDefault(x => x.CompanyName == "全市");
             foreach (var item in reportList)
             {
                 var tempReport = new ReportDictRealNameAttendanceDto();
-                if (item.ReportNumber > 100 && item.ReportNumber < 200) tempReport = cityManagedReport;
-                if (item.ReportNumber > 200 && item.ReportNumber < 300) tempReport = districtManagedReport;
+                if (item.ReportNumber > 100 && item.ReportNumber < 200) tempReport = cityReport;
+                if (item.ReportNumber > 200 && item.ReportNumber < 300) tempReport = districtReport;
                 tempReport.SectionSumBuilding += item.SectionSumBuilding;
                 tempReport.ManagerInputRate += item.ManagerInputRate;
                 tempReport.SupervisionInputRate += item.SupervisionInputRate;
@@ -141,21 +141,21 @@ namespace Sylavex.WaterSupervision.RealNameAttendances
                 tempReport.Red += item.Red;
             }
             var subtotalReports = new List<ReportDictRealNameAttendanceDto>();
-            subtotalReports.Add(cityManagedReport);
-            subtotalReports.Add(districtManagedReport);
-            wholeCityReport.SectionSumBuilding = subtotalReports.Sum(x => x.SectionSumBuilding);
-            wholeCityReport.ManagerInputRate = subtotalReports.Sum(x => x.ManagerInputRate);
-            wholeCityReport.SupervisionInputRate = subtotalReports.Sum(x => x.SupervisionInputRate);
-            wholeCityReport.ManagerAttendanceAverage = subtotalReports.Sum(x => x.ManagerAttendanceAverage);
-            wholeCityReport.SupervisionAttendanceAverage = subtotalReports.Sum(x => x.SupervisionAttendanceAverage);
-            wholeCityReport.ManagerPassRate = subtotalReports.Sum(x => x.ManagerPassRate);
-            wholeCityReport.SupervisionPassRate = subtotalReports.Sum(x => x.SupervisionPassRate);
-            wholeCityReport.SectionPassRate = subtotalReports.Sum(x => x.SectionPassRate);
-            wholeCityReport.Green = subtotalReports.Sum(x => x.Green);
-            wholeCityReport.Blue = subtotalReports.Sum(x => x.Blue);
-            wholeCityReport.Yellow = subtotalReports.Sum(x => x.Yellow);
-            wholeCityReport.Orange = subtotalReports.Sum(x => x.Orange);
-            wholeCityReport.Red = subtotalReports.Sum(x => x.Red);
+            subtotalReports.Add(cityReport);
+            subtotalReports.Add(districtReport);
+            totalReport.SectionSumBuilding = subtotalReports.Sum(x => x.SectionSumBuilding);
+            totalReport.ManagerInputRate = subtotalReports.Sum(x => x.ManagerInputRate);
+            totalReport.SupervisionInputRate = subtotalReports.Sum(x => x.SupervisionInputRate);
+            totalReport.ManagerAttendanceAverage = subtotalReports.Sum(x => x.ManagerAttendanceAverage);
+            totalReport.SupervisionAttendanceAverage = subtotalReports.Sum(x => x.SupervisionAttendanceAverage);
+            totalReport.ManagerPassRate = subtotalReports.Sum(x => x.ManagerPassRate);
+            totalReport.SupervisionPassRate = subtotalReports.Sum(x => x.SupervisionPassRate);
+            totalReport.SectionPassRate = subtotalReports.Sum(x => x.SectionPassRate);
+            totalReport.Green = subtotalReports.Sum(x => x.Green);
+            totalReport.Blue = subtotalReports.Sum(x => x.Blue);
+            totalReport.Yellow = subtotalReports.Sum(x => x.Yellow);
+            totalReport.Orange = subtotalReports.Sum(x => x.Orange);
+            totalReport.Red = subtotalReports.Sum(x => x.Red);
             foreach (var dict in WaterSupervisionConsts.DictSubordinate)
             {
                 var tempItem = reportList.FirstOrDefault(x => x.CompanyName == dict.Key);
